@@ -1,0 +1,8 @@
+using FemBeam.CoreModel;
+
+namespace FemBeam.AdvancedDesign
+{
+    internal class AdvancedDesign
+    {
+    }
+}

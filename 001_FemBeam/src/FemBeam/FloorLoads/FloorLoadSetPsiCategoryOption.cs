@@ -1,0 +1,16 @@
+using FemBeam.FloorLoads;
+using FemBeam.Import.CoreImport;
+
+namespace FemBeam.FloorLoads
+{
+    public sealed class FloorLoadSetPsiCategoryOption
+    {
+        public string Key { get; set; }
+        public string Text { get; set; }
+
+        public override string ToString()
+        {
+            return Text ?? Key ?? string.Empty;
+        }
+    }
+}

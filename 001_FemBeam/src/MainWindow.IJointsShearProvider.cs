@@ -1,0 +1,6 @@
+namespace FemBeam
+{
+    public partial class MainWindow
+    {
+    }
+}

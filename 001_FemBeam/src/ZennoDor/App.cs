@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using FemBeam.CoreModel;
+using Newtonsoft.Json.Linq;
+
+namespace FemBeam
+{
+    public sealed class StoredCombinationSet
+    {
+        public string Name { get; set; }
+        public List<LoadCombination> Combinations { get; set; } = new List<LoadCombination>();
+
+        public StoredCombinationSet Clone()
+        {
+            return new StoredCombinationSet
+            {
+                Name = Name,
+                Combinations = (Combinations ?? new List<LoadCombination>())
+                    .Where(x => x != null)
+                    .Select(ProjectUserLibraries.CloneCombination)
+                    .ToList()
+            };
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using ZennoDor.SectionLibrary;
+
+namespace FemBeam.BeamGeometry
+
+
+{
+    public enum BendingAxis
+    {
+        Y = 0,
+        Z = 1
+    }
+
+    public enum SectionPropertyKey
+    {
+        A,
+        Ay,
+        Az,
+        Iy,
+        Iz,
+        It,
+        Iw,
+        Wy,
+        WplY,
+        Wz,
+        WplZ
+    }
+
+
+}

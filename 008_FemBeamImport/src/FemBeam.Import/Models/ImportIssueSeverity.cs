@@ -1,0 +1,9 @@
+namespace FemBeam.Import.Models
+{
+    public enum ImportIssueSeverity
+    {
+        Info = 0,
+        Warning = 1,
+        Error = 2
+    }
+}

@@ -1,0 +1,9 @@
+namespace FemBeam.Import.Models
+{
+    public enum ImportedFloorGeometryKind
+    {
+        Unknown = 0,
+        Rectangular = 1,
+        Polygonal = 2
+    }
+}

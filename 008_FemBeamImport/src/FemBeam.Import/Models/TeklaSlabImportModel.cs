@@ -1,0 +1,8 @@
+namespace FemBeam.Import.Models
+{
+    public enum TeklaSlabImportModel
+    {
+        SlabElement = 0,
+        LargeSlab = 1
+    }
+}
