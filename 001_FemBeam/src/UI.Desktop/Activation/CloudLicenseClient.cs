@@ -185,8 +185,19 @@ namespace FemBeam.Licensing
             return failed;
         }
 
+        /// <summary>The licence server in use: the one given, else the FEMBEAM_LICENSE_SERVER_URL setting, else localhost.</summary>
+        public string ServerUrl
+        {
+            get { return _serverUrl; }
+        }
+
         private static string NormalizeServerUrl(string serverUrl)
         {
+            if (string.IsNullOrWhiteSpace(serverUrl))
+            {
+                serverUrl = Environment.GetEnvironmentVariable("FEMBEAM_LICENSE_SERVER_URL");
+            }
+
             if (string.IsNullOrWhiteSpace(serverUrl))
             {
                 return "http://localhost:5088";
