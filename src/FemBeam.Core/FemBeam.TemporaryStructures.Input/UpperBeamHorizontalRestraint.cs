@@ -1,0 +1,10 @@
+namespace FemBeam.TemporaryStructures.Input
+{
+    /// <summary>Which end of the upper beam, if any, is held horizontally.</summary>
+    public enum UpperBeamHorizontalRestraint
+    {
+        None,
+        Start,
+        End
+    }
+}
