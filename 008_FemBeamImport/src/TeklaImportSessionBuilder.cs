@@ -270,6 +270,7 @@ namespace FemBeam.Import.Tekla
                 : new List<SlabMappingRule>();
 
             session.ClearAll();
+            session.SlabMappingRules.Clear();
 
             if (keepRules)
             {

@@ -56,7 +56,7 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
                     return false;
                 }
 
-                Tekla.Structures.Identifier tid = new Tekla.Structures.Identifier();
+                global::Tekla.Structures.Identifier tid = new global::Tekla.Structures.Identifier();
                 tid.ID = id;
 
                 Beam beam = model.SelectModelObject(tid) as Beam;

@@ -98,7 +98,7 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
 
             try
             {
-                Version version = typeof(Tekla.Structures.Model.Model).Assembly.GetName().Version;
+                Version version = typeof(global::Tekla.Structures.Model.Model).Assembly.GetName().Version;
                 if (version == null)
                 {
                     errorMessage = "The loaded Tekla.Structures.Model assembly has no version.";

@@ -4,6 +4,7 @@ namespace FemBeam.Import.Models
     {
         Info = 0,
         Warning = 1,
-        Error = 2
+        Error = 2,
+        Blocking = 3
     }
 }

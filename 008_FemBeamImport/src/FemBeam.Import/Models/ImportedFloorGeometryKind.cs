@@ -4,6 +4,7 @@ namespace FemBeam.Import.Models
     {
         Unknown = 0,
         Rectangular = 1,
-        Polygonal = 2
+        Polygonal = 2,
+        SimpleRect = 3
     }
 }

@@ -8,6 +8,7 @@ namespace FemBeam.Import.Models
         Roller = 3,
         Internal = 4,
         Custom = 5,
-        Ignored = 6
+        Ignored = 6,
+        PointSupport = 7
     }
 }

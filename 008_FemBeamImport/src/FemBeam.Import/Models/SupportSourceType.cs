@@ -6,6 +6,7 @@ namespace FemBeam.Import.Models
         Column = 1,
         Beam = 2,
         Wall = 3,
-        Point = 4
+        Point = 4,
+        PointPicked = 5
     }
 }

@@ -6,13 +6,12 @@ using System.Windows;
 using System.Windows.Media.Media3D;
 using Tekla.Structures.Model;
 using Tekla.Structures.Geometry3d;
-using Tekla.Structures.Model.Operations;
 
 namespace FemBeam.Connectors.Tekla2026.OpenApi
 {
     internal static class TeklaGeometryHelper
     {
-        public static Point3D ToPoint3D(Tekla.Structures.Geometry3d.Point p)
+        public static Point3D ToPoint3D(global::Tekla.Structures.Geometry3d.Point p)
         {
             if (p == null)
                 return new Point3D();
@@ -20,7 +19,7 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
             return new Point3D(p.X, p.Y, p.Z);
         }
 
-        public static Vector3D ToVector3D(Tekla.Structures.Geometry3d.Vector v)
+        public static Vector3D ToVector3D(global::Tekla.Structures.Geometry3d.Vector v)
         {
             if (v == null)
                 return new Vector3D();
@@ -79,8 +78,8 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
             if (beam == null)
                 return false;
 
-            Tekla.Structures.Geometry3d.Point s = beam.StartPoint;
-            Tekla.Structures.Geometry3d.Point e = beam.EndPoint;
+            global::Tekla.Structures.Geometry3d.Point s = beam.StartPoint;
+            global::Tekla.Structures.Geometry3d.Point e = beam.EndPoint;
 
             if (s == null || e == null)
                 return false;
@@ -166,8 +165,8 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
                 if (solid == null)
                     return false;
 
-                Tekla.Structures.Geometry3d.Point min = solid.MinimumPoint;
-                Tekla.Structures.Geometry3d.Point max = solid.MaximumPoint;
+                global::Tekla.Structures.Geometry3d.Point min = solid.MinimumPoint;
+                global::Tekla.Structures.Geometry3d.Point max = solid.MaximumPoint;
 
                 if (min == null || max == null)
                     return false;
@@ -502,9 +501,9 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
                 Point3D p1 = axisPoint - left * 50_000.0;
                 Point3D p2 = axisPoint + left * 50_000.0;
 
-                var ls = new Tekla.Structures.Geometry3d.LineSegment(
-                    new Tekla.Structures.Geometry3d.Point(p1.X, p1.Y, p1.Z),
-                    new Tekla.Structures.Geometry3d.Point(p2.X, p2.Y, p2.Z));
+                var ls = new global::Tekla.Structures.Geometry3d.LineSegment(
+                    new global::Tekla.Structures.Geometry3d.Point(p1.X, p1.Y, p1.Z),
+                    new global::Tekla.Structures.Geometry3d.Point(p2.X, p2.Y, p2.Z));
 
                 var inters = solid.Intersect(ls);
                 if (inters == null)
@@ -514,7 +513,7 @@ namespace FemBeam.Connectors.Tekla2026.OpenApi
 
                 foreach (var item in inters)
                 {
-                    Tekla.Structures.Geometry3d.Point q = item as Tekla.Structures.Geometry3d.Point;
+                    global::Tekla.Structures.Geometry3d.Point q = item as global::Tekla.Structures.Geometry3d.Point;
                     if (q == null) continue;
 
                     Point3D pp = new Point3D(q.X, q.Y, q.Z);
