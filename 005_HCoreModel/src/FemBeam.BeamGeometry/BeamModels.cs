@@ -7,7 +7,9 @@ namespace FemBeam.BeamGeometry
     public enum BendingAxis
     {
         Y = 0,
-        Z = 1
+        Z = 1,
+        Iy = Y,
+        YPositive = Y
     }
 
     public enum SectionPropertyKey

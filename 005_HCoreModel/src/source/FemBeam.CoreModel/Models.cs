@@ -24,7 +24,16 @@ namespace FemBeam.CoreModel
         ALS,
         SLS_Characteristic,
         SLS_Frequent,
-        SLS_QuasiPermanent
+        SLS_QuasiPermanent,
+        None = Unknown,
+        Other = Unknown,
+        Fundamental_ULS = ULS,
+        ULS_Static = ULS,
+        ALS_Accidental = ALS,
+        SLSRare = SLS_Characteristic,
+        Rare_SLS = SLS_Characteristic,
+        SLSFrequent = SLS_Frequent,
+        SLSQuasiPermanent = SLS_QuasiPermanent
     }
 
     public enum LimitState
@@ -42,12 +51,29 @@ namespace FemBeam.CoreModel
     {
         G,  // 自重・常時荷重
         Q,  // 積載・変動荷重
-        S   // 積雪荷重
+        S,  // 積雪荷重
+        Other,
+        Dead = G,
+        Permanent = G,
+        Live = Q,
+        Imposed = Q,
+        Snow = S,
+        Generated = Other
     }
     public enum MomentSide
     {
         MPlus = 1,
-        MMinus = -1
+        MMinus = -1,
+        Positive = MPlus,
+        Plus = MPlus,
+        Sagging = MPlus,
+        SaggingCastellated = MPlus,
+        Negative = MMinus,
+        Minus = MMinus,
+        Hogging = MMinus,
+        HoggingWebOpening = MMinus,
+        Negative_M_minus = MMinus,
+        NegativeEffect = MMinus
     }
     public enum PsiKind
     {
@@ -64,18 +90,33 @@ namespace FemBeam.CoreModel
         Class1 = 1,
         Class2 = 2,
         Class3 = 3,
-        Class4 = 4
+        Class4 = 4,
+        Automatic = Unknown,
+        Auto = Unknown
     }
     public enum SignCase
     {
         Unfavorable,
-        Favorable
+        Favorable,
+        Unfavourable = Unfavorable,
+        Unfav = Unfavorable,
+        Favourable = Favorable
     }
     public enum SupportType
     {
         Free,
         Pinned,
-        Fixed
+        Fixed,
+        RollerKy,
+        Simple,
+        None = Free,
+        Rotational = Fixed,
+        VM = Fixed,
+        V = Pinned,
+        Hinge = Pinned,
+        Roller = Pinned,
+        Y = Pinned,
+        XY = Pinned
     }
 
 }

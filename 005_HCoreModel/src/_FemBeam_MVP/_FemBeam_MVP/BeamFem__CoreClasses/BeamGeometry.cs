@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZennoDor.Sections;
 
 namespace FemBeam.BeamGeometry
 {

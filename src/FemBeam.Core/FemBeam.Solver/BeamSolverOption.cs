@@ -1,0 +1,8 @@
+namespace FemBeam.Solver
+{
+    public enum BeamSolverOption
+    {
+        EulerBernoulli,
+        Timoshenko
+    }
+}
