@@ -11,22 +11,22 @@ namespace FemBeam.CoreModel
     /// </summary>
     public class SteelMaterial
     {
-        // Grade, product standard suffix ("" = EN 10025-2, "N" = -3, "M" = -4):
+        // EN 1993-1-1 Table 3.1: grade, product standard ("" EN 10025-2, "N" -3, "M" -4),
         // fy and fu for t <= 40 mm, fy and fu for 40 mm < t <= 80 mm.
-        private static readonly object[][] Table31 =
+        private static readonly (int Grade, string Standard, double Fy40, double Fu40, double Fy80, double Fu80)[] Table31 =
         {
-            new object[] { 235, "", 235.0, 360.0, 215.0, 360.0 },
-            new object[] { 275, "", 275.0, 430.0, 255.0, 410.0 },
-            new object[] { 355, "", 355.0, 510.0, 335.0, 470.0 },
-            new object[] { 450, "", 440.0, 550.0, 410.0, 550.0 },
-            new object[] { 275, "N", 275.0, 390.0, 255.0, 370.0 },
-            new object[] { 355, "N", 355.0, 490.0, 335.0, 470.0 },
-            new object[] { 420, "N", 420.0, 520.0, 390.0, 520.0 },
-            new object[] { 460, "N", 460.0, 540.0, 430.0, 540.0 },
-            new object[] { 275, "M", 275.0, 370.0, 255.0, 360.0 },
-            new object[] { 355, "M", 355.0, 470.0, 335.0, 450.0 },
-            new object[] { 420, "M", 420.0, 520.0, 390.0, 500.0 },
-            new object[] { 460, "M", 460.0, 540.0, 430.0, 530.0 }
+            (235, "", 235.0, 360.0, 215.0, 360.0),
+            (275, "", 275.0, 430.0, 255.0, 410.0),
+            (355, "", 355.0, 510.0, 335.0, 470.0),
+            (450, "", 440.0, 550.0, 410.0, 550.0),
+            (275, "N", 275.0, 390.0, 255.0, 370.0),
+            (355, "N", 355.0, 490.0, 335.0, 470.0),
+            (420, "N", 420.0, 520.0, 390.0, 520.0),
+            (460, "N", 460.0, 540.0, 430.0, 540.0),
+            (275, "M", 275.0, 370.0, 255.0, 360.0),
+            (355, "M", 355.0, 470.0, 335.0, 450.0),
+            (420, "M", 420.0, 520.0, 390.0, 500.0),
+            (460, "M", 460.0, 540.0, 430.0, 530.0)
         };
 
         public string Name { get; set; }
@@ -72,10 +72,10 @@ namespace FemBeam.CoreModel
                 standard = "N";
 
             bool thick = thickness_mm > 40.0;
-            foreach (object[] row in Table31)
+            foreach (var row in Table31)
             {
-                if ((int)row[0] == nominal && (string)row[1] == standard)
-                    return (double)row[yield ? (thick ? 4 : 2) : (thick ? 5 : 3)];
+                if (row.Grade == nominal && row.Standard == standard)
+                    return yield ? (thick ? row.Fy80 : row.Fy40) : (thick ? row.Fu80 : row.Fu40);
             }
 
             return yield ? nominal : 0.0;
