@@ -29,24 +29,15 @@ using System.Xml.Linq;
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Diagrams;
-using FemBeam.Diagrams.UI;
-using FemBeam.Export;
+using static FemBeam.Design.Eurocode3;
 using FemBeam.FrameEngine;
-using FemBeam.FrameModel;
 using FemBeam.Import;
-using FemBeam.Results;
 using FemBeam.TemporaryStructures;
-using FemBeam.TemporaryStructures.Steel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZennoDor.SectionLibrary;
-using FemBeam.Forms;
 using FemEBOT = FemBeam.Design.Eurocode3.EBOT;
-using FO = FemBeam.Import.FileOpener;
-using FTW = FemBeam.Export.FilesTwoWayCompetability;
 namespace FemBeam
 {
     public partial class MainWindow : Window, IJointsShearProvider, INotifyPropertyChanged

@@ -12,7 +12,6 @@ using FemBeam.TemporaryStructures;
 using ZennoDor.SectionLibrary;
 using System.Windows.Threading;
 using System.ComponentModel;
-using FemBeam.Mathematics;
 using System.Collections;
 using System.Globalization;
 using Microsoft.Win32;
@@ -20,9 +19,7 @@ using System.Windows.Media.TextFormatting;
 using System.Security.Policy;
 using System.Net.Http.Headers;
 using Microsoft.Win32.SafeHandles;
-using System.Windows.Forms;
 using FemBeam.BeamGeometry;
-using FemBeam.FrameEngine.Bending;
 
 namespace FemBeam
 {

@@ -7,8 +7,8 @@ using FemBeam.AdvancedDesign;
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.Eurocode3;
+using static FemBeam.Design.LateralTorsionalBuckling;
 using FemBeam.FrameEngine;
 
 namespace FemBeam

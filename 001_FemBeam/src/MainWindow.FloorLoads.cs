@@ -1,13 +1,8 @@
-using Calculation;
 using FemBeam.CoreModel;
 using FemBeam.FloorLoads;
 using FemBeam.TemporaryStructures;
-using Geometry;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using ZennoDorCore.Data.UI;
-using ZennoDorCS_SectionLibrary;
-using ZennoDorCS_SectionLibrary.Sections;
 using System;
 using System.Collections.Generic;
 using System.Linq;

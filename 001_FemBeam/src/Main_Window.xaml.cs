@@ -14,7 +14,6 @@ using System.Windows.Input;
 
 using Newtonsoft.Json.Linq;
 
-using WinForms = System.Windows.Forms;
 
 using FemBeam.CoreModel;
 using FemBeam.Design;

@@ -1,25 +1,9 @@
-using FemBeamBeta.Models;
-using FemBeamBeta.Services.Common;
-using FemBeamBeta.Services.Database;
-using FemBeamBeta.Services.Export;
-using FemBeamBeta.Services.Import;
 using IxneLia.Common;
-using IxneLia.Excel;
-using IxneLia.UI;
-using FemBeam.FrameEngine.Geometry.Grid;
-using FemBeam.FrameEngine.Input;
-using FemBeam.FrameEngine.Topology;
 using FemBeam.TemporaryStructures;
-using FemBeam.TemporaryStructures.Taljefaktor;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.FrameEngine.Loads;
-using FemBeam.Io;
-using FemBeam.Io.Import;
-using FemBeam.Io.Export.TekstV14;
 using Newtonsoft.Json;
 using ZennoDor.SectionLibrary;
-using MaxConfig;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -32,8 +16,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ElviVo.Import;
-using ElviVo.ImportApi;
 
 namespace FemBeam
 {

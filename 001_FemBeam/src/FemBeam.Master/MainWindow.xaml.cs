@@ -1,24 +1,14 @@
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Export;
 using FemBeam.FrameEngine;
 using FemBeam.Import;
 using FemBeam.Rendering;
-using FemBeam.Results;
-using FemBeam.Services;
-using FemBeam.Stage3Structure;
-using FemBeam.TemporaryStructures.Compare;
 using FemBeam.TemporaryStructures.Input;
-using FemBeam.TemporaryStructures.ProjectAdapters;
 using FemBeam.TemporaryStructures.Results;
-using FemBeam.TemporaryStructures.Services;
 using FemBeam.TemporaryStructuresUi;
-using FemBeam.TemporaryStructuresUi.Brain;
-using KesselDesignLib.TemporaryBucklingSupports;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using ZennoDor.SectionLibrary.Model;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -38,8 +28,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
 using FE = FemBeam.FrameEngine;
-using SMTemporary = SectionManager.Model.Temporary;
-using KTempCase = KesselDesignLib.TemporaryBucklingSupports.TemporaryAlignmentCase;
 
 namespace FemBeam
 {

@@ -10,7 +10,6 @@ using System.Text;
 using System.Globalization;
 using FemBeam.CoreModel;
 using FemBeam.Analysis;
-using FemBeam.Rendering.Utils;
 namespace FemBeam.Rendering
 {
     public partial class BeamRenderer

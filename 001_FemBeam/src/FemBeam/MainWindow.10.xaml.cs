@@ -23,38 +23,26 @@ using FemBeam;
 using Microsoft.Win32;
 
 using ZennoDor.SectionLibrary;
-using global::AsdCombinationGenerator;
-using global::EnvelopeCalculator;
 
 using FemBeam.BeamGeometry;
 
-using FemBeam.BeamMembers;
 
 using FemBeam.CoreModel;
 
 
 
-using FemBeam.Tables;
 
-using FemBeam.Materials;
 
-using FemBeam.Caracterists;
 
 using FemBeam.TemporaryStructures;
 
-using FemBeam.Supports;
 
-using FemBeam.ExternalLoads;
 
-using FemBeam.LateralTorsionalBuckling;
 
-using FemBeam.ProjectExplorer.Nodes;
 
 using FemBeam.FrameEngine;
 
-using FemBeam.Ifc;
 
-using FemBeam.Export;
 
 
 

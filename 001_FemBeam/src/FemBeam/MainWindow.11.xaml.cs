@@ -15,17 +15,11 @@ using FemBeam;
 using FemBeam.BeamGeometry;
 using FemBeam.Analysis;
 using Newtonsoft.Json.Linq;
-using IxneLia.Analysis;
-using IxneLia.Cad;
 using IxneLia.Common;
-using IxneLia.Materials;
 using FemBeam.CoreModel;
-using FemBeam.SectionLibrary;
 using FemBeam.TemporaryStructures;
-using FemBeam.Export;
 using FemBeam.Design;
 using FemBeam.Reporting;
-using WinForms = System.Windows.Forms;
 
 
 namespace FemBeam

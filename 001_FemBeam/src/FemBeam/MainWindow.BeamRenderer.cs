@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using FemBeam.ConcreteDesign;
 using FemBeam.CoreModel;
-using FemBeam.SectionLibrary;
 using FemBeam.Analysis;
 using System.Windows.Input;
 

@@ -1,10 +1,8 @@
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
-using FemBeam.Design.Eurocode3;
+using static FemBeam.Design.Eurocode3;
 using FemBeam.FrameEngine;
-using FemBeam.Export;
 using FemBeam.Import;
-using FemBeam.TemporaryStructures.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,15 +1,7 @@
 using FemBeam.CoreModel;
-using FemBeam.CoreModel.Model;
 using FemBeam.Design;
-using FemBeam.Exporters;
-using FemBeam.Exporters.TryInvoke;
 using FemBeam.FrameEngine;
-using FemBeam.Kernel;
-using FemBeam.Plugins;
 using FemBeam.TemporaryStructures;
-using FemBeam.TemporaryStructures.Properties;
-using IxneLia.UI;
-using FemBeamImport.SOFiSTiK;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using ZennoDor.SectionLibrary;

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using ZennoDor.Json;
-using ZennoDor.Json.Concrete;
-using ZennoDor.Json.Steel;
-using ZennoDor.Json.Timber;
 using FemBeam.CoreModel;
 using FemBeam.FrameEngine;
 

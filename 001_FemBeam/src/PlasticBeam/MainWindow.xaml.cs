@@ -1,10 +1,8 @@
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Export;
 using FemBeam.FrameEngine;
 using FemBeam.Import;
 using FemBeam.Rendering;
-using FemBeam.Services;
 using FemBeam.TemporaryStructures;
 using Microsoft.Win32;
 using System;
@@ -19,7 +17,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading; // DispatcherPriority.Background
-using FemBeam.Temporary.UI;
 using System.IO.IsolatedStorage;
 using MWPoint = System.Windows.Point;
 

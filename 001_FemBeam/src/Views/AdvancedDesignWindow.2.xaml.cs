@@ -9,7 +9,7 @@ using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
 using FemBeam.Design;
 using static FemBeam.Design.Eurocode3;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.LateralTorsionalBuckling;
 
 namespace FemBeam.Views
 {

@@ -12,8 +12,8 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.Eurocode3;
+using static FemBeam.Design.LateralTorsionalBuckling;
 using FemBeam.BeamGeometry; // SteelProfile
 
 

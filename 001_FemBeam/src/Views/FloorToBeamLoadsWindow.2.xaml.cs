@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using FemBeam.CoreModel;
 using FemBeam.FrameEngine;
 using FemBeam.TemporaryStructures;
-using ZennoDor.SectionLibrary.IO;
 using FemBeam.FloorLoads;
 using Point = System.Windows.Point;
 using Vector = System.Windows.Vector;

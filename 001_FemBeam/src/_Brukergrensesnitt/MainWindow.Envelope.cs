@@ -5,14 +5,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using FemBeam.Design;
-using FemBeam.Design.Components;
-using IxneLia = FemBeam.Export;
 using FemBeamImport = FemBeam.Import;
 using FemBeam.Rendering;
 using ZennoDor.SectionLibrary;
-using FemBeam.DesignInput;
-using FemBeam.Output.Json;
-using FemBeam.DesignOutput.Json;
 
 namespace FemBeam
 {

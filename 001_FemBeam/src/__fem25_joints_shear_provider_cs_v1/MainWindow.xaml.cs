@@ -11,8 +11,8 @@ using FemBeam.BeamGeometry;
 using FemBeam.Connectors.Catalog;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.Eurocode3;
+using static FemBeam.Design.LateralTorsionalBuckling;
 using FemBeam.Licensing;
 using FemBeam.Views;
 

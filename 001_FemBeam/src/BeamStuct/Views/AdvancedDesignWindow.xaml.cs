@@ -1,7 +1,6 @@
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
+using static FemBeam.Design.Eurocode3;
 using FemBeam.CoreModel;
-using FemBeam.Import.SectionLibrary;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -11,8 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using FemBeam.Import;
 using System.Windows.Threading;
-using SectionLibrary;
-using FemBeam.Export;
 using System.Windows.Media.Media3D;
 using FemBeam.TemporaryStructures;
 using FemBeam.BeamGeometry;

@@ -1,12 +1,8 @@
 using FemBeam.BeamGeometry;
-using FemBeam.Calculators;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Drawing;
-using FemBeam.Export;
+using static FemBeam.Design.Eurocode3;
 using FemBeam.FrameEngine;
-using FemBeam.Import.MCad;
 using FemBeam.TemporaryStructures;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -5,12 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using FemBeam.CoreModel;
-using FemBeam.DesignEngine.Sklady;
 using FemBeam.FloorLoads;
-using FemBeam.FloorLoads.Export;
-using ZennoDor.SectionLibrary.Io;
-using ZennoDorInterface;
-using ZennoDorInterface.SynchroMainModel;
 
 namespace FemBeam.Views
 {

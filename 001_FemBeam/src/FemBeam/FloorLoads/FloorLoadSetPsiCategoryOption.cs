@@ -1,5 +1,4 @@
 using FemBeam.FloorLoads;
-using FemBeam.Import.CoreImport;
 
 namespace FemBeam.FloorLoads
 {

@@ -6,11 +6,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Documents;
-using WinFormsClipboard = System.Windows.Forms.Clipboard;
 using FemBeam.CoreModel;           
 using FemBeam.Analysis;            
 using ZennoDor.SectionLibrary;   
-using ZennoDor.SectionLibrary.Model; 
 using WpfPath = System.Windows.Shapes.Path;
 
 

@@ -1,6 +1,6 @@
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.Eurocode3;
+using static FemBeam.Design.LateralTorsionalBuckling;
 using System;
 using System.Windows.Media.Imaging;
 

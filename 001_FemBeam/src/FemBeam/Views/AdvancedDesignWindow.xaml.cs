@@ -1,5 +1,4 @@
 using FemBeam.BeamGeometry;
-using FemBeam.DataContracts;
 using FemBeam.TemporaryStructures;
 using Microsoft.Win32;
 using Newtonsoft.Json;

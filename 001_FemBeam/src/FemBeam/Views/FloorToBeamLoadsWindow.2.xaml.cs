@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using FemBeam.Services.Values;
 
 namespace FemBeam.Views
 {

@@ -1,15 +1,9 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using ZennoDor.SectionLibrary.Model;
 using FemBeam.CoreModel;
-using FemBeam.Dialogs;
-using FemBeam.Export;
 using FemBeam.FloorLoads;
-using FemBeam.Helpers;
 using FemBeam.Import;
-using FemBeam.Model;
-using FemBeam.Services;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,4 @@
 using FemBeam.FloorLoads;
-using FemBeam.ImportFromExe;
 using FemBeam.CoreModel;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -15,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Media;
-using ZennoDor.SectionLibrary.MP.CrossSections.SectionLibrary;
 
 namespace FemBeam.Views
 {

@@ -1,12 +1,9 @@
-using FemBeam.BeamEngine;
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Export;
+using static FemBeam.Design.Eurocode3;
 using FemBeam.FrameEngine;
 using FemBeam.Import;
-using FemBeam.Themes;
 using FemBeam.TemporaryStructures;
 using FemBeam.Views;
 using Microsoft.Win32;

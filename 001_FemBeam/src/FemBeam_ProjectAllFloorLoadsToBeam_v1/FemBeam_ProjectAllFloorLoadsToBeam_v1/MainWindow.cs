@@ -12,13 +12,11 @@ using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using FemBeam.Import;
-using FemBeam.Export;
 using FemBeam.CoreModel;
 using FemBeam.TemporaryStructures;
 using Newtonsoft.Json; // Json.NET
 using System.Xml.Linq;
 using FemBeam.FloorLoads;
-using FemBeam.FrameEngine.Sections;
 using FemBeam.Views;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
@@ -29,7 +27,6 @@ using MessageBox = System.Windows.MessageBox;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using FemBeam;
 using FemBeam.Design;
-using FemBeam.BeamDesign;
 
 namespace FemBeam
 {

@@ -1,17 +1,9 @@
 using FemBeam.Design;
-using FemBeam.Design.FB3;
 using FemBeam.Rendering;
-using FemBeam.Export;
 using FemBeam.IO;
 using FemBeam.Reporting;
 using FemBeam.FrameEngine;
-using FemBeam.SteelMembers;
-using FemBeam.SteelMembers.ClauseChecks.Clause_6_2_3;
-using FemBeam.Printing;
-using FemBeam.FrameExport;
 using FemBeam.AdvancedDesign;
-using FemBeam.Reporting.ReportBlocks;
-using FemBeam.SteelMembers.ClauseChecks;
 using FemBeam.TemporaryStructures;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -27,8 +19,6 @@ using System.Windows.Media.Converters;
 using FemBeam.CoreModel;
 using FemBeam.FloorLoads;
 using FemBeam.Import;
-using FemBeam.LoadTransfer;
-using FemBeam.RoofLoads;
 using Point = System.Windows.Point;
 
 namespace FemBeam

@@ -8,7 +8,6 @@ using System.Windows.Shapes;
 using FemBeam.Analysis;
 using FemBeam.CoreModel;
 using FemBeam.Solver;
-using ZennoDor.Sections;
 using System.Xml.Linq;
 
 namespace FemBeam.Rendering

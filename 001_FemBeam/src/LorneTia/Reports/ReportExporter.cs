@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using FemBeam.Reporting.Design;
 
 namespace FemBeam.Reporting
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using FemBeam.Import;
 using FemBeam.Import.Common;
-using FemBeam.Export;
 
 namespace FemBeam.Reporting
 {

@@ -11,14 +11,10 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
 using FemBeam.CoreModel;
-using FemBeam.CoreModel.Properties;
 using FemBeam.Import;
 using FemBeam.Import.Common;
-using FemBeam.Export;
-using ZennoDor.Import;
 using FemBeam;
 using FemBeam.Reporting;
-using FemBeam.CoreModel.Steel.UlsAdvanced;
 using ZennoDor.SectionLibrary;
 namespace FemBeam.Reporting
 {

@@ -9,7 +9,7 @@ using System.Reflection;
 using FemBeam.CoreModel;
 using FemBeam.BeamGeometry;
 using FemBeam.Preferences;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.LateralTorsionalBuckling;
 
 namespace FemBeam.Reporting
 {

@@ -1,9 +1,4 @@
 using FemBeam.FloorLoads;
-using FemBeam.GlobalAxes;
-using FemBeam.Infrastructure.Loads;
-using ZennoDor.CrossSections.Catalogs;
-using LoadLocalMap = FemBeam.FloorLoads.LoadLocalMap;
-using PointLoadVm = FemBeam.FloorLoads.PointLoadVm;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Windows;
 using FemBeam.BeamGeometry;
 using FemBeam.Design;
-using FemBeam.Design.Eurocode3;
-using FemBeam.Design.LateralTorsionalBuckling;
+using static FemBeam.Design.Eurocode3;
+using static FemBeam.Design.LateralTorsionalBuckling;
 
 namespace FemBeam.Views
 {

@@ -16,17 +16,10 @@ using System.Windows.Threading;
 
 using FemBeam.Import;
 using FemBeam.CoreModel;
-using FemBeam.TemporaryStructures.ZennoDor.Geometry;
-using FemBeam.TemporaryStructures.ZennoDor.Compute;
-using FemBeam.TemporaryStructures.ZennoDor.Iges;
 using ZennoDor.SectionLibrary;
 using FemBeam.BeamGeometry;
-using FemBeam.Export;
 using FemBeam.Diagnostics;
-using FemBeam.TemporaryStructures.Licensing;
-using FemBeam.UI;
 using FemBeam.Rendering;
-using FemBeam.Materials;
 
 namespace FemBeam
 {
