@@ -46,18 +46,12 @@ namespace FemBeam
 
         #endregion
 
-        public bool UseSlsCamber { get; set; }
 
         // =========================
         //  LOAD CASES / COMBINATIONS / MATERIAL / SLS
         // =========================
 
-        public ObservableCollection<LoadCase> LoadCases { get; } = new ObservableCollection<LoadCase>();
-        public ObservableCollection<LoadCombination> LoadCombinations { get; } = new ObservableCollection<LoadCombination>();
-        public ObservableCollection<SteelProfile> SteelProfiles { get; } = new ObservableCollection<SteelProfile>();
-        public ObservableCollection<SteelMaterial> MaterialOptions { get; set; } = new ObservableCollection<SteelMaterial>();
 
-        public SteelMaterial SelectedMaterial { get; set; }
 
         public SlsDeflectionSituation SlsSituation { get; set; } = SlsDeflectionSituation.QuasiPermanent;
         public double SlsLimit_L_over_delta { get; set; } = 250.0;

@@ -287,9 +287,6 @@ namespace FemBeam
             return null;
         }
 
-        public bool ReportNewPagePerChapter { get; set; }
-        public FemBeam.Reporting.SummaryVisualPreference ReportSummaryVisualPreference { get; set; }
-        public bool ReportIncludeZeroFactorTermsInExpressions { get; set; }
 
         private void InitReportMetaDefaults()
         {

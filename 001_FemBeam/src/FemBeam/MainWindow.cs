@@ -47,8 +47,6 @@ namespace FemBeam
 
         // Cache timestamp for advanced design report (ALS/ELU analysis data)
         private DateTime _advancedDesignCacheUtc = DateTime.MinValue;
-        public bool AdvancedDesignTopFlangeRestrainedSaggingNoLtb { get; }
-            = false;
 
         // -----------------------------
         // Self-weight from the project's member sections
@@ -60,17 +58,8 @@ namespace FemBeam
         /// </summary>
         public bool IncludeSelfWeightFromMaterialSections { get; set; } = false;
 
-        // ---- Active span selection (shared across report & forms) ----
-        public int? ActiveSpanNo { get; set; } = null;
-
         private bool _designDirty = false;
         private bool _ltbDirty = false;
-
-        // ---- Steel design UI state (bound in XAML) ----
-        public int? SelectedDesignProfilnr { get; set; } = null;
-
-        // XAML binds to DesignUlsGoverningInfo (used by DataTrigger "UlsHasData")
-        public string DesignUlsGoverningInfo { get; set; } = null;
 
         // Report preferences (UI state; persisted in project). Toolbar checkboxes bind here;
         // Per-chapter page breaks remain available for outputs (e.g. Word) that honor this setting.
@@ -88,27 +77,6 @@ namespace FemBeam
         // Display/debug (part of report prefs in this project)
         public bool ReportIncludeZeroFactorTermsInExpressions { get; set; } = false;
         // -----------------------------
-
-        // Beam discretization (mesh) length [m]. Used to split long spans into smaller FE elements.
-        public double MaxElementLength { get; set; } = 0.5;
-
-        public ObservableCollection<LoadCase> LoadCases { get; }
-        public ObservableCollection<LoadCombination> LoadCombinations { get; }
-
-        // -----------------------------
-        // Steel profiles (property sheet host for Section properties)
-        // -----------------------------
-        public ObservableCollection<SteelProfile> SteelProfiles { get; }
-
-        // -----------------------------
-        // Material specification (provider-driven in Phase 1)
-        // -----------------------------
-        public ObservableCollection<SteelMaterial> MaterialOptions { get; set; }
-
-        public SteelMaterial SelectedMaterial { get; set; }
-
-        public SlsDeflectionSituation SlsSituation { get; set; }
-        public double SlsLimit_L_over_delta { get; set; }
 
         // -----------------------------
         // Model building (Phase 1) : Loads tab host

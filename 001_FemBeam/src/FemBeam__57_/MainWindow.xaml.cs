@@ -62,13 +62,6 @@ namespace FemBeam
             public double T1;
         }
 
-        private sealed class ScalarPlane2D
-        {
-            public double A, B, C;
-
-            public double Eval(double x, double y) => A * x + B * y + C;
-        }
-
         // ===== SLS checks (for combination) =====
         public class SpanSlsCheck : INotifyPropertyChanged
         {

@@ -24,12 +24,6 @@ namespace FemBeam
 {
     public partial class MainWindow : Window, IJointsShearProvider, INotifyPropertyChanged
     {
-public enum SlsDeflectionSituation
-    {
-        Characteristic,
-        Frequent,
-        QuasiPermanent
-    }
 
 private void DirtyItem_PropertyChanged(object sender, PropertyChangedEventArgs e)
 

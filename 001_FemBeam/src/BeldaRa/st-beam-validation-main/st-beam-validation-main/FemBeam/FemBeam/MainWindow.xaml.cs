@@ -466,21 +466,6 @@ namespace FemBeam
                 _floorAreaLoads.Add(a);
         }
 
-        private void ApplyLiveFloorEditorFromWindow(FloorToBeamLoadsWindow win)
-        {
-            if (win == null || _isApplyingFloorEditorLiveUpdate) return;
-
-            _isApplyingFloorEditorLiveUpdate = true;
-            try
-            {
-                CopyFloorEditorOutputsFromWindow(win);
-                ApplyFloorModelToLoads(makeUndoSnapshot: true);
-            }
-            finally
-            {
-                _isApplyingFloorEditorLiveUpdate = false;
-            }
-        }
 
 
         private void OpenFloorLoadEditorButton_Click(object sender, RoutedEventArgs e)
