@@ -272,7 +272,7 @@ namespace IxneLia.Etabs
                         double r1 = ToRelative(L.X1, len, opt.LoadsAreRelative);
                         r0 = Clamp01(r0);
                         r1 = Clamp01(r1);
-                        if (r1 < r0)
+                        if (r1 < r0 && L.Type != ExportLoadType.Force) // a point force stands at X0; X1 is not its
                         {
                             var tmp = r0;
                             r0 = r1;

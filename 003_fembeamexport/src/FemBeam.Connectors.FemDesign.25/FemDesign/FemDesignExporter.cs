@@ -426,7 +426,7 @@ namespace IxneLia.FemDesign
             for (int i = 0; i < candidates.Count; i++)
             {
                 string cand = (candidates[i] ?? "").Trim();
-                if (cand.Length == 0) continue;
+                if (cand.Length < 3) continue; // one- or two-letter codes ("U", "A", "Sc") would match inside any name
 
                 for (int j = 0; j < names.Length; j++)
                 {

@@ -1,7 +1,5 @@
 #region FemDesignExporter.cs
 
-using FemBeam.Connectors.FemDesign;
-using FemBeam.Connectors.FemDesign.FDTypes;
 using IxneLia.Common;
 using IxneLia.Shells;
 using FemDesign;
@@ -9,7 +7,6 @@ using FemDesign.Calculate;
 using FemDesign.GenericClasses;
 using FemDesign.Geometry;
 using FemDesign.Loads;
-using FemDesign.Members;
 using FemDesign.Results;
 using FemDesign.Sections;
 using FemDesign.Shells;

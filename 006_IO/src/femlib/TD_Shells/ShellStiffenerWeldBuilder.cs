@@ -298,7 +298,7 @@ namespace IxneLia.Shells
             weld.MaterialName = FirstNonEmpty(stiff.MaterialName, basePanel.MaterialName);
             weld.SectionName = "WELD_STIFF_" + LongKind(basePanel.Kind) + "_GAP";
             weld.Thickness = ResolveWeldThickness(stiff, basePanel, opt);
-            weld.SectionTopology = stiff.SectionTopology != ShellPlateSectionTopology.Plain
+            weld.SectionTopology = stiff.SectionTopology != ShellSectionTopology.Auto
                 ? stiff.SectionTopology
                 : basePanel.SectionTopology;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using IxneLia.Common;
 using FemDesign;
-using FemDesign.Extensions;
 using FemDesign.GenericClasses;
 using FemDesign.Loads;
 using FemDesign.Geometry;

@@ -32,13 +32,13 @@ namespace IxneLia.FemDesign
                 Geometry.Point3d p3 = new Geometry.Point3d(panel.C.X, panel.C.Y, panel.C.Z);
                 Geometry.Point3d p4 = new Geometry.Point3d(panel.D.X, panel.D.Y, panel.D.Z);
 
-                Shells.Slab slab = Shells.Slab.FromFourPoints(
+                global::FemDesign.Shells.Slab slab = global::FemDesign.Shells.Slab.FromFourPoints(
                     p1, p2, p3, p4,
                     thickness,
                     material,
-                    (Shells.EdgeConnection)null,
-                    (Shells.ShellEccentricity)null,
-                    (Shells.ShellOrthotropy)null,
+                    (global::FemDesign.Shells.EdgeConnection)null,
+                    (global::FemDesign.Shells.ShellEccentricity)null,
+                    (global::FemDesign.Shells.ShellOrthotropy)null,
                     panel.Id
                 );
 

@@ -1,0 +1,7 @@
+namespace IxneLia.Common
+{
+    public enum ExportUnits
+    {
+        MetersAndKN = 0,
+    }
+}
