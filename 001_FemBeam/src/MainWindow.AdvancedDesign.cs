@@ -1,10 +1,6 @@
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Controls;
 using FemBeam.CoreModel;
 using FemBeam.FrameEngine;
-using FemBeam.Import;
-using FemBeam.Rendering;
 
 namespace FemBeam.AdvancedDesign
 {
@@ -12,9 +8,9 @@ namespace FemBeam.AdvancedDesign
     {
         public List<AdvancedDesignRow> DesignRows { get; set; }
         public List<AdvancedDesignSectionPropsRow> SectionPropsRows { get; set; }
-        public List<MainWindow.AdvancedDesignLtbRow> LtbRows { get; set; }
-        public List<MainWindow.AdvancedDesignReportRow> ReportRows { get; set; }
-        public List<MainWindow.AdvancedDesignSpanLtbInputSnapshot> SpanSnapshots { get; set; }
+        public List<AdvancedDesignLtbRow> LtbRows { get; set; }
+        public List<AdvancedDesignReportRow> ReportRows { get; set; }
+        public List<AdvancedDesignSpanLtbInputSnapshot> SpanSnapshots { get; set; }
         public string StatusText { get; set; }
         public List<AdvancedDesignSpanComputedState> SpanComputedStates { get; set; }
     }
@@ -22,8 +18,8 @@ namespace FemBeam.AdvancedDesign
     public sealed class AdvancedDesignApplyResult
     {
         public List<AdvancedDesignSpanInput> SpanInputs { get; set; }
-        public List<MainWindow.AdvancedDesignLtbRow> LtbRows { get; set; }
-        public List<MainWindow.AdvancedDesignReportRow> ReportRows { get; set; }
-        public List<MainWindow.AdvancedDesignSpanLtbInputSnapshot> SpanSnapshots { get; set; }
+        public List<AdvancedDesignLtbRow> LtbRows { get; set; }
+        public List<AdvancedDesignReportRow> ReportRows { get; set; }
+        public List<AdvancedDesignSpanLtbInputSnapshot> SpanSnapshots { get; set; }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using FemBeam.DomainModel;
 using Newtonsoft.Json.Linq;
 using ZennoDor.SectionLibrary;
 

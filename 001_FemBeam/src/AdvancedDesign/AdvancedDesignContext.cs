@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
-using FemBeam.Design.Eurocode3;
+using static FemBeam.Design.Eurocode3;
 
 namespace FemBeam.AdvancedDesign;
 

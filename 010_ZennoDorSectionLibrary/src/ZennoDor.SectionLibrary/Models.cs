@@ -12,6 +12,7 @@ namespace ZennoDor.SectionLibrary
         Timber,
         Concrete,
         Aluminium,
+        StainlessSteel,
         Generic = 99
     }
 
@@ -42,7 +43,33 @@ namespace ZennoDor.SectionLibrary
         CircularHollow,
         Channel,
         Tee,
-        GenericContours = 99
+        NonPrismatic,
+        SHS,
+        HSweep,
+        GenericContours = 99,
+        IBeam = HotRolledI,
+        IShape = HotRolledI,
+        DoublySymmetricI = HotRolledI,
+        WeldedBeam = WeldedI,
+        Box = WeldedBox,
+        BoxHssOrRhs = WeldedBox,
+        RectangularTube = RhsShs,
+        RectangularHss = RhsShs,
+        RHS = RhsShs,
+        RoundTube = CircularHollow,
+        CircularHss = CircularHollow,
+        CHS = CircularHollow,
+        HkSection = HkWithCantilever,
+        Hatt = Hat,
+        HatSection = Hat,
+        FlatBar = Rectangle,
+        RectangularSolid = Rectangle,
+        RoundBar = Circle,
+        CircularSolid = Circle,
+        AngleGeneral = Angle,
+        AngularSteel = Angle,
+        UShape = Channel,
+        TShape = Tee
     }
 
     public enum PlateRole

@@ -228,7 +228,7 @@ namespace ZennoDor.SectionLibrary
             double thickness = 2.0 * arm;
             double width = h - tf;
             double area = thickness * width;
-            double perimeter = 2.0 * thickness / tw + 2.0 * width / tf;
+            double perimeter = 2.0 * thickness / tf + 2.0 * width / tw;
             double it = perimeter > 1e-12 ? 4.0 * area * area / perimeter : 0.0;
             return Symmetric(a, iy, iz, b, h, wpy, wpz, it, 0.0, 2.0 * b * tf, 2.0 * tw * hw);
         }

@@ -142,7 +142,7 @@ namespace FemBeam.Design
                     res,
                     x0,
                     x1,
-                    isOverallFirstStation: isFirstSpan && si == 0);
+                    isFirstSpan: isFirstSpan && si == 0);
 
                 seg.Mi_kNm = ends.Mi_kNm;
                 seg.Mj_kNm = ends.Mj_kNm;
@@ -226,13 +226,12 @@ namespace FemBeam.Design
                         curve,
                         seg.MEd_kNm,
                         isCantilever: isCantileverSpan,
-                        C1: C1,
-                        C2: C2,
-                        C3: C3,
+                        c1: C1,
+                        c2: C2,
+                        c3: C3,
                         loadPoint: loadPoint,
                         customZg_mm: customZg_mm,
-                        customZj_mm: customZj_mm,
-                        applyDefaultsForMissingZ: true));
+                        customZj_mm: customZj_mm));
 
                 seg.ChiLT = ltbRes.ChiLT;
                 seg.MbRd_kNm = (!double.IsNaN(ltbRes.MbRd_Nmm) && Math.Abs(ltbRes.MbRd_Nmm) > 0)

@@ -40,7 +40,8 @@ namespace FemBeam.Design
             // Hat sections (LTB not applicable)
             Hatt,
             OppsveistI,
-            Other
+            Other,
+            Unknown
         }
 
         public enum BucklingCurve { a, b, c, d }
