@@ -44,7 +44,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZennoDor.SectionLibrary;
 using FemBeam.Forms;
-using FemEBOT = FemBeam.Design.Eurocode3.EBOT;
 using FO = FemBeam.Import.FileOpener;
 using FTW = FemBeam.Export.FilesTwoWayCompetability;
 namespace FemBeam
