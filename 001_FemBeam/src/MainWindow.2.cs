@@ -37,7 +37,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZennoDor.SectionLibrary;
-using FemEBOT = FemBeam.Design.Eurocode3.EBOT;
 namespace FemBeam
 {
     public partial class MainWindow : Window, IJointsShearProvider, INotifyPropertyChanged
