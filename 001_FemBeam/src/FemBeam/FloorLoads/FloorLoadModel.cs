@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Windows;
+using FemBeam.CoreModel;
 
 namespace FemBeam.FloorLoads
 {

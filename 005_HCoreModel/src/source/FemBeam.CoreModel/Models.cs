@@ -58,7 +58,10 @@ namespace FemBeam.CoreModel
         Live = Q,
         Imposed = Q,
         Snow = S,
-        Generated = Other
+        Generated = Other,
+        Point,
+        Line,
+        Area
     }
     public enum MomentSide
     {
