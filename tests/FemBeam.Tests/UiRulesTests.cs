@@ -1,0 +1,57 @@
+using FemBeam.CoreModel;
+using FemBeam.FloorLoads;
+using FemBeam.Reporting;
+using Xunit;
+
+namespace FemBeam.Tests
+{
+    public class UiRulesTests
+    {
+        // The supports table allows Kz on any elastic support that is not free, Kr only on an elastic fixed end.
+        [Fact]
+        public void SupportRowAllowsSpringsAsTheBoundaryBuilderUsesThem()
+        {
+            var row = new SupportInput { X = 0.0, Type = SupportType.Fixed, IsInterior = false };
+            Assert.True(row.CanUseElastic);
+            Assert.False(row.CanUseVerticalSpring);
+
+            row.IsElastic = true;
+            Assert.True(row.CanUseVerticalSpring);
+            Assert.True(row.CanUseRotationalSpring);
+
+            row.IsInterior = true;
+            Assert.True(row.CanUseVerticalSpring);
+            Assert.False(row.CanUseRotationalSpring);
+
+            row.Type = SupportType.Pinned;
+            row.IsInterior = false;
+            Assert.False(row.CanUseRotationalSpring);
+
+            row.Type = SupportType.None;
+            Assert.False(row.CanUseElastic);
+            Assert.False(row.CanUseVerticalSpring);
+        }
+
+        // Hollow-core slabs carry their catalogue self-weight, solid slabs thickness × unit weight.
+        [Fact]
+        public void SlabSelfWeightFollowsTheSlabType()
+        {
+            SlabProp hd = SlabPropLibrary.Items[1];
+            Assert.Equal(SlabPropType.Hollowcore, hd.SlabType);
+            Assert.Equal(hd.HollowcoreSelfWeight_kNpm2, hd.SelfWeight_kNpm2, 9);
+
+            SlabProp solid = new SlabProp { SlabType = SlabPropType.Solid, Thickness_mm = 200, UnitWeight_kNpm3 = 25.0, HollowcoreSelfWeight_kNpm2 = 3.0 };
+            Assert.Equal(5.0, solid.SelfWeight_kNpm2, 9);
+        }
+
+        [Fact]
+        public void ReportShortensCombinationNamesOnlyInShortStyle()
+        {
+            const string chess = "ULS 6.10b - chess A(1.5Q1: span 1)";
+            Assert.Equal("ULS 6.10b - chess A, 1.5Q1 leading", ReportCombinationNameHelper.Format(chess, CombinationNameStyle.Short));
+            Assert.Equal(chess, ReportCombinationNameHelper.Format("ULS  6.10b -  chess A(1.5Q1: span 1)", CombinationNameStyle.Full));
+            Assert.Equal("SLS - quasi-permanent", ReportCombinationNameHelper.ToShort("SLS - G + ψ2·vars"));
+            Assert.Equal("ULS - G only", ReportCombinationNameHelper.ToShort("ULS - 1.0G"));
+        }
+    }
+}
