@@ -46,12 +46,9 @@ namespace FemBeam
 
         #endregion
 
-
         // =========================
         //  LOAD CASES / COMBINATIONS / MATERIAL / SLS
         // =========================
-
-
 
         public SlsDeflectionSituation SlsSituation { get; set; } = SlsDeflectionSituation.QuasiPermanent;
         public double SlsLimit_L_over_delta { get; set; } = 250.0;

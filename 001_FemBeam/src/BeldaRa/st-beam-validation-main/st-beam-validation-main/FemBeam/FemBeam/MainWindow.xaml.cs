@@ -467,7 +467,6 @@ namespace FemBeam
         }
 
 
-
         private void OpenFloorLoadEditorButton_Click(object sender, RoutedEventArgs e)
         {
             try
