@@ -1,6 +1,7 @@
 using FemBeam.CoreModel;
 using FemBeam.FloorLoads;
 using FemBeam.Reporting;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace FemBeam.Tests
@@ -52,6 +53,27 @@ namespace FemBeam.Tests
             Assert.Equal(chess, ReportCombinationNameHelper.Format("ULS  6.10b -  chess A(1.5Q1: span 1)", CombinationNameStyle.Full));
             Assert.Equal("SLS - quasi-permanent", ReportCombinationNameHelper.ToShort("SLS - G + ψ2·vars"));
             Assert.Equal("ULS - G only", ReportCombinationNameHelper.ToShort("ULS - 1.0G"));
+        }
+
+        // An old project's single span class is handed once to the M+/M− migration; new saves omit it.
+        [Fact]
+        public void SpanRowMigratesTheLegacySectionClassOnce()
+        {
+            SpanProfileRow old = JsonConvert.DeserializeObject<SpanProfileRow>("{\"SpanNo\":1,\"Length_m\":6.0,\"SectionClass\":2}");
+            Assert.True(old.TryTakeLegacySectionClassForMigration(out SectionClassValue legacy));
+            Assert.Equal(SectionClassValue.Class2, legacy);
+            Assert.False(old.TryTakeLegacySectionClassForMigration(out legacy));
+            Assert.DoesNotContain("SectionClass\"", JsonConvert.SerializeObject(old));
+
+            var row = new SpanProfileRow { SectionClass = FemBeam.Design.Eurocode3.SectionClass.Class2 };
+            Assert.False(row.TryTakeLegacySectionClassForMigration(out legacy));
+
+            row.SectionClassification.CalculatedMMinus = SectionClassValue.Class1;
+            row.SectionClassification.MPlusOverride = new SectionClassOverride { IsEnabled = true, Value = SectionClassValue.Class3 };
+            Assert.True(row.TryGetUsedSectionClass(MomentSide.MPlus, out SectionClassValue used, out string source));
+            Assert.Equal(SectionClassValue.Class3, used);
+            Assert.StartsWith("Span override", source);
+            Assert.Equal(SectionClassValue.Class1, row.GetUsedSectionClass(MomentSide.Hogging));
         }
     }
 }
