@@ -6,5 +6,12 @@ namespace FemBeam.Views
     public partial class AdvancedDesignWindow
     {
         public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>The global x range [X0, X1] of one span, in m.</summary>
+        private sealed class SpanRange
+        {
+            public double X0 { get; set; }
+            public double X1 { get; set; }
+        }
     }
 }
