@@ -115,6 +115,17 @@ namespace FemBeam.Reporting
                 : Normalize(name);
         }
 
+        /// <summary>
+        /// True when the name starts with a numbered combination label such as "ULS3", "SLS12" or "A1"
+        /// (letters then digits), alone or followed by " - " and the combination text, as the automatic
+        /// combinations and the steel check name them.
+        /// </summary>
+        public static bool IsStrictComboNo(string name)
+        {
+            string prefix = SplitPrefixAndBody(Normalize(name)).Item1;
+            return Regex.IsMatch(prefix, @"^[A-Za-z]+\d+$");
+        }
+
         private static Tuple<string, string> SplitPrefixAndBody(string s)
         {
             if (string.IsNullOrWhiteSpace(s))

@@ -133,7 +133,7 @@ namespace FemBeam.Rendering
                 return;
             }
 
-            var samples = BuildSampleXs(result, includeSupports: true);
+            var samples = BuildSampleXs(result, forShear: true);
 
             if (samples.Count == 0)
                 return;
@@ -199,15 +199,15 @@ namespace FemBeam.Rendering
                 {
                     double vL = ShearEvaluator.EvaluateShearGlobal(
                         result, x,
-                        querySide: 2,
-                        loadMask: 0,
-                        cutSide: CutSide.Left);
+                        dofsPerNode: 2,
+                        verticalDofIndex: 0,
+                        side: CutSide.Left);
 
                     double vR = ShearEvaluator.EvaluateShearGlobal(
                         result, x,
-                        querySide: 2,
-                        loadMask: 0,
-                        cutSide: CutSide.Right);
+                        dofsPerNode: 2,
+                        verticalDofIndex: 0,
+                        side: CutSide.Right);
 
                     samples2.Add((x, vL));
                     samples2.Add((x, vR));
@@ -216,9 +216,9 @@ namespace FemBeam.Rendering
                 {
                     double v = ShearEvaluator.EvaluateShearGlobal(
                         result, x,
-                        querySide: 2,
-                        loadMask: 0,
-                        cutSide: CutSide.Right);
+                        dofsPerNode: 2,
+                        verticalDofIndex: 0,
+                        side: CutSide.Right);
 
                     samples2.Add((x, v));
                 }
@@ -451,7 +451,7 @@ namespace FemBeam.Rendering
                 return;
             }
 
-            var samples = BuildSampleXs(result, includeSupports: true);
+            var samples = BuildSampleXs(result, forShear: true);
             if (samples == null || samples.Count == 0)
                 return;
 

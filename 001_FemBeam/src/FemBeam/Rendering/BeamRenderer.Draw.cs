@@ -149,6 +149,8 @@ namespace FemBeam.Rendering
                         : baseLoadScale;
             }
 
+            _sketchSpans = spans;
+            _sketchSupports = supports;
             _sketchGridXs = BuildSketchGridXs(Ltot, supports, pointLoads, distLoads, SectionGridStepMeters);
             if (!drawLoads)
             {

@@ -549,12 +549,13 @@ namespace FemBeam.Reporting
                 };
             }
 
-        private static Paragraph ParaSmall(string text, bool keepWithNext = false)
+        private static Paragraph ParaSmall(string text, bool keepWithNext = false, bool italic = false)
             {
             return new Paragraph(new Run(text ?? string.Empty))
                 {
                 Margin =new Thickness(0, 0, 0, 6),
                 FontSize =9.0,
+                FontStyle =italic ? FontStyles.Italic : FontStyles.Normal,
                 KeepWithNext =keepWithNext
                 };
             }

@@ -661,8 +661,8 @@ namespace FemBeam.Rendering
             double xCanvas = marginX + xNorm * usableWidth;
 
             // Same shear sign semantics as the ELU (green diagram) branch.
-            double vLeft = ShearEvaluator.EvaluateShearGlobal(result, xPhys, (int)DiagramType.Shear, 0, CutSide.Left);
-            double vRight = ShearEvaluator.EvaluateShearGlobal(result, xPhys, (int)DiagramType.Shear, 0, CutSide.Right);
+            double vLeft = ShearEvaluator.EvaluateShearGlobal(result, xPhys, 2, 0, CutSide.Left);
+            double vRight = ShearEvaluator.EvaluateShearGlobal(result, xPhys, 2, 0, CutSide.Right);
 
             if (IsShearJumpForLabels(vLeft, vRight))
             {

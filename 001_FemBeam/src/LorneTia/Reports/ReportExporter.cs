@@ -247,7 +247,7 @@ namespace FemBeam.Reporting
 
 
 
-        private static Table NewTable(double[] widths)
+        private static Table NewTable(params double[] widths)
         {
             var t = new Table { CellSpacing = 0 };
             foreach (var w in widths)
@@ -287,7 +287,7 @@ namespace FemBeam.Reporting
             t.RowGroups[0].Rows.Add(r);
         }
 
-        private static TableCell Cell(Inline inline, bool header, Brush? bg = null, Brush? fg = null)
+        private static TableCell Cell(Inline inline, bool header = false, Brush? bg = null, Brush? fg = null)
         {
             var p = new Paragraph(inline) { Margin = new Thickness(0) };
             if (fg != null) p.Foreground = fg;
