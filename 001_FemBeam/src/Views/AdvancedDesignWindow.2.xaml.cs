@@ -218,10 +218,10 @@ vRd_kN = ShearResistance_VRd_kN(span, fy_MPa, gammaM0, out avSource);
                     catch { }
                 }
 
-                this.SectionPropsRows.Add(new SpanSectionPropsRow
+                this.SectionPropsRows.Add(new FemBeam.AdvancedDesign.AdvancedDesignSectionPropsRow
                 {
-                    Span = spanIndex,
-                    Profile = SafeProfileName(span),
+                    SpanIndex = spanIndex,
+                    ProfileName = SafeProfileName(span),
                     Material = string.IsNullOrWhiteSpace(materialName) ? "N/A" : materialName,
                     ClassMPlus = (hasSagClass ? sp.SectionClassMPlus.ToString() : "—"),
                     ClassMMinus = (hasHogClass ? sp.SectionClassMMinus.ToString() : "—"),
@@ -506,10 +506,10 @@ vRd_kN = ShearResistance_VRd_kN(span, fy_MPa, gammaM0, out avSource);
 
             foreach (var sp in res.SectionPropsRows)
             {
-                SectionPropsRows.Add(new SpanSectionPropsRow
+                SectionPropsRows.Add(new FemBeam.AdvancedDesign.AdvancedDesignSectionPropsRow
                 {
-                    Span = sp.SpanIndex,
-                    Profile = sp.ProfileName,
+                    SpanIndex = sp.SpanIndex,
+                    ProfileName = sp.ProfileName,
                     Material = sp.Material,
                     MaterialSource = sp.MaterialSource,
                     Fy_MPa = sp.Fy_MPa,

@@ -766,7 +766,7 @@ private static string GetDataGridColumnHeaderText(DataGridColumn column)
                     : LtbFactorsWindow.CFactorMethod.Annex_A_BS_EN_1993_1_1_2005;
 
                 // Default C2 policy: inherit Advanced Design input.
-                if (spanInput.LoadPoint == CFactorLoadPoint.Mid)
+                if (spanInput.LoadPoint == LoadApplicationPoint.Center)
                     vm.DefaultC2Mode = LtbFactorsWindow.DefaultC2ModeKind.Mid;
                 else
                     vm.DefaultC2Mode = LtbFactorsWindow.DefaultC2ModeKind.Quarter;

@@ -218,7 +218,7 @@ namespace FemBeam.Views
                             ins.ProfileOverride = spanEff;
 
                             if (ins.ProfileOverride != null)
-                                ins.BucklingCurve = DefaultCurveFromProfile(ins.ProfileOverride, refreshProfile: true);
+                                ins.BucklingCurve = DefaultCurveFromProfile(ins.ProfileOverride, majorAxis: true);
                         }
 
                         ins.SectionClass = GetSpanSectionClassFromMainWindow(idx);
@@ -306,7 +306,7 @@ namespace FemBeam.Views
 
                     // behold kurve heuristikk også ved ekstern auto-propagering
                     if (ins.ProfileOverride != null)
-                        ins.BucklingCurve = DefaultCurveFromProfile(ins.ProfileOverride, refreshProfile: true);
+                        ins.BucklingCurve = DefaultCurveFromProfile(ins.ProfileOverride, majorAxis: true);
                 }
                 finally
                 {
@@ -472,7 +472,7 @@ namespace FemBeam.Views
                             si.ProfileOverride = autoEff;
 
                             if (si.ProfileOverride != null)
-                                si.BucklingCurve = DefaultCurveFromProfile(si.ProfileOverride, refreshProfile: true);
+                                si.BucklingCurve = DefaultCurveFromProfile(si.ProfileOverride, majorAxis: true);
                         }
                         finally { si.SuppressManualFlags = false; }
                     }
@@ -494,7 +494,7 @@ namespace FemBeam.Views
                             si.ProfileOverride = autoEff;
 
                             if (si.ProfileOverride != null)
-                                si.BucklingCurve = DefaultCurveFromProfile(si.ProfileOverride, refreshProfile: true);
+                                si.BucklingCurve = DefaultCurveFromProfile(si.ProfileOverride, majorAxis: true);
                         }
                         finally { si.SuppressManualFlags = false; }
                     }
@@ -808,7 +808,7 @@ namespace FemBeam.Views
 
                 LoadDesignRowsFromEngineResult(result);
                 LoadSectionPropsFromEngineResult(result);
-                _pendingLtbPayload = result.LtbRows ?? new List<MainWindow.AdvancedDesignLtbRow>();
+                _pendingLtbPayload = result.LtbRows ?? new List<AdvancedDesignLtbRow>();
 
                 StatusText =
                     (UseStationRows
@@ -819,7 +819,7 @@ namespace FemBeam.Views
             catch (Exception ex)
             {
                 _lastEngineResult = null;
-                _pendingLtbPayload = new List<MainWindow.AdvancedDesignLtbRow>();
+                _pendingLtbPayload = new List<AdvancedDesignLtbRow>();
 
                 DesignRows.Clear();
                 RebuildDesignGridFilterOptions();

@@ -512,6 +512,12 @@ namespace FemBeam.Design
             return C - (C - 1.0) * (psi - 0.75) / denom;
         }
 
+        // C1 from |Mmax| and the quarter-point moments |MA|, |MB|, |MC| (the form Compute uses), without notes
+        public static double ComputeC1_QuarterMoments_Public(double Mmax, double MA, double MB, double MC, double kIn)
+        {
+            return ComputeC1_AISC(Mmax, MA, MB, MC, kIn, new Result());
+        }
+
         // Cantilever C1/C2 (k = kw = 2.0) from κwt and ζg, by load type.
         public static bool TryComputeCantileverC1C2_AnnexI(Inputs i, out double c1, out double c2, out string note)
         {
