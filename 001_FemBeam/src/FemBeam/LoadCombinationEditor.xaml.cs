@@ -430,7 +430,7 @@ namespace FemBeam
                 }
             }
 
-            BothDecimalSeparatorConverter conv = new BothDecimalSeparatorConverter();
+            FemBeam.Views.BothDecimalSeparatorConverter conv = new FemBeam.Views.BothDecimalSeparatorConverter();
 
             foreach (LoadCase lc in _cases)
             {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
 using FemBeam.CoreModel;
-using Newtonsoft.Json.Linq;
 
 namespace FemBeam
 {

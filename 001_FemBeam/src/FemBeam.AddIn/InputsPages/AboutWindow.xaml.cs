@@ -1,6 +1,7 @@
 using FemBeam.Connectors.Catalog;
 using FemBeam.Licensing;
 using System;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -44,8 +45,9 @@ namespace FemBeam.Views
         {
             try
             {
-                if (System.Deployment.Application.ApplicationDeployment.IsNetworkDeployed)
-                    return System.Deployment.Application.ApplicationDeployment.CurrentDeployment.CurrentVersion.ToString();
+                Version assemblyVersion = Assembly.GetExecutingAssembly().GetName().Version;
+                if (assemblyVersion != null)
+                    return assemblyVersion.ToString();
             }
             catch
             {

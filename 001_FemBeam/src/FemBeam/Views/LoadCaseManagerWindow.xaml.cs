@@ -43,7 +43,7 @@ namespace FemBeam.Views
             );
 
             LoadTypeDisplayOptions = new ObservableCollection<LoadTypeChoice>(
-                Enum.GetValues(typeof(LoadType)).Cast<LoadType>().Select(t => new LoadTypeChoice
+                Enum.GetValues(typeof(LoadType)).Cast<LoadType>().Distinct().Where(t => t <= LoadType.Other).Select(t => new LoadTypeChoice
                 {
                     Value = t,
                     Key = t.ToString(),

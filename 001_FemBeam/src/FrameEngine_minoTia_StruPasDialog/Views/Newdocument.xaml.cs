@@ -28,6 +28,10 @@ namespace FemBeam.Views
             if (value == null) return null;
             if (value is double d)
                 return d.ToString("0.###", CultureInfo.CurrentCulture);
+            if (value is float)
+                return ((float)value).ToString("0.###", CultureInfo.CurrentCulture);
+            if (value is decimal)
+                return ((decimal)value).ToString("0.###", CultureInfo.CurrentCulture);
             return value;
         }
 

@@ -6,22 +6,6 @@ using System.Windows.Data;
 
 namespace FemBeam.Infrastructure
 {
-    public sealed class BothDecimalSeparatorConverter : IValueConverter
-    {
-        private readonly FemBeam.Converters.BothDecimalSeparatorConverter _inner
-            = new FemBeam.Converters.BothDecimalSeparatorConverter();
-
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return _inner.Convert(value, targetType, parameter, culture);
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-        {
-            return _inner.ConvertBack(value, targetType, parameter, culture);
-        }
-    }
-
     public static class NumericBindingHelper
     {
         public static readonly DependencyProperty EnableFlexibleDecimalProperty =
@@ -75,7 +59,7 @@ namespace FemBeam.Infrastructure
                 Path = olb.Path,
                 Mode = BindingMode.TwoWay,
                 UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
-                Converter = new BothDecimalSeparatorConverter(),
+                Converter = new FemBeam.Views.BothDecimalSeparatorConverter(),
                 ConverterCulture = CultureInfo.CurrentCulture,
                 ElementName = olb.ElementName,
                 RelativeSource = olb.RelativeSource,
