@@ -180,10 +180,11 @@ namespace FemBeam
                         continue;
 
                     ParameterInfo[] parms = mi.GetParameters();
-                    if (parms == null || parms.Length != args.Length)
+                    if (parms == null || parms.Length < args.Length || parms.Skip(args.Length).Any(p => !p.IsOptional))
                         continue;
 
-                    mi.Invoke(owner, args);
+                    // Parameters past the given arguments are optional: they take their defaults.
+                    mi.Invoke(owner, args.Concat(Enumerable.Repeat(Type.Missing, parms.Length - args.Length)).ToArray());
                     return true;
                 }
             }

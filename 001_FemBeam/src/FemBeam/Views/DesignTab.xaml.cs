@@ -360,14 +360,15 @@ namespace FemBeam.Views
                 foreach (var m in methods)
                 {
                     var ps = m.GetParameters();
-                    if (ps.Length != want)
+                    if (ps.Length < want || ps.Skip(want).Any(p => !p.IsOptional))
                         continue;
 
-                    object[] callArgs = (args == null || args.Length == 0) ? null : (object[])args.Clone();
+                    // Parameters past the given arguments are optional: they take their defaults.
+                    object[] callArgs = ps.Select((p, i) => i < want ? args[i] : Type.Missing).ToArray();
 
                     // try convert simple scalars if needed (int, bool, string, double, float, long)
                     bool ok = true;
-                    for (int i = 0; i < ps.Length; i++)
+                    for (int i = 0; i < want; i++)
                     {
                         var pt = ps[i].ParameterType;
                         var av = callArgs[i];

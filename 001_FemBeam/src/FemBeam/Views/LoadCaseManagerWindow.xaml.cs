@@ -393,7 +393,9 @@ namespace FemBeam.Views
             {
                 var m = target.GetType().GetMethod(methodName,
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                m?.Invoke(target, args);
+                if (m == null) return;
+                // Parameters past the given arguments are optional: they take their defaults.
+                m.Invoke(target, m.GetParameters().Select((p, i) => args != null && i < args.Length ? args[i] : Type.Missing).ToArray());
             }
             catch { }
         }

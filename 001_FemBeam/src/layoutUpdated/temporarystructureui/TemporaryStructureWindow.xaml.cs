@@ -457,7 +457,7 @@ namespace FemBeam.TemporaryStructuresUi
                 {
                     try
                     {
-                        Process.Start(dialog.FileName);
+                        Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
                     }
                     catch
                     {
