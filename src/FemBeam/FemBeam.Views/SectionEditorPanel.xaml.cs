@@ -41,6 +41,10 @@ namespace FemBeam.Views
                                 ", fy = " + model.Fy_MPa.ToString("0.#", CultureInfo.InvariantCulture) + " MPa";
             _loading = false;
             Refresh();
+
+            // A new section has no dimensions yet: ask for them rather than report them missing.
+            if (model.Source == null)
+                ErrorText.Text = "Enter the dimensions and press Calculate.";
         }
 
         /// <summary>Takes the typed name and values into the model and recalculates; false when they make no section.</summary>
