@@ -8,7 +8,7 @@ using FemBeam.FrameEngine;
 
 namespace FemBeam.FloorLoads
 {
-    public sealed class FloorSlabModel
+    public sealed class FloorSlabModel : IFloorSlab
     {
         public string Type { get; set; } = "G";
         public FloorSide Side { get; set; }
@@ -18,25 +18,9 @@ namespace FemBeam.FloorLoads
         public string LoadSetName { get; set; }
         public string SlabPropName { get; set; }
         public List<Point> Poly { get; set; } = new List<Point>();
+
+        int IFloorSlab.VertexCount => Poly == null ? 0 : Poly.Count;
+        double IFloorSlab.VertexX(int index) => Poly[index].X;
+        double IFloorSlab.VertexY(int index) => Poly[index].Y;
     }
-
-
-
-    public sealed class TransverseBeamModel
-    {
-        public double XOnMain_m { get; set; }
-        public double Length_m { get; set; } = 3.0;
-        public FloorSide Side { get; set; }
-        public double ReactionShareToMain { get; set; } = 0.5;
-    }
-
-
-
-    public sealed class GlobalDistSeg
-    {
-        public double X0_m, X1_m, Q0_kNpm, Q1_kNpm; public string Type; }
-
-
-
-    public sealed class GlobalPointLoad { public double X_m, P_kN; public string Type; }
 }
