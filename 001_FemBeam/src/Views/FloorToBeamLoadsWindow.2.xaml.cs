@@ -313,7 +313,7 @@ namespace FemBeam.Views
                 bool isRectangular = Math.Abs(L1 - L2) <= 1e-6;
 
                 var poly = slab.Poly;
-                var a = poly[3];
+                var a = poly[poly.Count - 1];
                 var aScr = WorldToScreen(new Point(a.X + 0.08, a.Y));
 
                 bool isSelected = ReferenceEquals(slab, _vm.SelectedSlab);

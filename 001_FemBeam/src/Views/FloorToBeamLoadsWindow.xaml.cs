@@ -198,8 +198,8 @@ namespace FemBeam.Views
             for (int i = 0; i < previewParts.Count; i++)
                 AppendLineLoadPartEquivalent(previewLL, previewParts[i], previewDist, previewPoint);
 
-            DrawDistributedLoadsForSide(previewDist, previewBrush, _lineLoadStartSlab.Side, useZDepth: false);
-            DrawPointLoadsForSide(previewPoint, previewBrush, _lineLoadStartSlab.Side, useZDepth: false);
+            DrawDistributedLoadsForSide(previewDist, previewBrush, _lineLoadStartSlab.Side);
+            DrawPointLoadsForSide(previewPoint, previewBrush, _lineLoadStartSlab.Side);
 
             WholeLineEquivalentSummary wholeSummary;
             if (TryBuildWholeLineEquivalentSummary(previewLL, out wholeSummary) && wholeSummary != null)

@@ -34,6 +34,24 @@ namespace FemBeam.FloorLoads
         public string Transfer { get; set; }
         public string Note { get; set; }
 
+        /// <summary>The group of the table's "by load type" view.</summary>
+        public string TypeGroupName
+        {
+            get { return Type; }
+        }
+
+        /// <summary>The group of the table's "by load object" view: the source's kind and name.</summary>
+        public string SourceGroupName
+        {
+            get { return SourceType + ": " + SourceName; }
+        }
+
+        /// <summary>The station the rows of a group are ordered by.</summary>
+        public double X0Sort
+        {
+            get { return X0_m; }
+        }
+
         public bool IsHighlighted
         {
             get { return _isHighlighted; }

@@ -85,9 +85,9 @@ public partial class FloorToBeamLoadsWindow
             if (_dragLineWhole)
                 moved = TryMoveLineLoadWhole(_dragLineLoad, _origLineMouseDownWorld, dragCanvasWorld);
             else if (_dragLineStart)
-                moved = TryMoveLineLoadEnd(_dragLineLoad, start: true, dragCanvasWorld);
+                moved = TryMoveLineLoadEnd(_dragLineLoad, moveStart: true, dragCanvasWorld);
             else if (_dragLineEnd)
-                moved = TryMoveLineLoadEnd(_dragLineLoad, start: false, dragCanvasWorld);
+                moved = TryMoveLineLoadEnd(_dragLineLoad, moveStart: false, dragCanvasWorld);
 
             if (moved)
             {

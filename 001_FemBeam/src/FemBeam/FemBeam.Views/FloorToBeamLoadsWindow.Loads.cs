@@ -325,7 +325,7 @@ namespace FemBeam.Views
                 "surface={0:0.###} kN/m²",
                 surfaceLoad_kNpm2);
 
-            if (slab.TransferMode == SlabTransferMode.Unique)
+            if (slab.TransferMode == FloorLoadTransferMode.DirectToMainBeam)
             {
                 List<FloorLoads.GlobalDistSeg> directSegs =
                     BuildDirectToMainBeamVariableSegmentsForGrid(slab, surfaceLoad_kNpm2, type);
@@ -542,7 +542,7 @@ namespace FemBeam.Views
                     note = note + " | host LS=" + part.Slab.LoadSetName;
                 }
 
-                if (part.Slab.TransferMode == SlabTransferMode.Unique)
+                if (part.Slab.TransferMode == FloorLoadTransferMode.DirectToMainBeam)
                 {
                     AppendAreaPartDirectEquivalentSegments(area, part.Slab, part.Polygon, dist);
                 }

@@ -119,7 +119,7 @@ namespace FemBeam.Views
                 }
             }
 
-            if (slab.TransferMode != SlabTransferMode.Unique)
+            if (slab.TransferMode != FloorLoadTransferMode.DirectToMainBeam)
             {
                 double maxAbs = ys.Max();
                 double minAbs = ys.Min();

@@ -215,7 +215,7 @@ namespace FemBeam.Views
                 if (part == null || part.Slab == null || part.Polygon == null || part.Polygon.Count < 3)
                     continue;
 
-                if (part.Slab.TransferMode == SlabTransferMode.DirectToMain)
+                if (part.Slab.TransferMode == FloorLoadTransferMode.DirectToMainBeam)
                     AppendSelectedAreaPartDirectToMain(area, part.Slab, part.Polygon);
                 else
                     AppendSelectedAreaPartViaTransverse(area, part.Slab, part.Polygon);
