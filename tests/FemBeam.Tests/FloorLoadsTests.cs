@@ -47,8 +47,8 @@ namespace FemBeam.Tests
 
         // A 6 m × 5 m slab (x 2…8), G = 2 kN/m², spanning between transverse beams at x = 2, 5, 8:
         // the middle beam carries 3 m × 5 m × 2 = 30 kN, the end beams 1.5 m × 5 m × 2 = 15 kN each; each passes
-        // half to the main beam. A beam on the other side and one outside the slab carry nothing; a slab
-        // overhanging the last beam puts its overhang on it.
+        // half to the main beam. A beam on the other side and one beyond the slab carry nothing; a slab
+        // overhanging the last beam puts its overhang on it; a strip of a slab loads the beams either side of it.
         [Fact]
         public void SlabThroughTransverseBeamsGivesTheirReactionsAsPointLoads()
         {
@@ -72,6 +72,11 @@ namespace FemBeam.Tests
             slab.X = new[] { 2.0, 9.5, 9.5, 2.0 };
             FloorToBeamLoadCalculator.Generate(new List<IFloorSlab> { slab }, beams.Take(2), 10.0, out dist, out pts);
             Assert.Equal(new[] { (2.0, 7.5), (5.0, 30.0) }, pts.Select(p => (p.X_m, System.Math.Round(p.P_kN, 9))));
+
+            // A 1 m strip (x 3…4) of the slab between the beams at 2 and 5: 10 kN, 1/2 and 1/2 of it at 3.5 m.
+            slab.X = new[] { 3.0, 4.0, 4.0, 3.0 };
+            FloorToBeamLoadCalculator.Generate(new List<IFloorSlab> { slab }, beams, 10.0, out dist, out pts);
+            Assert.Equal(new[] { (2.0, 2.5), (5.0, 2.5) }, pts.Select(p => (p.X_m, System.Math.Round(p.P_kN, 9))));
         }
     }
 }

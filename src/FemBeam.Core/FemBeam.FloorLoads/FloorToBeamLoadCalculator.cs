@@ -13,11 +13,11 @@ namespace FemBeam.FloorLoads
     /// edge, and the main beam takes the line load q(x) = w · d(x) · ShareToMain [kN/m], d(x) the distance of the
     /// slab's far edge from the beam at x (ShareToMain = 0.5 for a slab simply supported on the two beams);</item>
     /// <item>via transverse beams: the slab spans along the main beam (in x) between the transverse beams on its
-    /// side that lie within its length. A strip dx of the slab, of depth h(x) across the beam, goes to the two
-    /// transverse beams either side of it in inverse proportion to its distance from them (wholly to the
-    /// outermost beam where it lies beyond it). Each transverse beam passes ReactionShareToMain of the load it
-    /// carries to the main beam, as a point load [kN] at its station. A slab with no transverse beam within its
-    /// length puts no load on the main beam.</item>
+    /// side. A strip dx of the slab, of depth h(x) across the beam, goes to the two transverse beams either side
+    /// of it in inverse proportion to its distance from them (wholly to the outermost beam where it lies beyond
+    /// it), so a part of a slab (an area load's strip, say) loads the beams its slab spans between. Each
+    /// transverse beam passes ReactionShareToMain of the load it carries to the main beam, as a point load [kN]
+    /// at its station. A slab with no transverse beam on its side puts no load on the main beam.</item>
     /// </list>
     /// Point loads of one type at one station are summed.
     /// </summary>
@@ -99,8 +99,6 @@ namespace FemBeam.FloorLoads
             var carrying = new List<TransverseBeamModel>();
             foreach (TransverseBeamModel b in beams.Where(b => b.Side == slab.Side).OrderBy(b => b.XOnMain_m))
             {
-                if (b.XOnMain_m < xMin - StationTol_m || b.XOnMain_m > xMax + StationTol_m)
-                    continue;
                 if (carrying.Count > 0 && b.XOnMain_m - carrying[carrying.Count - 1].XOnMain_m <= StationTol_m)
                     continue;
                 carrying.Add(b);

@@ -352,10 +352,9 @@ namespace FemBeam.Views
                         .ToList();
 
                 var previewBeams =
-                    new List<FemBeam.FloorLoads.TransverseBeamModel>
-                    {
-                        _vm.SelectedBeam.CloneModel()
-                    };
+                    _vm.TransverseBeams
+                       .Select(b => b.CloneModel())
+                       .ToList();
 
                 FemBeam.FloorLoads.FloorToBeamLoadCalculator.Generate(
                     allSlabs,
@@ -363,6 +362,8 @@ namespace FemBeam.Views
                     _Ltot,
                     out var dist,
                     out var pts);
+
+                pts = pts.Where(p => Math.Abs(p.X_m - Clamp(_vm.SelectedBeam.XOnMain_m, 0, _Ltot)) <= 1e-6).ToList();
 
                 if (dist != null) _overlayDist.AddRange(dist);
                 if (pts != null) _overlayPts.AddRange(pts);
