@@ -39,7 +39,6 @@ namespace FemBeam
         #region Fields
 
         private readonly BeamRenderer _renderer;
-        internal Border SketchOverlayPanel;
         private readonly List<SteelProfile> _customProfiles = new List<SteelProfile>();
 
         private Matrix _canvasMatrix = Matrix.Identity;

@@ -43,7 +43,6 @@ namespace FemBeam
         // Core results + geometry support
         // -----------------------------
         private BeamResult _lastResult;
-        internal DataGrid SpansGrid;
 
         // Cache timestamp for advanced design report (ALS/ELU analysis data)
         private DateTime _advancedDesignCacheUtc = DateTime.MinValue;
@@ -167,7 +166,7 @@ namespace FemBeam
                                 SpanNo = 1,
                                 Length_m = 2.0,
                                 Profilnr = SelectedDesignProfilnr,
-                                SectionClass = Design.Eurocode3.SectionClass.Class2,
+                                SectionClass = FemBeam.Design.Eurocode3.SectionClass.Class2,
                                 StartHinge = false,
                                 EndHinge = false
                             };
@@ -536,7 +535,7 @@ namespace FemBeam
                 }
                 catch { }
 
-                try { Design.JointDesignRuntimeStore.Restore(dto?.Joints); } catch { Design.JointDesignRuntimeStore.ResetForNewProject(); }
+                try { FemBeam.Design.JointDesignRuntimeStore.Restore(dto?.Joints); } catch { FemBeam.Design.JointDesignRuntimeStore.ResetForNewProject(); }
                 try { _lastTeklaImportSession = dto.TeklaImportSession; } catch { }
 
                 // Rebuild results (Phase 1 expectation: loads are loaded in model)
