@@ -123,6 +123,7 @@ namespace FemBeam
             RefreshViewsAndBindings();
             RefreshAnalysisCaseComboItems();
             RehookDirtyTracking();
+            SyncMaxElementLengthBox();
 
             try { Design?.NotifyProjectLoadedFromMainWindow(); } catch { }
 

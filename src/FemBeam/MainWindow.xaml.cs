@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Threading;
 using FemBeam.BeamGeometry;
 using FemBeam.Connectors.Tekla;
 using FemBeam.CoreModel;
@@ -61,10 +63,16 @@ namespace FemBeam
             InitOverlayDefaults();
 
             bool newProject = !_startupFilePending;
-            InitializeStartupUi();
             if (newProject)
                 EnsureStartupMaterial();
 
+            InitializeStartupUi();
+
+            // The user's default loading (permanent and variable UDL) goes on a new model once it is shown.
+            if (newProject)
+                Dispatcher.BeginInvoke(new Action(AddDefaultSimpleUdls_FirstBeam), DispatcherPriority.Loaded);
+
+            SyncMaxElementLengthBox();
             RefreshRecentFilesMenu();
             MarkProjectCleanWhenIdle();
         }
@@ -87,23 +95,26 @@ namespace FemBeam
             _startupFilePending = true;
         }
 
+        /// <summary>The element length box shows the model's value (after start-up, an opened project, new options).</summary>
+        private void SyncMaxElementLengthBox()
+        {
+            if (MaxElemLenTextBox != null)
+                MaxElemLenTextBox.Text = MaxElementLength.ToString("0.###", CultureInfo.InvariantCulture);
+        }
+
         /// <summary>
         /// A new model starts with the user's default material (S355 when none is set) in the project's
         /// material list; a project file brings its own list.
         /// </summary>
         private void EnsureStartupMaterial()
         {
-            if (MaterialOptions == null)
-                MaterialOptions = new ObservableCollection<SteelMaterial>();
-
             if (MaterialOptions.Count == 0)
             {
                 string name = ResolveDefaultMaterialNameForNewProject(LoadUserOptionsSettingsSafe());
                 MaterialOptions.Add(new SteelMaterial
                 {
                     Name = name,
-                    StrengthClass = name,
-                    Kind = BeamMaterialKind.Steel
+                    StrengthClass = name
                 });
             }
 
@@ -233,6 +244,7 @@ namespace FemBeam
             }
 
             ApplyUserOptionsToCurrentSession(result);
+            SyncMaxElementLengthBox();
             SaveUserPrefsSafe();
             RequestAutoRecalc();
         }
