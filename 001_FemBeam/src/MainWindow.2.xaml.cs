@@ -873,7 +873,7 @@ namespace FemBeam
 
         private void ClearResultsButton_Click(object sender, RoutedEventArgs e)
         {
-            ClearAnalysisResults(clearDesignValues: true);
+            ClearAnalysisResults(fullResetDesign: true);
         }
 
         /// <summary>
@@ -1021,7 +1021,7 @@ namespace FemBeam
                     if (originalProfile.Profilnr <= 0)
                         originalProfile.Profilnr = AllocateCustomProfileProfilnr_AnySeries();
 
-                    CopySteelProfileInPlace(originalProfile, edited, preserveIdentityFields: true);
+                    CopySteelProfileInPlace(originalProfile, edited, keepProfilnr: true);
 
                     // Ensure Series/Opp_Type are also aligned to edited output (even if identity is preserved).
                     try

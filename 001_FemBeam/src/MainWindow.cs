@@ -140,7 +140,7 @@ namespace FemBeam
                         hostPart.Polygon.Count < 3)
                         continue;
 
-                    if (hostPart.Slab.TransferMode != FloorTransferMode.LongitudinalBeam)
+                    if (hostPart.Slab.TransferMode != FloorLoadTransferMode.DirectToMainBeam)
                         continue;
 
                     double minX = hostPart.Polygon.Min(p => p.X);

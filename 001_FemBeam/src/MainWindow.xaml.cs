@@ -672,8 +672,12 @@ namespace FemBeam
         /// Queue a live ADW LTB sync from current MainWindow state after a grid/loads refresh.
         /// Runs at application-idle priority so pending input and grid edits are handled first.
         /// </summary>
-        public void QueueEnsureAdvancedDesignLtbLive(bool affectsLtb)
+        public void QueueEnsureAdvancedDesignLtbLive(bool affectsLtb = true, bool forceRecalc = false, bool forceDiagrams = false, bool waitForCanvasRedraw = false)
         {
+            // A forced recalculation always re-runs the LTB pass, even when the cache is still valid.
+            if (forceRecalc)
+                affectsLtb = true;
+
             if (_uiInitializing || _isApplyingProjectSnapshot || _suppressDesignAutoUpdate)
                 return;
 
@@ -689,6 +693,10 @@ namespace FemBeam
                 {
                     // Let same-dispatcher input/refresh side effects finish first.
                     await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
+
+                    // Let the plot canvas finish its pending redraw before the LTB pass reads it.
+                    if (waitForCanvasRedraw)
+                        await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
 
                     TryCommitAllGridsEdits_NoThrow();
 
@@ -717,6 +725,12 @@ namespace FemBeam
                     finally
                     {
                         _silentAdwDialogRunningMainWindow = false;
+                    }
+
+                    if (forceDiagrams)
+                    {
+                        try { RedrawBeamSketch(); } catch { }
+                        try { Redraw(true); } catch { }
                     }
                 }
                 catch

@@ -629,8 +629,8 @@ namespace FemBeam
                 result.PlotMatrix = CanvasMatrixDto.FromMatrix(Matrix.Identity);
             }
 
-            result.SketchOverlayLeft = GetCanvasCoordinateOrNull(SketchOverlayPanel, horizontal: true);
-            result.SketchOverlayTop = GetCanvasCoordinateOrNull(SketchOverlayPanel, horizontal: false);
+            result.SketchOverlayLeft = GetCanvasCoordinateOrNull(SketchOverlayPanel, left: true);
+            result.SketchOverlayTop = GetCanvasCoordinateOrNull(SketchOverlayPanel, left: false);
             result.DisplayOptionsCollapsed = _displayOptionsCollapsed;
 
             try

@@ -176,9 +176,11 @@ namespace FemBeam
         /// the design moment and shear; optionally refreshes the diagrams with the
         /// governing result.
         /// </summary>
-        private void UpdateDesignAnalysis(bool updateDiagrams = false)
+        private void UpdateDesignAnalysis(bool updateDiagrams = false, bool applyGeometryAndLoads = false, bool preferDesignSelection = false)
         {
             if (ShouldBlockCalculationNow()) return;
+            // Applying the governing result to the model view is the same as refreshing the diagrams with it.
+            updateDiagrams = updateDiagrams || applyGeometryAndLoads;
             try
             {
                 var spans = GetSpanLengths();
@@ -188,7 +190,7 @@ namespace FemBeam
                 if (allCombs.Count == 0) return;
 
                 List<LoadCombination> combos;
-                if (DesignUseEnvelope)
+                if (DesignUseEnvelope && !(preferDesignSelection && DesignSelectedCombination != null))
                 {
                     combos = allCombs.Where(c => IsUlsOrAlsState(GetEffectiveLimitState(c))).ToList();
                     if (combos.Count == 0) combos = allCombs;

@@ -120,7 +120,7 @@ private void UpdateDesignUls_PerSpanProfiles()
             Design.Eurocode3.SectionClass classUsed;
             string classSource;
             bool sectionClassUsable = TryGetEffectiveSectionClassForSpan(spanIndex, designMoment, out classUsed, out classSource);
-            if (sectionClassUsable && classUsed == Design.Eurocode3.SectionClass.Class4)
+            if (sectionClassUsable && classUsed == FemBeam.Design.Eurocode3.SectionClass.Class4)
             {
                 sectionClassUsable = false;
                 classSource = (classSource ?? "Class 4") + "; effective Class 4 properties are not implemented.";
@@ -161,7 +161,7 @@ private void UpdateDesignUls_PerSpanProfiles()
             }
 
             double mNcRadMPa, mzEMPa, vefMPa; string geomCitationM2s;
-            double mRd = Design.Eurocode3.BendingResistance_WithShearReduction_MRd_kNm(profile, fySpan, gammaM0, classUsed, vEd_kN, out mNcRadMPa, out mzEMPa, out vefMPa, out geomCitationM2s);
+            double mRd = FemBeam.Design.Eurocode3.BendingResistance_WithShearReduction_MRd_kNm(profile, fySpan, gammaM0, classUsed, vEd_kN, out mNcRadMPa, out mzEMPa, out vefMPa, out geomCitationM2s);
             double etaM = (mRd > 1e-12) ? (Math.Abs(mEd_kNm) / mRd) : double.PositiveInfinity;
 
             double? mbRd = null;
@@ -233,7 +233,7 @@ private void UpdateDesignUls_PerSpanProfiles()
 
                 // Official policy: section from bending forces; coupled V at same x
                 var crit = FemBeam.Design.AdvancedDesignPipeline.FindCriticalPairs(
-                    beam, x0, x1, includeRightEndpoint: includeRightEnd);
+                    beam, x0, x1, isFirstSpan: includeRightEnd);
 
                 var profile = GetEffectiveDesignProfileForSpan(si);
                 var material = GetEffectiveMaterialForSpan(si);
@@ -260,7 +260,7 @@ private void UpdateDesignUls_PerSpanProfiles()
                 if (fySpan <= 1e-9) continue;
                 if (gammaM0 <= 1e-9) continue;
 
-                double? vRd = Design.Eurocode3.ShearResistance_VRd_kN(profile, fySpan, gammaM0, out string omegaNoteV);
+                double? vRd = FemBeam.Design.Eurocode3.ShearResistance_VRd_kN(profile, fySpan, gammaM0, out string omegaNoteV);
                 if (vRd == null || vRd.Value <= 1e-12) continue;
 
                 DesignUlsSpanRow candidateM = BuildCandidateForSpan(si, "Mmax", crit.X_at_Mmax, combName,

@@ -167,7 +167,7 @@ namespace FemBeam
                                 SpanNo = 1,
                                 Length_m = 2.0,
                                 Profilnr = SelectedDesignProfilnr,
-                                SectionClass = Design.Eurocode3.SectionClass.Class2,
+                                SectionClass = FemBeam.Design.Eurocode3.SectionClass.Class2,
                                 StartHinge = false,
                                 EndHinge = false
                             };
@@ -536,7 +536,7 @@ namespace FemBeam
                 }
                 catch { }
 
-                try { Design.JointDesignRuntimeStore.Restore(dto?.Joints); } catch { Design.JointDesignRuntimeStore.ResetForNewProject(); }
+                try { FemBeam.Design.JointDesignRuntimeStore.Restore(dto?.Joints); } catch { FemBeam.Design.JointDesignRuntimeStore.ResetForNewProject(); }
                 try { _lastTeklaImportSession = dto.TeklaImportSession; } catch { }
 
                 // Rebuild results (Phase 1 expectation: loads are loaded in model)

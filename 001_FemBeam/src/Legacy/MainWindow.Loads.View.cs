@@ -24,7 +24,7 @@ namespace FemBeam
             if (n <= 0)
                 return;
 
-            EnsureBasePatternsExist(createMissing: true);
+            EnsureBasePatternsExist(forceSnow: false);
             EnsurePatternsFromExistingCases();
 
             if (_patterns == null)
@@ -209,7 +209,7 @@ namespace FemBeam
         /// </summary>
         private void EnsurePatternsFromExistingCases()
         {
-            EnsureBasePatternsExist(createMissing: true);
+            EnsureBasePatternsExist(forceSnow: false);
 
             if (_cases == null || _patterns == null)
                 return;
@@ -525,20 +525,28 @@ namespace FemBeam
         /// Reads a string property value by name via reflection.
         /// Returns null if obj is null, property doesn't exist, or value is null.
         /// </summary>
-        private static string? GetString(object? obj, string propName)
+        private static string? GetString(object? obj, params string[] propNames)
         {
-            if (obj is null || string.IsNullOrWhiteSpace(propName))
+            if (obj is null || propNames is null)
                 return null;
 
-            var prop = obj.GetType().GetProperty(propName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-            if (prop is null)
-                return null;
+            foreach (var propName in propNames)
+            {
+                if (string.IsNullOrWhiteSpace(propName))
+                    continue;
 
-            var v = prop.GetValue(obj, null);
-            if (v is null)
-                return null;
+                var prop = obj.GetType().GetProperty(propName, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                if (prop is null)
+                    continue;
 
-            return v.ToString();
+                var v = prop.GetValue(obj, null);
+                if (v is null)
+                    continue;
+
+                return v.ToString();
+            }
+
+            return null;
         }
 
         /// <summary>

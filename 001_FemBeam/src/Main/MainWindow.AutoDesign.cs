@@ -708,7 +708,7 @@ namespace FemBeam
 
             foreach (var d in demands)
             {
-                double MRd = Design.Eurocode3.BendingResistance_MRd_kNm(profile, d.Fy_MPa, DesignGammaM0);
+                double MRd = FemBeam.Design.Eurocode3.BendingResistance_MRd_kNm(profile, d.Fy_MPa, DesignGammaM0);
                 if (MRd <= 1e-12)
                     return null;
 
@@ -716,7 +716,7 @@ namespace FemBeam
                 if (currentEtaM > etaM)
                     etaM = currentEtaM;
 
-                double? VRd = Design.Eurocode3.ShearResistance_VRd_kN(profile, d.Fy_MPa, DesignGammaM0, out _);
+                double? VRd = FemBeam.Design.Eurocode3.ShearResistance_VRd_kN(profile, d.Fy_MPa, DesignGammaM0, out _);
                 if (VRd.HasValue && VRd.Value > 1e-12)
                 {
                     double currentEtaV = d.VEdAbs_kN / VRd.Value;

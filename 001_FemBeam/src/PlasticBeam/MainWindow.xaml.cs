@@ -67,11 +67,18 @@ private void DirtyCollection_CollectionChanged(object sender, NotifyCollectionCh
     MarkProjectDirty();
 }
 
-public void MarkDesignDirty(bool affectsLtb)
+public void MarkDesignDirty(bool affectsLtb = true, bool clearSummary = false, bool preserveLtbPass = false)
 
 {
     _designDirty = true;
-    if (affectsLtb)
+    if (clearSummary)
+    {
+        // The shown governing sources no longer describe the model.
+        DesignMEd_Source = string.Empty;
+        DesignVEd_Source = string.Empty;
+        DesignSls_Source = string.Empty;
+    }
+    if (affectsLtb && !preserveLtbPass)
     {
         _ltbDirty = true;
         if (AutoUpdateCheckBox?.IsChecked != true) _analysisResultsCurrentForManualDisplay = false;

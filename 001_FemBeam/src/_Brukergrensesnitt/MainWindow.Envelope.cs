@@ -859,7 +859,7 @@ namespace FemBeam
 
             if (oppType == "BOX" || oppType == "WELDEDBOX")
             {
-                var hsq = ReadBoxOrHkParamsFromProfileObject(source, preferredName, forceHk: false);
+                var hsq = ReadBoxOrHkParamsFromProfileObject(source, preferredName, isHk: false);
                 if (hsq == null) return false;
 
                 section = new IxneLia.Common.ExportSection
@@ -878,7 +878,7 @@ namespace FemBeam
 
             if (oppType == "HK")
             {
-                var hk = ReadBoxOrHkParamsFromProfileObject(source, preferredName, forceHk: true);
+                var hk = ReadBoxOrHkParamsFromProfileObject(source, preferredName, isHk: true);
                 if (hk == null) return false;
 
                 section = new IxneLia.Common.ExportSection

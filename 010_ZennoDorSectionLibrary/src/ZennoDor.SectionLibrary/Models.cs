@@ -13,7 +13,9 @@ namespace ZennoDor.SectionLibrary
         Concrete,
         Aluminium,
         StainlessSteel,
-        Generic = 99
+        Generic = 99,
+        SteelI = Steel,
+        MetalSteel = Steel
     }
 
     [JsonConverter(typeof(StringEnumConverter))]

@@ -36,6 +36,9 @@ namespace FemBeam.CoreModel
         public double Nu { get; set; } = 0.30;
         public double Rho_tpm3 { get; set; } = 7.85;
 
+        /// <summary>What the program does with a span of this material (steel: design; others: analysis only).</summary>
+        public string AnalysisStatusText => FemBeam.Design.MaterialDesignModuleFactory.GetStatusText(Kind);
+
         public SteelMaterial Clone()
         {
             return (SteelMaterial)MemberwiseClone();

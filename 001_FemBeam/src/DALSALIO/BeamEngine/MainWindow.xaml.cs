@@ -418,20 +418,47 @@ private static double GetMaxAbsMoment(BeamResult r)
             }
             return false;
         }
-        public void PerformDesignUpdate(bool forceDiagrams = false)
+        public void PerformDesignUpdate(
+            bool forceDiagrams = false,
+            bool updateControlsFromProfiles = true,
+            bool refreshDependentDesigns = true,
+            bool runLtb = true,
+            bool force = false,
+            bool forceUpdate = false,
+            bool allowDiagrams = true,
+            bool redrawIfAllowed = true)
         {
-            if (_isApplyingProjectSnapshot || _suppressDesignAutoUpdate) return;
+            if (_isApplyingProjectSnapshot) return;
+            // A forced update runs even while automatic design updates are suppressed.
+            if (_suppressDesignAutoUpdate && !force && !forceUpdate) return;
 
             try
             {
                 TryCommitDesignRelevantEdits();
+
+                // Design controls (active span section, material, class) follow the span rows.
+                if (updateControlsFromProfiles)
+                    UpdateActiveSpanProfile();
 
                 RecomputeServiceabilityChecks();
                 UpdateDesignAnalysis(preferDesignSelection: false);
                 UpdateDesignUls_PerSpanProfiles();
                 UpdateDesignSummaryBox();
 
-                bool wantFullDesignModelRefresh = forceDiagrams || ShouldShowDesignPreviewOverlay();
+                // LTB results depend on the design; queue the live LTB pass once when they are stale.
+                if (runLtb && _ltbDirty && !_ltbRefreshPending)
+                {
+                    _ltbDirty = false;
+                    _ltbRefreshPending = true;
+                    try { QueueEnsureAdvancedDesignLtbLive(true); }
+                    catch { _ltbRefreshPending = false; }
+                }
+
+                // An open Advanced Design window publishes its results to the report caches again.
+                if (refreshDependentDesigns)
+                    TryPushAdvancedDesignReportingCaches();
+
+                bool wantFullDesignModelRefresh = (forceDiagrams || ShouldShowDesignPreviewOverlay()) && allowDiagrams && redrawIfAllowed;
                 if (wantFullDesignModelRefresh && _lastResult != null)
                     Redraw(true);
 

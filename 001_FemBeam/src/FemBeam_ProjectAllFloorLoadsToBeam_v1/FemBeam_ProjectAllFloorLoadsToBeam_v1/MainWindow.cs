@@ -895,7 +895,7 @@ namespace FemBeam
             double lenA;
             double lenB;
 
-            if (host.Side == FloorSlabSide.Left)
+            if (host.Side == FloorSide.Left)
             {
                 double yMax = yCuts.Max();
 

@@ -26,8 +26,8 @@ namespace FemBeam
     public partial class MainWindow : Window, IJointsShearProvider, INotifyPropertyChanged
     {
         // ========= Analysis mode / design situation / cantilever enums =========
-        private enum AnalysisMode { Case, Combination }
-        private enum DesignSituation { None, ULS, SLS_Rare, SLS_Frequent, SLS_QuasiPerm }
+        private enum AnalysisMode { Case, Combination, SingleCase = Case }
+        private enum DesignSituation { None, ULS, SLS_Rare, SLS_Frequent, SLS_QuasiPerm, Manual }
 
         public enum CantileverType { None, Exterior, Interior }
 

@@ -83,7 +83,8 @@ namespace FemBeam.CoreModel
         None,
         Psi0,
         Psi1,
-        Psi2
+        Psi2,
+        Psi3
     }
 
 

@@ -516,9 +516,9 @@ namespace FemBeam
                     _floorLayoutReportSnapshot = win.ReportLayoutSnapshot;
 
                     if (win.LiveUpdateEnabled)
-                        ApplyFloorModelToLoads(makeUndoSnapshot: true);
+                        ApplyFloorModelToLoads(replaceLoadsForSameGeneratedCaseKeys: true);
                     else
-                        ApplyFloorModelToLoads(makeUndoSnapshot: win.ReplaceExistingLoads);
+                        ApplyFloorModelToLoads(replaceLoadsForSameGeneratedCaseKeys: win.ReplaceExistingLoads);
                 }
             }
             catch (Exception ex)

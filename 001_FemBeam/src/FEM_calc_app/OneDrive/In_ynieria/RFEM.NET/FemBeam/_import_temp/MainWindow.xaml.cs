@@ -286,8 +286,47 @@ namespace FemBeam
             ApplyBeamSketchRendererSettingsFromUI();
             RedrawBeamSketch();
         }
-        private void Redraw(bool forceOverlays = false)
+        private void Redraw(
+            bool forceOverlays = false,
+            bool makeUndoSnapshot = false,
+            bool resetView = false,
+            bool forceEnvelopeBuild = false,
+            bool fitSketch = false,
+            bool updateResults = false,
+            bool fullContent = false,
+            bool clearResult = false,
+            bool force = false,
+            bool immediate = true)
         {
+            if (!immediate)
+            {
+                // Redraw once the dispatcher has finished the pending input and layout work.
+                Dispatcher.BeginInvoke(new Action(() => Redraw(forceOverlays, makeUndoSnapshot, resetView, forceEnvelopeBuild,
+                    fitSketch, updateResults, fullContent, clearResult, force, true)), System.Windows.Threading.DispatcherPriority.Background);
+                return;
+            }
+
+            if (makeUndoSnapshot)
+                TryCaptureState(out _lastStateSnapshot);
+            if (clearResult)
+            {
+                _lastResult = null;
+                _analysisResultsCurrentForManualDisplay = false;
+            }
+            if (resetView)
+                ResetPlotView();
+            if (forceEnvelopeBuild && _showEnvelope)
+            {
+                try { EnsureEnvelopesComputed(); } catch { }
+            }
+            if (updateResults && _lastResult != null)
+                ShowResults(_lastResult);
+            if (fitSketch)
+                RedrawBeamSketch();
+
+            // A forced or full-content redraw shows the analysis overlays of the last result.
+            forceOverlays = forceOverlays || force || fullContent;
+
             // Base type key: leading letters of the type (G/S/W/P etc.), case tag removed.
             string BaseTypeKeyLocal(string mb)
             {
