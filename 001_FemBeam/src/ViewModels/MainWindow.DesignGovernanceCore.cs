@@ -538,8 +538,8 @@ namespace FemBeam
                 {
                     if (_spanProfileOverrides != null)
                     {
-                        for (int i = 0; i < _spanProfileOverrides.Count; i++)
-                            _spanProfileOverrides[i] = null;
+                        foreach (int spanNo in _spanProfileOverrides.Keys.ToList())
+                            _spanProfileOverrides[spanNo] = null;
 
                         Raise(nameof(_spanProfileOverrides));
                     }

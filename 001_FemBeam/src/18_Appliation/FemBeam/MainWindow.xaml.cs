@@ -320,8 +320,8 @@ namespace FemBeam
                 }
             }
 
-            AddTemporaryProfile(dto, new FemBeamSectionDto { ProfileName = "HEA100", E_kNpm2 = 2.1e+08, A_m2 = 0.0021, I_m4 = 3.5e-05 });
-            AddTemporaryProfile(dto, new FemBeamSectionDto { ProfileName = "HEA160", E_kNpm2 = 2.1e+08, A_m2 = 0.0039, I_m4 = 0.000167 });
+            AddTemporaryProfile(dto, new FemBeamSectionDto { ProfileName = "HEA100", E_kNpm2 = 2.1e+08, A_m2 = 0.0021, I_m4 = 3.49e-06 });
+            AddTemporaryProfile(dto, new FemBeamSectionDto { ProfileName = "HEA160", E_kNpm2 = 2.1e+08, A_m2 = 0.0039, I_m4 = 1.673e-05 });
         }
 
         private void AddTemporaryStructureSectionZones(FemBeamFrameModelDto dto, List<double> spans)

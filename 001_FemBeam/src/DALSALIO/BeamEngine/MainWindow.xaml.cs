@@ -335,7 +335,7 @@ private static double GetMaxAbsMoment(BeamResult r)
                         double xs = x;
                         double xe = x + L;
 
-                        var (_, vMin_m, _) = FindMaxAbsDeflectionInRangeCompatible(r, xs, xe);
+                        var (_, vMin_m) = FindMaxAbsDeflectionInRangeCompatible(r, xs, xe);
 
                         double delta_mm = Math.Abs(vMin_m) * 1000.0;
 

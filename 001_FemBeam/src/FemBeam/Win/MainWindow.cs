@@ -1039,6 +1039,12 @@ public SectionClass GetEffectiveSectionClassForSpan(int spanIndex1Based)
                     boxed = profilnr.Value; // implicit conversion (int -> int?) boxes into Nullable<int> box
                 else if (valType == typeof(object) || valType == null)
                     boxed = profilnr.Value;
+                else if (typeof(SteelProfile).IsAssignableFrom(valType))
+                {
+                    // Profile-valued overrides hold the section itself, looked up by its number.
+                    boxed = GetProfileByNumber(profilnr.Value);
+                    if (boxed == null) return;
+                }
                 else
                 {
                     // Attempt conversion (e.g., enum or custom types)
