@@ -193,5 +193,46 @@ namespace FemBeam
         {
             PreviewReport_Click(this, new RoutedEventArgs());
         }
+
+        // ---------------------------------------------------------------------
+        // Exact-arity forms. The design tab, the combination editor, the load-case manager and the
+        // refresh chain call these members by reflection with exactly this many arguments, so the
+        // fuller declarations (named options) keep these short forms beside them.
+        // ---------------------------------------------------------------------
+
+        public void PerformDesignUpdate()
+        {
+            PerformDesignUpdate(false);
+        }
+
+        public void PerformDesignUpdate(bool forceDiagrams)
+        {
+            PerformDesignUpdate(forceDiagrams, updateControlsFromProfiles: true);
+        }
+
+        private void UpdateDesignAnalysis(bool updateDiagrams)
+        {
+            UpdateDesignAnalysis(updateDiagrams, applyGeometryAndLoads: false);
+        }
+
+        public void MarkDesignDirty(bool affectsLtb)
+        {
+            MarkDesignDirty(affectsLtb, clearSummary: false);
+        }
+
+        public void QueueEnsureAdvancedDesignLtbLive(bool affectsLtb)
+        {
+            QueueEnsureAdvancedDesignLtbLive(affectsLtb, forceRecalc: false);
+        }
+
+        private void Redraw()
+        {
+            Redraw(false);
+        }
+
+        private void Redraw(bool forceOverlays)
+        {
+            Redraw(forceOverlays, makeUndoSnapshot: false);
+        }
     }
 }

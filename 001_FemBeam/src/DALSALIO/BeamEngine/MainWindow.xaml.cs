@@ -446,12 +446,10 @@ private static double GetMaxAbsMoment(BeamResult r)
                 UpdateDesignSummaryBox();
 
                 // LTB results depend on the design; queue the live LTB pass once when they are stale.
-                if (runLtb && _ltbDirty && !_ltbRefreshPending)
+                if (runLtb && _ltbDirty)
                 {
                     _ltbDirty = false;
-                    _ltbRefreshPending = true;
-                    try { QueueEnsureAdvancedDesignLtbLive(true); }
-                    catch { _ltbRefreshPending = false; }
+                    try { QueueEnsureAdvancedDesignLtbLive(true); } catch { }
                 }
 
                 // An open Advanced Design window publishes its results to the report caches again.
