@@ -42,25 +42,26 @@ namespace FemBeam
 
         /// <summary>
         /// Rebuilds the supports table from the spans: one support at each span end (x = 0, L1, L1+L2 …),
-        /// interior ones flagged. A support that already stood at the same x keeps its type and springs
-        /// unless the existing rows are to be dropped.
+        /// interior ones flagged. When the existing rows are kept, a support keeps its type and springs if a
+        /// row stood at the same x, else (same number of supports, positions shifted by a length edit) the
+        /// row with the same index; new supports are pinned.
         /// </summary>
-        /// <param name="keepExisting">Keep the rows at positions that still exist (types, springs).</param>
+        /// <param name="keepExisting">Keep the existing rows (false: every support starts pinned).</param>
         /// <param name="preserveNewSpanElasticDefaults">A new interior support takes the spring of the other interior supports when they are all elastic.</param>
-        /// <param name="preferDtoSupports">The rows come from the project file: keep them where they fit.</param>
+        /// <param name="preferDtoSupports">The rows come from the project file: keep them.</param>
         /// <param name="mergeUserFamiliesAcrossSpans">A new interior support takes the type shared by all the other interior supports.</param>
-        /// <param name="preserveData">Same as keepExisting (span-edit callers).</param>
-        /// <param name="keepUserLocks">Keep a free (None) end that the user set as a cantilever end.</param>
-        /// <param name="preserveUserSupports">Same as keepExisting (span-profile callers).</param>
-        /// <param name="preserveExistingStiffness">Kept rows keep their spring stiffness Kz/Kr.</param>
+        /// <param name="preserveData">Keep the existing rows (span-edit callers).</param>
+        /// <param name="keepUserLocks">False: end an edit still open in the supports grid before the rows are read.</param>
+        /// <param name="preserveUserSupports">Keep the existing rows (span-profile callers).</param>
+        /// <param name="preserveExistingStiffness">False: commit the stiffness cells being edited first, so the rows carry the typed values.</param>
         private void RebuildSupportsFromSpans(
             bool keepExisting = true,
             bool preserveNewSpanElasticDefaults = false,
             bool preferDtoSupports = false,
             bool mergeUserFamiliesAcrossSpans = false,
-            bool preserveData = true,
+            bool preserveData = false,
             bool keepUserLocks = true,
-            bool preserveUserSupports = true,
+            bool preserveUserSupports = false,
             bool preserveExistingStiffness = true)
         {
             if (_supportInputs == null)
@@ -70,9 +71,17 @@ namespace FemBeam
             if (spans.Count == 0)
                 return;
 
-            bool keep = (keepExisting && preserveData && preserveUserSupports) || preferDtoSupports;
+            if (!keepUserLocks)
+            {
+                try { SupportsGrid?.CommitEdit(DataGridEditingUnit.Cell, true); } catch { }
+                try { SupportsGrid?.CommitEdit(DataGridEditingUnit.Row, true); } catch { }
+            }
+            if (!preserveExistingStiffness)
+                CommitSupportStiffnessBindingsNow();
 
-            List<SupportInput> old = _supportInputs.Where(s => s != null).ToList();
+            bool keep = keepExisting || preserveData || preserveUserSupports || preferDtoSupports;
+
+            List<SupportInput> old = _supportInputs.Where(s => s != null).OrderBy(s => s.X).ToList();
             List<SupportInput> oldInterior = old.Where(s => s.IsInterior).ToList();
 
             var xs = new List<double> { 0.0 };
@@ -83,36 +92,32 @@ namespace FemBeam
                 xs.Add(acc);
             }
 
+            var used = new HashSet<SupportInput>();
             var rebuilt = new List<SupportInput>(xs.Count);
             for (int i = 0; i < xs.Count; i++)
             {
                 double x = xs[i];
                 bool interior = i > 0 && i < xs.Count - 1;
-                bool isEnd = !interior;
 
-                SupportInput match = keep
-                    ? old.FirstOrDefault(s => Math.Abs(s.X - x) <= 1e-6)
-                    : null;
-
-                // An end support keeps its own row even when the beam length changed (right end moved).
-                if (keep && match == null && isEnd && old.Count > 0)
+                SupportInput match = null;
+                if (keep)
                 {
-                    SupportInput oldEnd = i == 0 ? old.OrderBy(s => s.X).First() : old.OrderBy(s => s.X).Last();
-                    if (!oldEnd.IsInterior && (keepUserLocks || oldEnd.Type != SupportType.Free))
-                        match = oldEnd;
+                    // When spans were added or removed, an end row stays an end row (it follows the beam end below).
+                    match = old.FirstOrDefault(s => !used.Contains(s) && Math.Abs(s.X - x) <= 1e-6
+                                                    && (old.Count == xs.Count || s.IsInterior == interior));
+                    if (match == null && old.Count == xs.Count && !used.Contains(old[i]))
+                        match = old[i];
                 }
 
                 var row = new SupportInput { X = x, IsInterior = interior, Type = SupportType.Pinned };
 
                 if (match != null)
                 {
+                    used.Add(match);
                     row.Type = match.Type;
                     row.IsElastic = match.IsElastic;
-                    if (preserveExistingStiffness)
-                    {
-                        row.Kz = match.Kz;
-                        row.Kr = match.Kr;
-                    }
+                    row.Kz = match.Kz;
+                    row.Kr = match.Kr;
                 }
                 else if (interior && oldInterior.Count > 0)
                 {
@@ -125,8 +130,21 @@ namespace FemBeam
                         row.Kz = oldInterior[oldInterior.Count - 1].Kz;
                     }
                 }
+                else if (!interior && keep && old.Count > 0)
+                {
+                    // An end support follows the beam end (a span added or removed): it keeps its type and springs.
+                    SupportInput oldEnd = i == 0 ? old[0] : old[old.Count - 1];
+                    if (!oldEnd.IsInterior && !used.Contains(oldEnd))
+                    {
+                        used.Add(oldEnd);
+                        row.Type = oldEnd.Type;
+                        row.IsElastic = oldEnd.IsElastic;
+                        row.Kz = oldEnd.Kz;
+                        row.Kr = oldEnd.Kr;
+                    }
+                }
 
-                // Setting the flags again refreshes what the row allows.
+                // Setting the flag again refreshes what the row allows.
                 row.IsInterior = interior;
                 rebuilt.Add(row);
             }
