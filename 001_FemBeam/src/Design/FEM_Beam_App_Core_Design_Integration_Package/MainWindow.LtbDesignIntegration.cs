@@ -486,8 +486,9 @@ namespace FemBeam
 
                 try
                 {
-                    this.Design.SetCombinations(_combinations);
-                    this.Design.SetAnalysisValues(DesignSpan_m, DesignMEd_kNm.GetValueOrDefault(), DesignDelta_mm, DesignMomentSourceInfo);
+                    // The design tab shows the window's combinations and design values through its DataContext;
+                    // after the start-up it refreshes its hooks, profile options and class columns from the window.
+                    this.Design.NotifyProjectLoadedFromMainWindow();
                 }
                 catch { }
 
