@@ -233,7 +233,7 @@ private void UpdateDesignUls_PerSpanProfiles()
 
                 // Official policy: section from bending forces; coupled V at same x
                 var crit = FemBeam.Design.AdvancedDesignPipeline.FindCriticalPairs(
-                    beam, x0, x1, includeRightEndpoint: includeRightEnd);
+                    beam, x0, x1, isFirstSpan: includeRightEnd);
 
                 var profile = GetEffectiveDesignProfileForSpan(si);
                 var material = GetEffectiveMaterialForSpan(si);

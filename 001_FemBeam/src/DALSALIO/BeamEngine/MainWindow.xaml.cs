@@ -335,7 +335,7 @@ private static double GetMaxAbsMoment(BeamResult r)
                         double xs = x;
                         double xe = x + L;
 
-                        var (_, vMin_m, _) = FindMaxAbsDeflectionInRangeCompatible(r, xs, xe);
+                        var (_, vMin_m) = FindMaxAbsDeflectionInRangeCompatible(r, xs, xe);
 
                         double delta_mm = Math.Abs(vMin_m) * 1000.0;
 
@@ -418,20 +418,45 @@ private static double GetMaxAbsMoment(BeamResult r)
             }
             return false;
         }
-        public void PerformDesignUpdate(bool forceDiagrams = false)
+        public void PerformDesignUpdate(
+            bool forceDiagrams = false,
+            bool updateControlsFromProfiles = true,
+            bool refreshDependentDesigns = true,
+            bool runLtb = true,
+            bool force = false,
+            bool forceUpdate = false,
+            bool allowDiagrams = true,
+            bool redrawIfAllowed = true)
         {
-            if (_isApplyingProjectSnapshot || _suppressDesignAutoUpdate) return;
+            if (_isApplyingProjectSnapshot) return;
+            // A forced update runs even while automatic design updates are suppressed.
+            if (_suppressDesignAutoUpdate && !force && !forceUpdate) return;
 
             try
             {
                 TryCommitDesignRelevantEdits();
+
+                // Design controls (active span section, material, class) follow the span rows.
+                if (updateControlsFromProfiles)
+                    UpdateActiveSpanProfile();
 
                 RecomputeServiceabilityChecks();
                 UpdateDesignAnalysis(preferDesignSelection: false);
                 UpdateDesignUls_PerSpanProfiles();
                 UpdateDesignSummaryBox();
 
-                bool wantFullDesignModelRefresh = forceDiagrams || ShouldShowDesignPreviewOverlay();
+                // LTB results depend on the design; queue the live LTB pass once when they are stale.
+                if (runLtb && _ltbDirty)
+                {
+                    _ltbDirty = false;
+                    try { QueueEnsureAdvancedDesignLtbLive(true); } catch { }
+                }
+
+                // An open Advanced Design window publishes its results to the report caches again.
+                if (refreshDependentDesigns)
+                    TryPushAdvancedDesignReportingCaches();
+
+                bool wantFullDesignModelRefresh = (forceDiagrams || ShouldShowDesignPreviewOverlay()) && allowDiagrams && redrawIfAllowed;
                 if (wantFullDesignModelRefresh && _lastResult != null)
                     Redraw(true);
 
