@@ -348,7 +348,7 @@ namespace FemBeam
                             name = row.ProfileLabel;
                     }
 
-                    var section = BuildTemporarySectionFromProfile(profile, name);
+                    var section = BuildTemporarySectionFromProfile(profile ?? GetEffectiveDesignProfileForSpan(i + 1), name);
                     dto.SectionZones.Add(new FemBeamSectionZoneDto
                     {
                         X1_m = CleanTemporaryX(x),
@@ -566,7 +566,7 @@ namespace FemBeam
                 if (IsFinitePositive(eValue))
                     e = eValue < 10000d ? eValue * 1e+06 : eValue;
 
-                double areaM2 = GetOptionalDouble(profile, "A_m2", "Area_m2");
+                double areaM2 = GetOptionalDouble(profile, "A_m2", "Area_m2", "Ax_m2");
                 double areaMm2 = GetOptionalDouble(profile, "A_mm2", "Area_mm2", "Areal_mm2");
                 double areaCm2 = GetOptionalDouble(profile, "A_cm2", "Area_cm2", "Areal_cm2");
                 if (IsFinitePositive(areaM2))

@@ -542,7 +542,8 @@ namespace FemBeam.FloorLoads
 
             try
             {
-                var mi = target.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var mi = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .FirstOrDefault(m => m.Name == methodName && m.GetParameters().Length == args.Length);
                 if (mi != null)
                     mi.Invoke(target, args);
             }

@@ -360,6 +360,7 @@ namespace FemBeam.TemporaryStructuresUi
 
         private void AddLowerLoadButton_Click(object sender, RoutedEventArgs e)
         {
+            LowerLoadsGrid.CommitEdit(DataGridEditingUnit.Row, true);
             _suppressPreviewRefresh = true;
             try
             {
@@ -371,10 +372,12 @@ namespace FemBeam.TemporaryStructuresUi
             }
 
             MarkPreviewInputDirtyAndRender();
+            LowerLoadsGrid.Items.Refresh();
         }
 
         private void RemoveLowerLoadButton_Click(object sender, RoutedEventArgs e)
         {
+            LowerLoadsGrid.CommitEdit(DataGridEditingUnit.Row, true);
             _suppressPreviewRefresh = true;
             try
             {
@@ -386,6 +389,7 @@ namespace FemBeam.TemporaryStructuresUi
             }
 
             MarkPreviewInputDirtyAndRender();
+            LowerLoadsGrid.Items.Refresh();
         }
 
         private void RunSelectedButton_Click(object sender, RoutedEventArgs e)
