@@ -133,7 +133,7 @@ try
         if (string.IsNullOrWhiteSpace(data.Cover.ControlledBy)) data.Cover.ControlledBy = cover.ControlledBy;
         if (string.IsNullOrWhiteSpace(data.Cover.LogoPath)) data.Cover.LogoPath = cover.LogoPath;
         if (data.Cover.LogoImage == null) data.Cover.LogoImage = cover.LogoImage;
-        if (data.Cover.Date == default(DateTime)) data.Cover.Date = cover.Date;
+        if (data.Cover.Date.GetValueOrDefault() == default(DateTime)) data.Cover.Date = cover.Date;
     }
 }
 catch
