@@ -47,7 +47,7 @@ namespace FemBeam.Diagnostics
         {
             var sb = new StringBuilder();
 
-            Assembly executingAssembly = Assembly.GetExecutingAssembly();
+            Assembly executingAssembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
 
             Licensing.LicenseStatus license = Licensing.SignedLicenseManager.GetStatus();
 
@@ -177,7 +177,7 @@ namespace FemBeam.Diagnostics
 
         public static string GetDisplayVersion()
         {
-            return GetDisplayVersion(Assembly.GetExecutingAssembly());
+            return GetDisplayVersion(Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly());
         }
 
         private static string GetDisplayVersion(Assembly assembly)
