@@ -263,6 +263,12 @@ namespace FemBeam
             _sectionFamilyFilterWindow.Show();
         }
 
+        /// <summary>The stored combination sets of the project (save, load, delete whole combination lists).</summary>
+        private void StoredCombinationSets_Click(object sender, RoutedEventArgs e)
+        {
+            ShowStoredCombinationSetsManager();
+        }
+
         private void FileExit_Click(object sender, RoutedEventArgs e)
         {
             Close();

@@ -2,20 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using FemBeam.CoreModel;
-using Microsoft.Win32;
-using Newtonsoft.Json;
 
 namespace FemBeam.Views
 {
     /// <summary>
     /// The project's material library (a MainWindow.MaterialLibraryDto): the materials, the one the project
-    /// uses and the partial factors γM0, γM1, γM2. Import/Export share a library between projects as a file.
+    /// uses and the partial factors γM0, γM1, γM2.
     /// </summary>
     public partial class MaterialLibraryWindow : Window
     {
@@ -139,54 +136,6 @@ namespace FemBeam.Views
             _materials.Remove(selected);
             if (_materials.Count > 0)
                 MaterialsGrid.SelectedItem = _materials[Math.Min(index, _materials.Count - 1)];
-        }
-
-        private void Import_Click(object sender, RoutedEventArgs e)
-        {
-            OpenFileDialog dialog = new OpenFileDialog { Filter = "FemBeam material library (*.json)|*.json|All files (*.*)|*.*" };
-            if (dialog.ShowDialog(this) != true)
-                return;
-
-            try
-            {
-                MainWindow.MaterialLibraryDto library =
-                    JsonConvert.DeserializeObject<MainWindow.MaterialLibraryDto>(File.ReadAllText(dialog.FileName));
-                if (library == null || library.Materials == null || library.Materials.Count == 0)
-                {
-                    MessageBox.Show(this, "The file holds no materials.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                Load(library);
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
-            {
-                MessageBox.Show(this, "The library could not be read.\n\n" + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
-        }
-
-        private void Export_Click(object sender, RoutedEventArgs e)
-        {
-            MainWindow.MaterialLibraryDto library = ReadLibrary();
-            if (library == null)
-                return;
-
-            SaveFileDialog dialog = new SaveFileDialog
-            {
-                Filter = "FemBeam material library (*.json)|*.json",
-                FileName = "Materials.json"
-            };
-            if (dialog.ShowDialog(this) != true)
-                return;
-
-            try
-            {
-                File.WriteAllText(dialog.FileName, JsonConvert.SerializeObject(library, Formatting.Indented));
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            {
-                MessageBox.Show(this, "The library could not be written.\n\n" + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            }
         }
 
         private void MaterialsGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -1012,7 +1012,7 @@ namespace FemBeam.Views
                     {
                         var parsed = ParseLoadTypeKey(key);
                         if (parsed.HasValue)
-                            localCombo.SelectedItem = parsed.Value;
+                            localCombo.SelectedValue = parsed.Value;
                     }
                 }
             }
