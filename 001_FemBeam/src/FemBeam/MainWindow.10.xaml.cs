@@ -614,6 +614,7 @@ namespace FemBeam
                     Application.Current.Properties["FemBeam.DesignBasis.UlsCombinationMethod"] = basis.UlsCombinationMethod;
                     Application.Current.Properties["FemBeam.DesignBasis.NationalAnnex"] = basis.NationalAnnex;
                     Application.Current.Properties["FemBeam.DesignBasis.EurocodeGeneration"] = basis.EurocodeGeneration;
+                    global::CombinationAutoGenerator.SetUlsCombinationMethod(basis.UlsCombinationMethod, basis.Xi);
                 }
             }
             catch { }

@@ -151,7 +151,10 @@ namespace FemBeam.Views
                 return;
 
             string presetId = GetSelectedPresetId(DefaultDesignBasisPresetCombo, "NO_EC1_610AB");
-            DesignBasisSettings basis = FemBeam.Preferences.DesignBasisPresetStore.GetSettingsOrDefault(presetId);
+            // The basis the design-basis window handed back stays while its preset is the one selected.
+            DesignBasisSettings basis = s.DesignBasis != null && string.Equals(s.DesignBasis.PresetId, presetId, StringComparison.OrdinalIgnoreCase)
+                ? s.DesignBasis.Clone()
+                : FemBeam.Preferences.DesignBasisPresetStore.GetSettingsOrDefault(presetId);
             basis.PresetId = presetId;
             basis.PresetName = FemBeam.Preferences.DesignBasisPresetStore.GetPresetName(presetId);
             basis.Normalize();
