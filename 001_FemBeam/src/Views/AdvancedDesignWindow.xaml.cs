@@ -298,6 +298,9 @@ private bool TryApplyAndPersistChanges(bool showErrors)
             SpanSnapshots = spanSnapshot
         };
 
+        // The sections and classes chosen here go to the span rows.
+        ApplyProfilesAndClassesToMainWindow();
+
         // Persist results into the Results tab model. Failure here should not lose changes.
         try { _mw.ApplyAdvancedDesignResult(apply); } catch { /* ignore */ }
 
