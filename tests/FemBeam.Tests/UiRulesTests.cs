@@ -74,6 +74,8 @@ namespace FemBeam.Tests
             Assert.Equal(SectionClassValue.Class3, used);
             Assert.StartsWith("Span override", source);
             Assert.Equal(SectionClassValue.Class1, row.GetUsedSectionClass(MomentSide.Hogging));
+            Assert.Equal("3", row.UsedSectionClassMPlusText);
+            Assert.Equal("–", new SpanProfileRow().UsedSectionClassMMinusText);
         }
     }
 }
