@@ -625,6 +625,7 @@ namespace FemBeam
                 SlsDeflectionSituation sls;
                 if (Enum.TryParse<SlsDeflectionSituation>(basis.SlsSituation ?? "Characteristic", true, out sls))
                     SlsSituation = sls;
+                Raise(nameof(SlsSituation));
             }
             catch { }
 
