@@ -1105,7 +1105,7 @@ namespace FemBeam
                     if (lc != null && !string.IsNullOrWhiteSpace(lc.Key) && LoadCase.TryParsePatternAndSpan(lc.Key, out pat, out sp) && sp > maxSpan)
                         maxSpan = sp;
                 }
-                spans = Math.Min(4, Math.Max(1, maxSpan));
+                spans = Math.Min(5, Math.Max(1, maxSpan));
             }
             catch
             {
