@@ -734,11 +734,11 @@ namespace FemBeam
 
             if (double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
             {
-                tb.Text = v.ToString("0.###", CultureInfo.InvariantCulture);
+                tb.Text = v.ToString("G6", CultureInfo.InvariantCulture);
             }
             else if (double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out v))
             {
-                tb.Text = v.ToString("0.###", CultureInfo.InvariantCulture);
+                tb.Text = v.ToString("G6", CultureInfo.InvariantCulture);
             }
 
             RequestAutoRecalc();

@@ -151,9 +151,9 @@ public void EnsureDesignUpToDate(bool allowDiagrams = false)
 }
 
 
-private void ShowEnvDeflCheck_Changed(object sender, RoutedEventArgs e) { _showEnvDefl = ShowEnvelopeCheck?.IsChecked == true; RedrawPlot(); }
-        private void ShowEnvShearCheck_Changed(object sender, RoutedEventArgs e) { _showEnvShear = ShowEnvelopeCheck?.IsChecked == true; RedrawPlot(); }
-        private void ShowEnvMomentCheck_Changed(object sender, RoutedEventArgs e) { _showEnvMoment = ShowEnvelopeCheck?.IsChecked == true; RedrawPlot(); }
+private void ShowEnvDeflCheck_Changed(object sender, RoutedEventArgs e) { _showEnvDefl = (sender as CheckBox)?.IsChecked == true; RedrawPlot(); }
+        private void ShowEnvShearCheck_Changed(object sender, RoutedEventArgs e) { _showEnvShear = (sender as CheckBox)?.IsChecked == true; RedrawPlot(); }
+        private void ShowEnvMomentCheck_Changed(object sender, RoutedEventArgs e) { _showEnvMoment = (sender as CheckBox)?.IsChecked == true; RedrawPlot(); }
 
         private void InvalidateEnvelopeCache()
         {
