@@ -651,6 +651,9 @@ private void LoadsGrid_CellEditEnding(object sender, DataGridCellEditEndingEvent
 
                 // Now drain the pending redo/save queue (double Enter pops queued snapshot)
                 DrainPendingRedoSnapshots();
+
+                // The edited point/distributed load goes into the sketch and the analysis.
+                OnPointOrDistInputsChanged();
             }), DispatcherPriority.Background);
         }
 
@@ -728,6 +731,10 @@ private void LoadsGrid_CellEditEnding(object sender, DataGridCellEditEndingEvent
                     dg.CommitEdit(DataGridEditingUnit.Row, true);
                     RedrawBeamSketch();
                     Redraw(makeUndoSnapshot: false);
+
+                    // A new support type changes the structure: the analysis runs again (Auto update).
+                    if (AutoUpdateCheckBox?.IsChecked == true)
+                        RequestAutoRecalc(true);
                 }
                 catch { }
             }), DispatcherPriority.Background);
