@@ -27,6 +27,8 @@ namespace FemBeam
             if (_uiInitializing || _isApplyingProjectSnapshot) return;
             if (sender is not ComboBox combo) return;
             if (combo.DataContext is not SpanProfileRow row) return;
+            // Rows rebuilt by the grid (Items.Refresh) select their profile too: only the user's pick activates the span.
+            if (!combo.IsDropDownOpen && !combo.IsKeyboardFocusWithin) return;
 
             ActiveSpanNo = row.SpanNo;
 
