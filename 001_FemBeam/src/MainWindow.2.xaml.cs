@@ -770,6 +770,8 @@ namespace FemBeam
 
             span.Length = val;
             tb.Text = val.ToString("0.###", CultureInfo.InvariantCulture);
+            // The spans table (its rows' L, the sketch labels and the design) follows the new length.
+            SyncSpanProfilesFromSpans();
 
             // Same PAD/derived-span preservation as within-grid cell edits.
             CommitSupportStiffnessBindingsNow();

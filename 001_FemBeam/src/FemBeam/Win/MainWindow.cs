@@ -514,24 +514,8 @@ public SectionClass GetEffectiveSectionClassForSpan(int spanIndex1Based)
 
             _spanRowUpdatePending = true;
 
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                _spanRowUpdatePending = false;
-
-                bool doAffectsLtb = _pendingSpanRefreshAffectsLtb;
-                bool doShowClampMessage = _pendingSpanRefreshShowClampMessage;
-
-                _pendingSpanRefreshAffectsLtb = false;
-                _pendingSpanRefreshShowClampMessage = false;
-
-                if (doAffectsLtb)
-                {
-                    MarkDesignDirty(clearSummary: true);
-                }
-
-                if (doShowClampMessage)
-                    ShowInfo("Hinge offsets have been adjusted automatically so that no hinge is placed on top of a support, or within its clamped rear-hinge zone at the ends of a clamped/clamped span.");
-            }), DispatcherPriority.Background);
+            // The queued pass (ProcessPendingSpanRefresh): lengths and hinges to the spans, supports, cases, redraw, analysis.
+            Dispatcher.BeginInvoke(new Action(ProcessPendingSpanRefresh), DispatcherPriority.Background);
         }
 
         public void RebuildSpanProfilesFromLengths(IList<double> lengths_m)
