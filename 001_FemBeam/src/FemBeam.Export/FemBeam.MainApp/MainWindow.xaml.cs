@@ -329,6 +329,7 @@ var oldClassification = new Dictionary<int, CoreModel.SectionClassificationAssig
             for (int i = 0; i < _spans.Count; i++)
             {
                 int spanNo = i + 1;
+                _spans[i].No = spanNo; // the span-length boxes show the number
 
                 if (!oldProfiles.TryGetValue(spanNo, out var prof))
                     prof = SelectedDesignProfilnr;
