@@ -734,11 +734,11 @@ namespace FemBeam
 
             if (double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
             {
-                tb.Text = v.ToString("0.###", CultureInfo.InvariantCulture);
+                tb.Text = v.ToString("G6", CultureInfo.InvariantCulture);
             }
             else if (double.TryParse(t, NumberStyles.Float, CultureInfo.CurrentCulture, out v))
             {
-                tb.Text = v.ToString("0.###", CultureInfo.InvariantCulture);
+                tb.Text = v.ToString("G6", CultureInfo.InvariantCulture);
             }
 
             RequestAutoRecalc();
@@ -770,6 +770,8 @@ namespace FemBeam
 
             span.Length = val;
             tb.Text = val.ToString("0.###", CultureInfo.InvariantCulture);
+            // The spans table (its rows' L, the sketch labels and the design) follows the new length.
+            SyncSpanProfilesFromSpans();
 
             // Same PAD/derived-span preservation as within-grid cell edits.
             CommitSupportStiffnessBindingsNow();

@@ -27,6 +27,8 @@ namespace FemBeam
             if (_uiInitializing || _isApplyingProjectSnapshot) return;
             if (sender is not ComboBox combo) return;
             if (combo.DataContext is not SpanProfileRow row) return;
+            // Rows rebuilt by the grid (Items.Refresh) select their profile too: only the user's pick activates the span.
+            if (!combo.IsDropDownOpen && !combo.IsKeyboardFocusWithin) return;
 
             ActiveSpanNo = row.SpanNo;
 
@@ -327,6 +329,7 @@ var oldClassification = new Dictionary<int, CoreModel.SectionClassificationAssig
             for (int i = 0; i < _spans.Count; i++)
             {
                 int spanNo = i + 1;
+                _spans[i].No = spanNo; // the span-length boxes show the number
 
                 if (!oldProfiles.TryGetValue(spanNo, out var prof))
                     prof = SelectedDesignProfilnr;
