@@ -103,7 +103,7 @@ namespace FemBeam
 
                 // Keep LoadCases view synchronized if it has been loaded/bound.
                 TryInvokeOwnerMethod(owner, "RebuildLoadCasesWithAll", null);
-                TryInvokeOwnerMethod(owner, "RefreshLoadsViews", null);
+                TryInvokeOwnerMethod(owner, "RefreshLoadViews", null);
 
                 // Main ULS refresh path.
                 if (!TryInvokeOwnerMethod(owner, "PerformDesignUpdate", new object[] { false }))

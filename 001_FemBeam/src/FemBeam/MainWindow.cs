@@ -196,7 +196,7 @@ namespace FemBeam
                     catch { }
 
                     try { UpdateActiveSpanProfile(); } catch { }
-                    TryInvokeNoThrow("RefreshBeamSketch");
+                    TryInvokeNoThrow("RedrawBeamSketch");
                 }
                 catch { }
 

@@ -255,7 +255,7 @@ namespace FemBeam.FloorLoads
 
             TryRebuildCombinations(owner);
             TryInvoke(owner, "RebuildLoadCasesWithAll");
-            TryInvoke(owner, "RefreshLoadsViews");
+            TryInvoke(owner, "RefreshLoadViews");
             TryInvoke(owner, "UpdateDesignAnalysis", false);
             TryInvoke(owner, "PerformDesignUpdate", false);
 

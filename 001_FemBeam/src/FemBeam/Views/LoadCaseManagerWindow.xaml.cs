@@ -299,7 +299,7 @@ namespace FemBeam.Views
 
                 RestoreIsPrimaryByKey(_boundCases, keepPrimary);
 
-                TryInvoke(owner, "RefreshLoadsViews");
+                TryInvoke(owner, "RefreshLoadViews");
             }
             catch { }
         }
@@ -383,7 +383,7 @@ namespace FemBeam.Views
             if (owner == null) return;
 
             TryInvoke(owner, "RebuildLoadCasesWithAll");
-            TryInvoke(owner, "RefreshLoadsViews");
+            TryInvoke(owner, "RefreshLoadViews");
             TryInvoke(owner, "UpdateDesignAnalysis", new object[] { false });
         }
 
