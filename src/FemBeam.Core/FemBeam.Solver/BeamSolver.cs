@@ -273,7 +273,9 @@ namespace FemBeam.Solver
                 }
             }
 
-            double[] Dfree = SolveCholesky(K, F, free);
+            int[] freeDofs = free.ToArray();
+            double[] Dfree = TimoshenkoBeamSolver.SolveLinearSystemCholesky(
+                TimoshenkoBeamSolver.ExtractSubMatrix(K, freeDofs), TimoshenkoBeamSolver.ExtractSubVector(F, freeDofs));
             var D = new double[totalDof];
             for (int i = 0; i < free.Count; i++)
             {
@@ -466,71 +468,6 @@ namespace FemBeam.Solver
             }
 
             return fixedDofs;
-        }
-
-        /// <summary>Solves K[free, free]·x = F[free] by Cholesky factorisation.</summary>
-        private static double[] SolveCholesky(double[,] K, double[] F, List<int> free)
-        {
-            int n = free.Count;
-            var Lc = new double[n, n];
-            double diagMax = 0.0;
-            for (int i = 0; i < n; i++)
-            {
-                diagMax = Math.Max(diagMax, Math.Abs(K[free[i], free[i]]));
-            }
-
-            double eps = Math.Max(1e-18, 1e-12 * diagMax);
-            for (int i = 0; i < n; i++)
-            {
-                for (int j = 0; j <= i; j++)
-                {
-                    double sum = K[free[i], free[j]];
-                    for (int k = 0; k < j; k++)
-                    {
-                        sum -= Lc[i, k] * Lc[j, k];
-                    }
-
-                    if (i == j)
-                    {
-                        if (sum <= eps)
-                        {
-                            throw new Exception("Stiffness matrix is not positive definite (unstable / insufficient restraints).");
-                        }
-
-                        Lc[i, i] = Math.Sqrt(sum);
-                    }
-                    else
-                    {
-                        Lc[i, j] = sum / Lc[j, j];
-                    }
-                }
-            }
-
-            var y = new double[n];
-            for (int i = 0; i < n; i++)
-            {
-                double sum = F[free[i]];
-                for (int k = 0; k < i; k++)
-                {
-                    sum -= Lc[i, k] * y[k];
-                }
-
-                y[i] = sum / Lc[i, i];
-            }
-
-            var x = new double[n];
-            for (int i = n - 1; i >= 0; i--)
-            {
-                double sum = y[i];
-                for (int k = i + 1; k < n; k++)
-                {
-                    sum -= Lc[k, i] * x[k];
-                }
-
-                x[i] = sum / Lc[i, i];
-            }
-
-            return x;
         }
     }
 }

@@ -1048,7 +1048,7 @@ namespace FemBeam.Solver
             return free.ToArray();
         }
 
-        private static double[,] ExtractSubMatrix(double[,] K, int[] dofs)
+        internal static double[,] ExtractSubMatrix(double[,] K, int[] dofs)
         {
             int n = dofs.Length;
             var S = new double[n, n];
@@ -1064,7 +1064,7 @@ namespace FemBeam.Solver
             return S;
         }
 
-        private static double[] ExtractSubVector(double[] F, int[] dofs)
+        internal static double[] ExtractSubVector(double[] F, int[] dofs)
         {
             var v = new double[dofs.Length];
             for (int i = 0; i < dofs.Length; i++)
@@ -1075,7 +1075,7 @@ namespace FemBeam.Solver
             return v;
         }
 
-        private static double[] SolveLinearSystemCholesky(double[,] A, double[] b)
+        internal static double[] SolveLinearSystemCholesky(double[,] A, double[] b)
         {
             int n = b.Length;
 
