@@ -105,7 +105,9 @@ namespace FemBeam.Tests
                 SeedSaveAsPath = saved,
                 ProgramPath = Path.Combine(dir, "ETABS.exe"),
             };
-            EtabsExportResult result = adapter.Export(TwoSpanBeam(), options, null);
+            ExportModel beam = TwoSpanBeam();
+            beam.Loads.Add(new ExportLoad { LoadCaseName = "G", BarId = "B2", Type = ExportLoadType.LineForceVariable, X0 = 0.0, X1 = 4.0, Qz0 = -2.0, Qz1 = -4.0 });
+            EtabsExportResult result = adapter.Export(beam, options, null);
             Assert.True(result.Success, result.Message);
             Assert.True(adapter.CloseRunningInstance(true, null).Success);
 
@@ -121,6 +123,8 @@ namespace FemBeam.Tests
 
             var loads = m.GetProperty("FrameLoads").EnumerateArray().ToList();
             Assert.Equal(2, loads.Count(l => l.GetProperty("Pattern").GetString() == "G" && l.GetProperty("Values")[1].GetDouble() == 5.0 && l.GetProperty("Direction").GetInt32() == 10));
+            JsonElement variable = loads.Single(l => l.GetProperty("Kind").GetString() == "Distributed" && l.GetProperty("Values")[1].GetDouble() == 4.0);
+            Assert.Equal((1, 2.0), (variable.GetProperty("LoadType").GetInt32(), variable.GetProperty("Values")[0].GetDouble()));
             JsonElement q = loads.Single(l => l.GetProperty("Pattern").GetString() == "Q");
             Assert.Equal(0.5, q.GetProperty("RelativeDistances")[0].GetDouble());
             Assert.Equal(20.0, q.GetProperty("Values")[0].GetDouble());

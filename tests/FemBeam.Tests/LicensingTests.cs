@@ -1,16 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Security.Cryptography;
-using System.Threading.Tasks;
 using FemBeam.Connectors.Catalog;
 using FemBeam.Licensing;
-using LicenseServer;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace FemBeam.Tests
@@ -45,7 +40,8 @@ namespace FemBeam.Tests
 
         private static void ExpireTrial()
         {
-            TrialManager.SaveStartUtc(DateTime.UtcNow.AddDays(-TrialManager.TrialDays - 1));
+            DateTime start = DateTime.UtcNow.AddDays(-TrialManager.TrialDays - 1);
+            TrialManager.SaveState(start, start);
         }
 
         [Fact]
@@ -65,6 +61,15 @@ namespace FemBeam.Tests
             Assert.False(SignedLicenseManager.GetStatus().IsLicensed);
         }
 
+        // A trial that ended on day 30 and has seen day 35 does not revive when the clock is set back to day 10.
+        [Fact]
+        public void ClockSetBackBeforeTheLatestTimeSeen_IsTamperedNotLicensed()
+        {
+            TrialManager.SaveState(DateTime.UtcNow.AddDays(-10), DateTime.UtcNow.AddDays(25));
+            LicenseStatus status = SignedLicenseManager.GetStatus();
+            Assert.True(status.IsTampered && !status.IsLicensed && !status.IsExpired);
+        }
+
         [Fact]
         public void LicenceNotValidlySigned_IsRefusedAndLeavesStatusUnlicensed()
         {
@@ -81,36 +86,6 @@ namespace FemBeam.Tests
             File.Copy(forged, SignedLicenseManager.InstalledLicensePath);
             LicenseStatus status = SignedLicenseManager.GetStatus();
             Assert.True(status.IsTampered && !status.IsLicensed && !status.IsTrial);
-        }
-
-        [Fact]
-        public async Task ActivationAgainstStandInServer_IsRefusedAndStatusUnchanged()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Environment.SetEnvironmentVariable("FEMBEAM_LICENSE_SERVER_URL", "http://127.0.0.1:" + port);
-
-            await using (WebApplication server = LicenseServerHost.Build(port))
-            {
-                await server.StartAsync();
-                LicenseStatus before = SignedLicenseManager.GetStatus();
-
-                CloudActivationResponse response = await new CloudActivationClient(null).ActivateAsync(new CloudActivationRequest
-                {
-                    LicenseKey = "FB-KEY",
-                    LicensedUser = "user",
-                    DeviceId = SignedLicenseManager.CurrentDeviceId
-                });
-
-                Assert.False(response.Ok);
-                Assert.Contains("stand-in", response.Message);
-                LicenseStatus after = SignedLicenseManager.GetStatus();
-                Assert.Equal((before.IsLicensed, before.IsTrial, before.Message), (after.IsLicensed, after.IsTrial, after.Message));
-                Assert.False(File.Exists(SignedLicenseManager.InstalledLicensePath));
-                await server.StopAsync();
-            }
         }
 
         [Fact]

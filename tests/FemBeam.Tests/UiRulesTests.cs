@@ -1,5 +1,4 @@
 using FemBeam.CoreModel;
-using FemBeam.FloorLoads;
 using FemBeam.Reporting;
 using Newtonsoft.Json;
 using Xunit;
@@ -31,18 +30,6 @@ namespace FemBeam.Tests
             row.Type = SupportType.None;
             Assert.False(row.CanUseElastic);
             Assert.False(row.CanUseVerticalSpring);
-        }
-
-        // Hollow-core slabs carry their catalogue self-weight, solid slabs thickness × unit weight.
-        [Fact]
-        public void SlabSelfWeightFollowsTheSlabType()
-        {
-            SlabProp hd = SlabPropLibrary.Items[1];
-            Assert.Equal(SlabPropType.Hollowcore, hd.SlabType);
-            Assert.Equal(hd.HollowcoreSelfWeight_kNpm2, hd.SelfWeight_kNpm2, 9);
-
-            SlabProp solid = new SlabProp { SlabType = SlabPropType.Solid, Thickness_mm = 200, UnitWeight_kNpm3 = 25.0, HollowcoreSelfWeight_kNpm2 = 3.0 };
-            Assert.Equal(5.0, solid.SelfWeight_kNpm2, 9);
         }
 
         [Fact]

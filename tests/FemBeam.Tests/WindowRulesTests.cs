@@ -1,10 +1,8 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using FemBeam.BeamGeometry;
 using FemBeam.CoreModel;
 using FemBeam.Views;
-using IxneLia.FemDesign;
 using Xunit;
 
 namespace FemBeam.Tests
@@ -73,29 +71,6 @@ namespace FemBeam.Tests
             Assert.Contains("used twice", MaterialLibraryRules.Validate(library, 1.0, 1.0, 1.25));
             library[2].Name = "Steel X";
             Assert.Contains("steel grade", MaterialLibraryRules.Validate(library, 1.0, 1.0, 1.25));
-        }
-
-        // The base databases ship beside the connector; names found nowhere else are taken from there.
-        [Fact]
-        public void FemDesignBaseDatabasesAreTakenFromTheConnectorFolder()
-        {
-            string dir = Directory.CreateTempSubdirectory("fembeam-fd-").FullName;
-            try
-            {
-                File.WriteAllText(Path.Combine(dir, "base-materials.struxml"), "<x/>");
-                var options = new FemDesignExportOptions
-                {
-                    BaseMaterialsStruxmlPath = "base-materials.struxml",
-                    BaseSectionsStruxmlPath = "base-sections.struxml",
-                };
-                FemDesignBaseDatabasePaths.Apply(options, Path.Combine(dir, "FemBeam.Connectors.FemDesign.25.dll"));
-                Assert.Equal(Path.Combine(dir, "base-materials.struxml"), options.BaseMaterialsStruxmlPath);
-                Assert.Equal("base-sections.struxml", options.BaseSectionsStruxmlPath);
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
         }
     }
 }

@@ -128,13 +128,16 @@ namespace FemBeam.Licensing
             LicenseStatus status = NewStatus();
             status.IsTrial = true;
             status.IsLicensed = trial.IsActive;
-            status.IsExpired = !trial.IsActive;
+            status.IsExpired = !trial.IsActive && !trial.IsTampered;
+            status.IsTampered = trial.IsTampered;
             status.Edition = "Trial";
             status.LicenseExpiryUtc = trial.ExpiryUtc;
             status.DaysRemaining = trial.DaysRemaining;
             status.Message = trial.IsActive
                 ? "Trial: " + trial.DaysRemaining.ToString(CultureInfo.InvariantCulture) + " days remaining."
-                : "The trial period has ended.";
+                : trial.IsTampered
+                    ? "The clock is earlier than the last time FemBeam ran: check the date and time of this PC."
+                    : "The trial period has ended.";
             return status;
         }
 

@@ -11,5 +11,8 @@ namespace FemBeam.Licensing
 
         /// <summary>The clock is between the stored start and the expiry.</summary>
         public bool IsActive { get; set; }
+
+        /// <summary>The clock is earlier than the latest time TrialManager has seen.</summary>
+        public bool IsTampered { get; set; }
     }
 }

@@ -319,14 +319,14 @@ namespace IxneLia.Etabs
 
                             // Val1 = A pont, Val2 = B pont erőértéke
                             int r = Try0(() => sap.FrameObj.SetLoadDistributed(
-                                frameName, pat, 2, dir, r0, r1, v0, v1, coordSys, true, false, ETABSv1.eItemType.Objects));
+                                frameName, pat, 1, dir, r0, r1, v0, v1, coordSys, true, false, ETABSv1.eItemType.Objects));
 
                             if (r != 0)
                             {
                                 TryIgnore(() =>
                                 {
                                     sap.FrameObj.SetLoadDistributed(
-                                        frameName, pat, 2, dir, r0, r1, v0, v1, "Global", true, true, ETABSv1.eItemType.Objects);
+                                        frameName, pat, 1, dir, r0, r1, v0, v1, "Global", true, true, ETABSv1.eItemType.Objects);
                                 });
                             }
                         }
