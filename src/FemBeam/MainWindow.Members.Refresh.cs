@@ -210,11 +210,6 @@ namespace FemBeam
             PerformDesignUpdate(forceDiagrams, updateControlsFromProfiles: true);
         }
 
-        private void UpdateDesignAnalysis(bool updateDiagrams)
-        {
-            UpdateDesignAnalysis(updateDiagrams, applyGeometryAndLoads: false);
-        }
-
         public void MarkDesignDirty(bool affectsLtb)
         {
             MarkDesignDirty(affectsLtb, clearSummary: false);
@@ -223,6 +218,32 @@ namespace FemBeam
         public void QueueEnsureAdvancedDesignLtbLive(bool affectsLtb)
         {
             QueueEnsureAdvancedDesignLtbLive(affectsLtb, forceRecalc: false);
+        }
+
+        /// <summary>
+        /// Brings the Advanced Design LTB results up to date now: the pass that QueueEnsureAdvancedDesignLtbLive
+        /// runs at idle time, without waiting. False when it could not run (the Design rows are then updated alone).
+        /// </summary>
+        public bool EnsureAdvancedDesignLtbLiveNow()
+        {
+            if (_silentAdwDialogRunningMainWindow)
+                return false;
+
+            TryCommitAllGridsEdits_NoThrow();
+            _silentAdwDialogRunningMainWindow = true;
+            try
+            {
+                if (RefreshAdvancedDesignCachesFromMainWindowState())
+                    return true;
+
+                _ltbRefreshPending = false;
+                try { PerformDesignUpdate(false); } catch { }
+                return false;
+            }
+            finally
+            {
+                _silentAdwDialogRunningMainWindow = false;
+            }
         }
 
         private void Redraw()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FemBeam.BeamGeometry;
+using FemBeam.CoreModel;
 
 namespace FemBeam
 {
@@ -75,6 +76,35 @@ namespace FemBeam
             SectionCoverageText = missing.Count == 0
                 ? string.Empty
                 : "No section with properties for span " + string.Join(", ", missing) + ".";
+        }
+
+        /// <summary>
+        /// A new model at the start takes the spans and last support of the user options: the first span 5 m,
+        /// each further span 2 m as Add span makes it (the factory defaults give the 5 m + 2 m start).
+        /// False when the model has spans already.
+        /// </summary>
+        private bool ApplyUserOptionsDefaultProjectOnStartup()
+        {
+            if (_spans.Count > 0)
+                return false;
+
+            FemBeam.Preferences.UserOptionsSettings settings = LoadUserOptionsSettingsSafe();
+            int spanCount = Math.Max(1, Math.Min(MaxSpans, settings.DefaultSpanCount));
+            for (int i = 0; i < spanCount; i++)
+                _spans.Add(new SpanItem { Length = i == 0 ? 5.00 : 2.00, StartHinge = false, EndHinge = false });
+
+            RebuildSupportsFromSpans(keepExisting: true);
+            SupportInput last = _supportInputs.LastOrDefault();
+            if (last != null && Enum.TryParse(settings.DefaultLastSupportType, true, out SupportType lastType))
+                last.Type = lastType;
+
+            NormalizeElasticSupportRowsAfterSpanRebuild();
+            EnsureSpanSplitCases();
+            RebuildLoadCasesWithAll();
+
+            SyncSpanUiFromCurrentSpans();
+            RequestAutoRecalc();
+            return true;
         }
 
         /// <summary>The load patterns G/Q (S when used), their span cases, and the case lists of the views.</summary>

@@ -131,6 +131,15 @@ namespace FemBeam.Tests
             Assert.True(profile.SectionClassOverrides.MMinus.IsEnabled);
         }
 
+        // The load-case manager's "for all spans" cases take the span their key names, so LIVE2 stays LIVE2.
+        [Fact]
+        public void NewSpanCaseKeepsTheSpanItsKeyNames()
+        {
+            LoadCase.TryParsePatternAndSpan("LIVE2", out _, out int span);
+            var lc = new LoadCase { Key = "LIVE2", SpanIndex = span, Type = LoadType.Live };
+            Assert.Equal(("LIVE", 2, "LIVE2"), (lc.EffectivePatternKey, lc.EffectiveSpanIndex, lc.Key));
+        }
+
         [Fact]
         public void LoadInputCaseKeyFollowsBeamAndTypeUntilSetByHand()
         {

@@ -626,6 +626,9 @@ namespace FemBeam
             if (current == FemBeam.CoreModel.SupportType.Pinned || next == FemBeam.CoreModel.SupportType.Pinned)
                 return FemBeam.CoreModel.SupportType.Pinned;
 
+            if (current == FemBeam.CoreModel.SupportType.Simple || next == FemBeam.CoreModel.SupportType.Simple)
+                return FemBeam.CoreModel.SupportType.Simple;
+
             return FemBeam.CoreModel.SupportType.None;
         }
 
@@ -695,7 +698,7 @@ namespace FemBeam
                     {
                         boundary.NodeSupports[idx] = MergeSupportType(boundary.NodeSupports[idx], effective);
 
-                        if (effective == FemBeam.CoreModel.SupportType.Pinned || effective == FemBeam.CoreModel.SupportType.Fixed)
+                        if (effective == FemBeam.CoreModel.SupportType.Pinned || effective == FemBeam.CoreModel.SupportType.Fixed || effective == FemBeam.CoreModel.SupportType.Simple)
                         {
                             hasRigidTransl[idx] = true;
                             boundary.VerticalSpringStiffnesses[idx] = 0.0;

@@ -115,7 +115,7 @@ namespace FemBeam
         // ===== Supports =====
         public ObservableCollection<SupportInput> SupportInputs => _supportInputs;
 
-        public Array SupportTypes => Enum.GetValues(typeof(SupportType));
+        public Array SupportTypes => new[] { SupportType.Free, SupportType.Pinned, SupportType.Fixed, SupportType.Simple };
 
         // ===== Loads =====
         public IEnumerable<LoadCase> LoadCasesBase =>

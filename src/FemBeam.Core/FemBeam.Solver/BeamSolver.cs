@@ -456,7 +456,7 @@ namespace FemBeam.Solver
             for (int node = 0; node < nNodes; node++)
             {
                 SupportType t = boundary.NodeSupports[node];
-                if (!(kz[node] > 0.0) && (t == SupportType.Pinned || t == SupportType.Fixed))
+                if (!(kz[node] > 0.0) && (t == SupportType.Pinned || t == SupportType.Fixed || t == SupportType.Simple))
                 {
                     fixedDofs.Add(GetDofIndex(node, 0, 2));
                 }

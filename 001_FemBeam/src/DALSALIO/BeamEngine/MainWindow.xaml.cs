@@ -163,24 +163,7 @@ namespace FemBeam
                         }
                     }
 
-                var boundary = new BeamBoundary { NodeSupports = new SupportType[nNodes] };
-                for (int i = 0; i < nNodes; i++) boundary.NodeSupports[i] = SupportType.Free;
-                if (_supportInputs != null)
-                {
-                    foreach (var s in _supportInputs)
-                    {
-                        if (s == null) continue;
-                        double xs = Math.Max(0.0, Math.Min(Ltot, s.X));
-                        int nodeIndex = FindNodeIndexAtX(nodeX, xs);
-                        var prev = boundary.NodeSupports[nodeIndex];
-                        var t = s.Type;
-
-                        // Strongest support wins at a node
-                        if (t == SupportType.VM || prev == SupportType.VM) boundary.NodeSupports[nodeIndex] = SupportType.VM;
-                        else if (t == SupportType.V || prev == SupportType.V) boundary.NodeSupports[nodeIndex] = SupportType.V;
-                        else boundary.NodeSupports[nodeIndex] = SupportType.Free;
-                    }
-                }
+                var boundary = BuildBoundaryFromSupportInputs(nodeX, Ltot);
 
                 var hingeNodes = BuildHingeNodesFromHingeX(nodeX, hingeXList, Ltot);
                 res = SolveBeamWithSelectedSolver(spans, L1, L2, E, elementI, Ggov, Qgov, SkyGov, nodeX, pLoads, dLoads, boundary, hingeNodes);

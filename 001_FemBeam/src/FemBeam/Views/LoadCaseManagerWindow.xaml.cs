@@ -107,10 +107,12 @@ namespace FemBeam.Views
             for (int i = 1; i <= spanCount; i++)
             {
                 var key = AllocateUniqueKey(baseKey, i, WorkingCases);
+                LoadCase.TryParsePatternAndSpan(key, out _, out int keySpan);
 
                 LoadCase lc = new LoadCase
                 {
                     Key = key,
+                    SpanIndex = keySpan,
                     Name = (spanCount == 1) ? name : name + " " + i.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     Type = type,
                     IsPrimary = true

@@ -898,7 +898,7 @@ namespace FemBeam.Solver
                 int dofT = BeamSolver.GetDofIndex(node, 1, dofPerNode);
 
                 if (!(verticalSpring[node] > 0.0) &&
-                    (t == SupportType.Pinned || t == SupportType.Rotational))
+                    (t == SupportType.Pinned || t == SupportType.Rotational || t == SupportType.Simple))
                 {
                     fixedDofs.Add(dofW);
                 }
