@@ -102,6 +102,20 @@ namespace FemBeam.Tests
         }
 
         [Fact]
+        public void UpperBeamOnItsPropAloneIsAMechanismAndTheRunSaysWhy()
+        {
+            TemporaryStructureInput input = Input();
+            input.UseFullSupportsOnUpperBeam = false;
+            input.UseConstructionStages = false;
+            input.PropPositions_m = new List<double> { 2.0 };
+            TemporaryCombinationResult single = new TemporaryStructureRunner().Run(Beam(), input, null).CombinationResults.Single();
+
+            Assert.False(single.FrameResult.Solved);
+            Assert.Contains(single.FrameResult.Summary, single.Warnings);
+            Assert.StartsWith("Frame not solved: it is a mechanism", single.FrameResult.Summary);
+        }
+
+        [Fact]
         public void SamFrameExporterWritesTheNodesMembersAndLoadsItWasGiven()
         {
             TemporaryStructureBuildResult build = new TemporaryStructureTemplateBuilder().Build(Beam(), Input(), Combination("ULS", 1.35));

@@ -74,7 +74,34 @@ namespace FemBeam.TemporaryStructuresUi
         public TemporaryStructureInput Input
         {
             get => _input;
-            set => Set(ref _input, value ?? new TemporaryStructureInput());
+            set
+            {
+                Set(ref _input, value ?? new TemporaryStructureInput());
+                OnPropertyChanged(nameof(PropPositionsText));
+                OnPropertyChanged(nameof(ExtraLowerBeamSupportPositionsText));
+            }
+        }
+
+        /// <summary>The prop positions of the Custom template (m), as text separated by spaces, commas or semicolons.</summary>
+        public string PropPositionsText
+        {
+            get => FormatPositions(Input.PropPositions_m);
+            set
+            {
+                Input.PropPositions_m = ParsePositions(value);
+                OnPropertyChanged(nameof(PropPositionsText));
+            }
+        }
+
+        /// <summary>Positions of the extra roller supports under the lower beam (m), as text separated by spaces, commas or semicolons.</summary>
+        public string ExtraLowerBeamSupportPositionsText
+        {
+            get => FormatPositions(Input.ExtraLowerBeamSupportPositions_m);
+            set
+            {
+                Input.ExtraLowerBeamSupportPositions_m = ParsePositions(value);
+                OnPropertyChanged(nameof(ExtraLowerBeamSupportPositionsText));
+            }
         }
 
         public ObservableCollection<TemporaryCombinationResult> ResultViews { get; } = new ObservableCollection<TemporaryCombinationResult>();
@@ -228,6 +255,7 @@ namespace FemBeam.TemporaryStructuresUi
         {
             PlaceProps(Input);
             OnPropertyChanged(nameof(Input));
+            OnPropertyChanged(nameof(PropPositionsText));
         }
 
         /// <summary>Adds a lower-beam line load over the whole beam, to be given its intensities.</summary>
@@ -334,6 +362,19 @@ namespace FemBeam.TemporaryStructuresUi
 
             input.PropPositions_m = positions;
             input.Normalize(length);
+        }
+
+        private static string FormatPositions(IEnumerable<double> positions)
+        {
+            return string.Join(" ", (positions ?? Enumerable.Empty<double>()).Select(x => x.ToString("0.###", CultureInfo.InvariantCulture)));
+        }
+
+        private static List<double> ParsePositions(string text)
+        {
+            return (text ?? string.Empty).Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(p => double.TryParse(p, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ? x : double.NaN)
+                .Where(x => !double.IsNaN(x))
+                .ToList();
         }
 
         private List<string> BuildSummaryLines(TemporaryStructureRunResult result)

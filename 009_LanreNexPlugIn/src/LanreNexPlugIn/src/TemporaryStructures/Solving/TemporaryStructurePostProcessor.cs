@@ -27,6 +27,8 @@ namespace FemBeam.TemporaryStructures.Solving
             };
 
             summary.Warnings.AddRange(analysisBuild.Diagnostics.Select(d => d.ToString()));
+            if (!result.Solved)
+                summary.Warnings.Add(result.Summary);
 
             var drawingMemberById = build.Model.Members.ToDictionary(m => m.Id);
             var analysisMemberById = result.Model.Members.ToDictionary(m => m.Id);
