@@ -244,6 +244,7 @@ namespace FemBeam
             }
 
             ApplyUserOptionsToCurrentSession(result);
+            ApplyDisplayPreferencesFromUserOptions(result);
             SyncMaxElementLengthBox();
             SaveUserPrefsSafe();
             RequestAutoRecalc();

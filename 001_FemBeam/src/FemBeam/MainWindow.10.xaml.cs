@@ -711,7 +711,7 @@ namespace FemBeam
         {
             try
             {
-                MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 if (method != null) method.Invoke(this, null);
             }
             catch { }
