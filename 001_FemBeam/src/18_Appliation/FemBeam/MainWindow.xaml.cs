@@ -152,7 +152,7 @@ namespace FemBeam
             if (string.IsNullOrWhiteSpace(key)) return;
             var baseKey = BaseKey(key);
 
-            if (_cases.Count <= 1) { MessageBox.Show("At least one load case is required."); return; }
+            if (_cases.Count <= 1 || !_cases.Any(c => c != null && !string.Equals(BaseKey(c.Key), baseKey, StringComparison.OrdinalIgnoreCase))) { MessageBox.Show("At least one load case is required."); return; }
             if (MessageBox.Show("Remove load case '" + baseKey + "' (and all its span cases) and all loads assigned to it?",
                                 "Remove load case", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
 
