@@ -187,9 +187,10 @@ namespace FemBeam
 
             // MAX kan sende CrossSectionMaterialName i formen "2 C35, OPPI 300*300*15*10".
             // Da skal kun profil-delen etter siste komma parses videre.
-            int firstComma = t.IndexOf(',');
             int lastComma = t.LastIndexOf(',');
-            if (firstComma >= 0 && lastComma > firstComma && lastComma + 1 < t.Length)
+            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t[lastComma - 1]) && char.IsDigit(t[lastComma + 1]))
+                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            if (lastComma >= 0 && lastComma + 1 < t.Length)
                 t = t.Substring(lastComma + 1).Trim();
 
             string norm = NormalizeSectionTokenForParametricName(t);
@@ -252,9 +253,10 @@ namespace FemBeam
 
             // MAX kan sende CrossSectionMaterialName i formen "2 C35, Opp_PLATE ...".
             // Da skal kun profil-delen etter siste komma parses videre.
-            int firstComma = t.IndexOf(',');
             int lastComma = t.LastIndexOf(',');
-            if (firstComma >= 0 && lastComma > firstComma && lastComma + 1 < t.Length)
+            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t[lastComma - 1]) && char.IsDigit(t[lastComma + 1]))
+                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            if (lastComma >= 0 && lastComma + 1 < t.Length)
                 t = t.Substring(lastComma + 1).Trim();
 
             string norm = NormalizeSectionTokenForParametricName(t);
@@ -478,9 +480,10 @@ namespace FemBeam
 
             // MAX kan sende CrossSectionMaterialName i formen "2 C35, HSQ 700*320*25*40*65".
             // Da skal kun profil-delen etter siste komma parses videre.
-            int firstComma = t.IndexOf(',');
             int lastComma = t.LastIndexOf(',');
-            if (firstComma >= 0 && lastComma > firstComma && lastComma + 1 < t.Length)
+            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t[lastComma - 1]) && char.IsDigit(t[lastComma + 1]))
+                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            if (lastComma >= 0 && lastComma + 1 < t.Length)
                 t = t.Substring(lastComma + 1).Trim();
 
             string norm = t.ToUpperInvariant()
