@@ -149,7 +149,9 @@ namespace FemBeam
                         double Ls = spans[dl0.Beam - 1];
                         double a = dl0.XStart; double b = dl0.XEnd; double qa = dl0.QStart; double qb = dl0.QEnd;
                         if (b < a) { var t = a; a = b; b = t; var tq = qa; qa = qb; qb = tq; }
+                        double a0 = a; double qa0 = qa; double dq = (b - a) > 1e-12 ? (qb - qa) / (b - a) : 0.0;
                         a = Math.Max(0.0, a); b = Math.Min(Ls, b); if (b <= a + 1e-9) continue;
+                        qa = qa0 + dq * (a - a0); qb = qa0 + dq * (b - a0);
                         double aPhys = Math.Max(0.0, spanOffset(dl0.Beam) + a);
                         double bPhys = Math.Min(Ltot, spanOffset(dl0.Beam) + b);
                         double Lt = bPhys - aPhys; if (Lt <= 1e-9) continue;
