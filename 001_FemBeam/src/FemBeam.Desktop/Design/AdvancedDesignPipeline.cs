@@ -96,7 +96,7 @@ namespace FemBeam.Design
                 for (int e = 0; e < n; e++)
                 {
                     var sL = MakeSample(r, e, leftEnd: true);
-                    if (!hasI && Math.Abs(sL.X - x0) <= 1e-9 && AcceptByBoundarySide(sL, x0, x1))
+                    if ((!hasI || out0.End_i == "R") && Math.Abs(sL.X - x0) <= 1e-9 && AcceptByBoundarySide(sL, x0, x1))
                     {
                         out0.Mi_kNm = sL.M;
                         out0.Vi_kN = sL.V;
