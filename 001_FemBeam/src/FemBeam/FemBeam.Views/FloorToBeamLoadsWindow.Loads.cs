@@ -291,7 +291,9 @@ namespace FemBeam.Views
                 _suppressEquivalentGridSelectionSync = true;
                 try
                 {
-                    _vm.SelectedEquivalentLoadRow = firstMatch;
+                    EquivalentLoadRowVm current = _vm.SelectedEquivalentLoadRow;
+                    bool keepCurrent = current != null && current.IsHighlighted && _vm.EquivalentLoadRows.Contains(current);
+                    _vm.SelectedEquivalentLoadRow = keepCurrent ? current : firstMatch;
                 }
                 finally
                 {
