@@ -309,7 +309,7 @@ namespace FemBeam
 
             try
             {
-                if (!string.IsNullOrWhiteSpace(payload.DefaultDesignBasisPresetId))
+                if (!string.IsNullOrWhiteSpace(payload.DefaultDesignBasisPresetId) && payload.DesignBasisManualOverride != true)
                 {
                     FemBeam.Preferences.DesignBasisSettings basisFromPreset = FemBeam.Preferences.DesignBasisPresetStore.GetSettingsOrDefault(payload.DefaultDesignBasisPresetId);
                     ApplyDesignBasisSettingsToSession(basisFromPreset, true);
@@ -557,7 +557,7 @@ namespace FemBeam
 
         private FemBeam.Preferences.DesignBasisSettings GetDesignBasisFromUserPrefs(UserPrefs payload)
         {
-            FemBeam.Preferences.DesignBasisSettings basis = FemBeam.Preferences.DesignBasisSettings.CreateNorwayDefaults();
+            FemBeam.Preferences.DesignBasisSettings basis = FemBeam.Preferences.DesignBasisPresetStore.GetSettingsOrDefault(payload?.DefaultDesignBasisPresetId);
             if (payload == null) return basis;
 
             if (!string.IsNullOrWhiteSpace(payload.DesignCodeFamily)) basis.DesignCodeFamily = payload.DesignCodeFamily;
