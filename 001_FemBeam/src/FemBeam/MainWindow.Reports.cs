@@ -551,13 +551,13 @@ try
         if (string.IsNullOrWhiteSpace(shortName)) shortName = ReportCombinationNameHelper.ToShort(fullName);
 
         if (!string.IsNullOrWhiteSpace(shortName) && !comboNameMap.ContainsKey(shortName))
-            comboNameMap.Add(shortName, fullName);
+            comboNameMap.Add(shortName, useFullCombinationNames ? fullName : shortName);
         if (!string.IsNullOrWhiteSpace(fullName) && !comboNameMap.ContainsKey(fullName))
-            comboNameMap.Add(fullName, fullName);
+            comboNameMap.Add(fullName, useFullCombinationNames ? fullName : shortName);
 
         string compactFullName = ReportCombinationNameHelper.ToShort(fullName);
         if (!string.IsNullOrWhiteSpace(compactFullName) && !comboNameMap.ContainsKey(compactFullName))
-            comboNameMap.Add(compactFullName, fullName);
+            comboNameMap.Add(compactFullName, useFullCombinationNames ? fullName : shortName);
 
         // Keep this for text replacement in compact governing strings.
         comboMapPairs.Add(Tuple.Create(shortName, fullName));
