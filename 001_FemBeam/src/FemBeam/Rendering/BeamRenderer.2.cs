@@ -510,8 +510,8 @@ namespace FemBeam.Rendering
                     tR = result.NodeSupports[iB];
                 }
 
-                double Rleft = (tL == SupportType.Roller) ? RY(dofIndexFor(iA)) : 0.0;
-                double Rright = (tR == SupportType.Roller) ? RY(dofIndexFor(iB)) : 0.0;
+                double Rleft = (tL != SupportType.None) ? RY(dofIndexFor(iA)) : 0.0;
+                double Rright = (tR != SupportType.None) ? RY(dofIndexFor(iB)) : 0.0;
 
                 double mLeftGoal = -Rleft;
                 double mRightGoal = Rright;
