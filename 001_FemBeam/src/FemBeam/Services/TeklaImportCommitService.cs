@@ -65,8 +65,8 @@ namespace FemBeam
                 }
             }
             List<double> posListForEnd = _supportInputs.Select(x => x.X).OrderBy(x => x).ToList();
-            bool hasLeftSupport = posListForEnd.Count > 0 && posListForEnd.First() > snapTol_m;
-            bool hasRightSupport = posListForEnd.Count > 0 && (roundedLength_m - posListForEnd.Last()) > snapTol_m;
+            bool hasLeftSupport = posListForEnd.Count == 0 || posListForEnd.First() > snapTol_m;
+            bool hasRightSupport = posListForEnd.Count == 0 || (roundedLength_m - posListForEnd.Last()) > snapTol_m;
 
             if (hasLeftSupport)
                 _supportInputs.Insert(0, new SupportInput { X = 0.0, Type = CoreModel.SupportType.XY, IsInterior = false });
