@@ -236,8 +236,9 @@ namespace FemBeam.Views
                 }
                 else
                 {
-                    _boundCases.Add(wc);
-                    existingByKey[wk] = wc;
+                    var added = wc.Clone();
+                    _boundCases.Add(added);
+                    existingByKey[wk] = added;
                 }
             }
 
