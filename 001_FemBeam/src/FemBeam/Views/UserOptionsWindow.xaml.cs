@@ -129,6 +129,7 @@ namespace FemBeam.Views
         private void SaveCurrentDefaults_Click(object sender, RoutedEventArgs e)
         {
             SaveCurrentAsDefaultsRequested = true;
+            StoreFromUi(Settings);
             DialogResult = true;
             Close();
         }
