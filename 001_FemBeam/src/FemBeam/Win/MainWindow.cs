@@ -794,7 +794,7 @@ public SectionClass GetEffectiveSectionClassForSpan(int spanIndex1Based)
             if (profile == null)
                 return null;
 
-            if (profile.Profilnr <= 0)
+            if (profile.Profilnr == 0)
             {
                 // Assign a unique negative Profilnr for custom profile
                 int newId = AllocateCustomProfilnr();
@@ -923,7 +923,7 @@ public SectionClass GetEffectiveSectionClassForSpan(int spanIndex1Based)
             if (selected != null)
             {
                 // First incremental step: Profilnr == 0 → request a negative profilnr but KEEP same object.
-                if (selected.Profilnr <= 0)
+                if (selected.Profilnr == 0)
                 {
                     int newId = AllocateCustomProfilnr();
                     selected.Profilnr = newId;
