@@ -937,7 +937,7 @@ namespace FemBeam
 
                 bool intersect =
                     ((pi.Y > p.Y) != (pj.Y > p.Y)) &&
-                    (p.X < (pj.X - pi.X) * (p.Y - pi.Y) / Math.Max(1e-12, (pj.Y - pi.Y)) + pi.X);
+                    (p.X < (pj.X - pi.X) * (p.Y - pi.Y) / (pj.Y - pi.Y) + pi.X);
 
                 if (intersect)
                 {
