@@ -518,15 +518,18 @@ namespace FemBeam.Views
 
                 // Only recompute when at least one library selection is still known.
                 // This avoids wiping slabs with old/custom free-typed names after library refresh.
-                if (hasSetSelection || hasPropSelection)
+                if (hasSetSelection && set == null)
+                    continue;
+
+                if (set != null || prop != null)
                 {
                     var keepQk = slab.Qk_kNpm2;
                     var keepSk = slab.Sk_kNpm2;
 
-                    if (!hasSetSelection && hasPropSelection)
+                    if (set == null)
                     {
                         // SlabProp managed ONLY Gk self-weight.
-                        // If no LoadSet is selected, do NOT let SlabProp wipe out user-defined Qk/Sk.
+                        // If no known LoadSet is selected, do NOT let SlabProp wipe out user-defined Qk/Sk.
                         // Recompute only self-weight inside Gk and keep existing Qk/Sk.
                         var sw = prop != null ? Math.Max(0.0, prop.SelfWeight_kNpm2) : 0.0;
 
