@@ -261,7 +261,7 @@ namespace FemBeam.Design
             }
             else if (i.Mmax_Nmm.HasValue && i.MA_Nmm.HasValue && i.MB_Nmm.HasValue && i.MC_Nmm.HasValue)
             {
-                c1 = ComputeC1_AISC(i.Mmax_Nmm.Value, i.MA_Nmm.Value, i.MB_Nmm.Value, i.MC_Nmm.Value, i.K_LTB, r);
+                c1 = ComputeC1_AISC(Math.Abs(i.Mmax_Nmm.Value), Math.Abs(i.MA_Nmm.Value), Math.Abs(i.MB_Nmm.Value), Math.Abs(i.MC_Nmm.Value), i.K_LTB, r);
             }
             else if (i.UseTableF11)
             {
