@@ -182,7 +182,7 @@ namespace FemBeam.Design
 
                     // We only need depth = first dimension numeric
                     // Try invariant + current culture
-                    if (double.TryParse(parts[0], NumberStyles.Any, CultureInfo.InvariantCulture, out var H))
+                    if (double.TryParse(parts[0].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var H))
                         if (H > 1e-6) return H;
 
                     if (double.TryParse(parts[0], NumberStyles.Any, CultureInfo.CurrentCulture, out H))
@@ -245,14 +245,14 @@ namespace FemBeam.Design
             if (name.StartsWith("HEA") || name.StartsWith("HEB") || name.StartsWith("HEM") || name.StartsWith("IPE") || name.StartsWith("IPN"))
                 return LateralTorsionalBuckling.ShapeFamily.RolledI;
 
-            if (name.Contains("RHS") || name.Contains("SHS") || name.Contains("HUP") || name.Contains("BOX") || (p.Dim ?? "").Contains("x"))
-                return LateralTorsionalBuckling.ShapeFamily.BoxOrRHS;
-
             if (name.Contains("CHS") || name.Contains("PIPE"))
                 return LateralTorsionalBuckling.ShapeFamily.PipeOrCHS;
 
             if (name.Contains("UPN") || name.Contains("UPE") || name.Contains("CHANNEL"))
                 return LateralTorsionalBuckling.ShapeFamily.Channel;
+
+            if (name.Contains("RHS") || name.Contains("SHS") || name.Contains("HUP") || name.Contains("BOX") || (p.Dim ?? "").Contains("x"))
+                return LateralTorsionalBuckling.ShapeFamily.BoxOrRHS;
 
             if (name.Contains("L ") || name.StartsWith("L") || name.Contains("ANGLE"))
                 return LateralTorsionalBuckling.ShapeFamily.Angle;
