@@ -65,8 +65,8 @@ namespace FemBeam
             }
             else
             {
-                depAtStart = dep0;
-                depAtEnd = dep1;
+                depAtStart = (side == FemBeam.FloorLoads.FloorSide.PositiveY) ? dep1 : dep0;
+                depAtEnd = depAtStart;
             }
 
             return new ImportedSlabPiece
