@@ -25,6 +25,8 @@ namespace FemBeam
         // One-click auto design
         // -------------------------------------------------------------------------
 
+        private bool _autoDesignRefreshFailed;
+
         private void RunAutoDesignFinalRerunAndVerification(IList<int> spanNos)
         {
             List<int> targetSpans = spanNos != null
@@ -53,6 +55,11 @@ namespace FemBeam
                 passesDone = pass;
 
                 RunAutoDesignAnalysisDesignRefreshOnce();
+                if (_autoDesignRefreshFailed)
+                {
+                    SetAutoDesignStatus("Auto design stopped: analysis/design refresh failed, ULS results were not verified.");
+                    return;
+                }
 
                 List<int> failingSpans = GetAutoDesignedOverUtilizedSpans(targetSpans);
                 if (failingSpans.Count == 0)
@@ -82,6 +89,7 @@ namespace FemBeam
         private void RunAutoDesignAnalysisDesignRefreshOnce()
         {
             // Refresh the cached/derived design data without touching the designed steel profiles.
+            _autoDesignRefreshFailed = false;
             try { MarkProjectDirty(); } catch { }
             try { MarkDesignDirty(preserveLtbPass: true); } catch { }
             try { RefreshSelfWeightGeneratedLoads(silent: false); } catch { }
@@ -89,16 +97,16 @@ namespace FemBeam
             if (AutoUpdateCheckBox != null && AutoUpdateCheckBox.IsChecked == true)
             {
                 try { RequestAutoRecalc(force: true); }
-                catch { try { PerformDesignUpdate(updateControlsFromProfiles: false); } catch { } }
+                catch { try { PerformDesignUpdate(updateControlsFromProfiles: false); } catch { _autoDesignRefreshFailed = true; } }
             }
             else
             {
-                try { PerformDesignUpdate(updateControlsFromProfiles: false); } catch { }
+                try { PerformDesignUpdate(updateControlsFromProfiles: false); } catch { _autoDesignRefreshFailed = true; }
             }
 
             // Then rebuild the UI caches from the current per-span steel profiles:
             // ULS table, LTB rows, SLS rows, numeric summaries and graphics.
-            try { UpdateDesignUls_PerSpanProfiles(); } catch { }
+            try { UpdateDesignUls_PerSpanProfiles(); } catch { _autoDesignRefreshFailed = true; }
             try { RecomputeServiceabilityChecks(); } catch { }
             try { RefreshAdvancedDesignCachesFromMainWindowState(); } catch { }
             try { TryInvokeMethod(this, "EnsureAdvancedDesignLtbLiveNow", null); } catch { }
@@ -187,7 +195,7 @@ namespace FemBeam
         {
             message = null;
 
-            List<SpanProfileRow> rows = spanNos.Distinct()
+            List<SpanProfileRow> rows = spanNos.Concat(_lastAutoDesignedSpanNos).Distinct()
                 .Select(spanNo => SpanProfiles == null ? null : SpanProfiles.FirstOrDefault(r => r != null && r.SpanNo == spanNo))
                 .Where(r => r != null)
                 .ToList();
