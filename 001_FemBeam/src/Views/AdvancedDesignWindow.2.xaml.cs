@@ -158,7 +158,7 @@ private void UpdateSectionPropsPanel(
 
                 SteelProfile span = (sp != null && sp.ProfileManuallyOverridden && sp.ProfileOverride != null)
                     ? sp.ProfileOverride
-                    : globalProfile;
+                    : (GetSpanProfileFromMainWindow(spanIndex, globalProfile) ?? globalProfile);
 
                 double? Ax_m2 = TryGetNullableDoubleProp(span, "Ax10_2_mm2");
 
