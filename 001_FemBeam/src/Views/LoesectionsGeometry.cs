@@ -290,7 +290,7 @@ namespace FemBeam.Views
         {
             string s = (string)el.Attribute(attr) ?? "0";
             double v;
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+            if (double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v)) return v;
             return 0.0;
         }
@@ -300,7 +300,7 @@ namespace FemBeam.Views
             // radius/start_angle/end_angle attrs may use , or . depending on path; accept both
             string s = (string)el.Attribute(attr) ?? "0";
             double v;
-            if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v;
+            if (double.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v)) return v;
             if (double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out v)) return v;
             return 0.0;
         }
