@@ -264,7 +264,7 @@ namespace FemBeam.Reporting
                     IsSteelDesignSpan = isSteelDesignSpan,
                     ShapeFamily = shapeFamilyText,
                     RequiresLTB = requiresLtb,
-                    Class = null,
+                    Class = clsText,
                     Curve = curveText
                 };
 
