@@ -61,15 +61,19 @@ namespace FemBeam.Infrastructure
                 UpdateSourceTrigger = UpdateSourceTrigger.LostFocus,
                 Converter = new FemBeam.Views.BothDecimalSeparatorConverter(),
                 ConverterCulture = CultureInfo.CurrentCulture,
-                ElementName = olb.ElementName,
-                RelativeSource = olb.RelativeSource,
-                Source = olb.Source,
                 TargetNullValue = olb.TargetNullValue,
                 FallbackValue = olb.FallbackValue,
                 StringFormat = null,
                 ValidatesOnExceptions = true,
                 NotifyOnValidationError = true
             };
+
+            if (olb.ElementName != null)
+                nb.ElementName = olb.ElementName;
+            else if (olb.RelativeSource != null)
+                nb.RelativeSource = olb.RelativeSource;
+            else if (olb.Source != null)
+                nb.Source = olb.Source;
 
             BindingOperations.SetBinding(tb, TextBox.TextProperty, nb);
         }
