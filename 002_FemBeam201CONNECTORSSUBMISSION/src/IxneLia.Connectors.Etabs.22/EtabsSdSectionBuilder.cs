@@ -239,9 +239,9 @@ namespace IxneLia.Etabs
             double yBot = -t2 / 2.0;
             double yTop =  H - t1 / 2.0;
 
-            // webs: length H-8, centered at half that length
-            double webLen = H - 8.0;
-            if (webLen <= 0) throw new InvalidOperationException("Invalid HSQ dims: webLen=H-8 <= 0.");
+            // webs: length H-t1 (up to top flange underside), centered at half that length
+            double webLen = H - t1;
+            if (webLen <= 0) throw new InvalidOperationException("Invalid HSQ dims: webLen=H-t1 <= 0.");
 
             double yMidC = webLen / 2.0;
 
@@ -422,6 +422,8 @@ namespace IxneLia.Etabs
                 _def0 = CultureInfo.DefaultThreadCurrentCulture;
                 _defui0 = CultureInfo.DefaultThreadCurrentUICulture;
 
+                try
+                {
                 Thread.CurrentThread.CurrentCulture = SdCulture;
                 Thread.CurrentThread.CurrentUICulture = SdCulture;
                 CultureInfo.DefaultThreadCurrentCulture = SdCulture;
@@ -478,6 +480,12 @@ namespace IxneLia.Etabs
                 if (_p_iSectionType < 0 || _p_iSectionName < 0 || _p_iShapeName < 0 || _p_iMat < 0 ||
                     _p_iXCenter < 0 || _p_iYCenter < 0 || _p_iRotation < 0 || _p_iWidth < 0 || _p_iThickness < 0)
                     throw new InvalidOperationException("SD steel plate table missing required fields.");
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
             }
 
             public void QueueSection(string sectionName, string steelMaterial, string profileString)
