@@ -491,7 +491,18 @@ namespace IxneLia.FemDesign
                 if (string.IsNullOrWhiteSpace(candidate)) continue;
 
                 global::FemDesign.Materials.Material resolved = matDb.MaterialByName(candidate);
-                if (resolved != null) return resolved;
+                if (resolved != null)
+                {
+                    if (opt != null && NormalizeEnumToken(femBeamMaterialName).IndexOf(NormalizeEnumToken(candidate), StringComparison.Ordinal) < 0)
+                    {
+                        opt.AddWarning("FEM-Design material '" + (femBeamMaterialName ?? string.Empty) +
+                                       "' with kind '" + expectedKind +
+                                       "' was not found. Fallback material '" + candidate +
+                                       "' was used.");
+                    }
+
+                    return resolved;
+                }
             }
 
             // 2) Fall back to a default material of the expected kind (then "S 355")
