@@ -396,6 +396,7 @@ namespace IxneLia.FemDesign
                     {
                         var v0 = new FDGeometry.Vector3d(ld.Qx0, ld.Qy0, ld.Qz0);
                         var v1 = new FDGeometry.Vector3d(ld.Qx1, ld.Qy1, ld.Qz1);
+                        if (ld.X1 < ld.X0) { var tv = v0; v0 = v1; v1 = tv; }
 
                         var ll = LineLoad.VariableForce(subEdge, v0, v1, fdCase, "", true);
                         TrySetIdentifier(ll, logText);
