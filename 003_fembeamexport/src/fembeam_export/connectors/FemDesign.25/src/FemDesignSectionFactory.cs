@@ -39,7 +39,7 @@ namespace IxneLia.FemDesign
             };
 
             // middle element (effective width Bt - (Ts1+Ts2))
-            double topX0 = -bt / 2.0;
+            double topX0 = x0 + Ts1;
             regs.Add(RectRegionXY(topX0, Hs, bt, Ttf));
 
             return new Geometry.RegionGroup(regs);
@@ -223,7 +223,7 @@ namespace IxneLia.FemDesign
             if (string.IsNullOrWhiteSpace(raw)) return false;
 
             string n = raw.Trim().ToUpperInvariant();
-            int lastComma = n.LastIndexOf(',');
+            int lastComma = n.LastIndexOf(',', Math.Max(0, n.IndexOf("HK", StringComparison.Ordinal)));
             if (lastComma >= 0 && lastComma + 1 < n.Length) n = n.Substring(lastComma + 1).Trim();
             n = n.Replace(" ", "").Replace("_", "").Replace("×", "X").Replace("*", "X");
             if (!n.StartsWith("HK", StringComparison.OrdinalIgnoreCase)) return false;
