@@ -255,13 +255,14 @@ namespace FemBeam.CoreModel
 
             if (TryParsePatternAndSpan(Key, out var pat, out var span))
             {
+                bool inferring = string.IsNullOrWhiteSpace(PatternKey);
                 if (string.IsNullOrWhiteSpace(PatternKey) &&
                     !string.IsNullOrWhiteSpace(pat))
                 {
                     PatternKey = pat;
                 }
 
-                if (SpanIndex <= 0)
+                if (SpanIndex <= 0 || (inferring && span > 0))
                     SpanIndex = (span > 0) ? span : 1;
             }
 
@@ -528,7 +529,7 @@ namespace FemBeam.CoreModel
             var n = EffectiveFullName;
 
             if (n.IndexOf("ALS", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                n.IndexOf("ACC", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                System.Text.RegularExpressions.Regex.IsMatch(n, @"(?<![A-Za-z])ACC(?![A-Za-z])", System.Text.RegularExpressions.RegexOptions.IgnoreCase) ||
                 n.IndexOf("ACCIDENT", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return CombinationLimitState.ALS;
