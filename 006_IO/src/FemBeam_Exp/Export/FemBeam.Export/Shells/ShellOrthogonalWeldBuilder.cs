@@ -260,9 +260,9 @@ namespace IxneLia.Shells
                 var t = (p1 - p0).Normalize();
 
                 // бинормаль внутри плоскости owner: перпендикуляр к ребру и к нормали owner
-                var m1 = ShellGeom.Cross(ownerPlane.N, t).Normalize();
+                var m1 = TowardPanel(ShellGeom.Cross(ownerPlane.N, t).Normalize(), owner, p0);
                 // строго по плоскости other
-                var m2 = ShellGeom.Cross(otherPlane.N, t).Normalize();
+                var m2 = TowardPanel(ShellGeom.Cross(otherPlane.N, t).Normalize(), other, p0);
 
                 double leg = opt.WeldLeg;
 
@@ -310,6 +310,10 @@ namespace IxneLia.Shells
                 var t = ida; ida = idb; idb = t;
             }
             string s1 = Q(p0), s2 = Q(p1);
+            if (string.CompareOrdinal(s1, s2) > 0)
+            {
+                var ts = s1; s1 = s2; s2 = ts;
+            }
             return ida + "|" + idb + "|" + s1 + "|" + s2;
         }
 
@@ -347,6 +351,12 @@ namespace IxneLia.Shells
 
             sp.Id = string.Format(CultureInfo.InvariantCulture, "WELD_ORTH_{0}_S{1:000}_W{2:0000}", SafeId(sp.SourceBarId), sp.SegmentIndex, (weldCounter++));
             return sp;
+        }
+
+        private static ShellVector3 TowardPanel(ShellVector3 m, ShellPanel p, ShellPoint3 o)
+        {
+            double s = ShellGeom.Dot(m, p.A - o) + ShellGeom.Dot(m, p.B - o) + ShellGeom.Dot(m, p.C - o) + ShellGeom.Dot(m, p.D - o);
+            return s < 0 ? m * -1.0 : m;
         }
 
         private static double SafeThick(ShellPanel p)
