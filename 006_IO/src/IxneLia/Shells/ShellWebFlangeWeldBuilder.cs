@@ -396,22 +396,45 @@ namespace IxneLia.Shells
                 return false;
 
             // Sadece edge-to-edge değil: nokta düzeyi yüzey projeksiyonu ile bul
-            ShellPanel bestFlange;
-            EdgeInfo targetEdge;
-            double bestGap;
+            ShellPanel bestFlange = null;
+            EdgeInfo targetEdge = new EdgeInfo();
+            double bestGap = double.MaxValue;
 
-            if (!TryFindBestBottomFlangeVerticalProjection(
+            bool found = opt.UseBottomFlangeSurfaceProjection && TryFindBestBottomFlangeVerticalProjection(
                 bottomFlanges,
                 webEdge,
                 opt.MaxEdgeGap,
                 out bestFlange,
                 out targetEdge,
-                out bestGap))
+                out bestGap);
+
+            if (!found && (!opt.UseBottomFlangeSurfaceProjection || opt.AllowBottomFlangeEdgeFallback))
+                found = TryFindBestTopFlangeEdge(bottomFlanges, webEdge, opt.MaxEdgeGap, out bestFlange, out targetEdge, out bestGap);
+
+            if (!found)
             {
                 return false;
             }
 
             OrientEdgeToMatch(webEdge, ref targetEdge);
+
+            ShellPoint3 w0 = webEdge.P0;
+            ShellPoint3 w1 = webEdge.P1;
+
+            if (!opt.BottomWebWeldWithOffset)
+            {
+                ShellPoint3 ww0 = new ShellPoint3(w0.X, w0.Y, targetEdge.P0.Z);
+                ShellPoint3 ww1 = new ShellPoint3(w1.X, w1.Y, targetEdge.P1.Z);
+
+                if (opt.StretchWebToFlangeCenterlineWhenNoOffset)
+                {
+                    SetPanelVertex(ref web, webEdge.I0, ww0);
+                    SetPanelVertex(ref web, webEdge.I1, ww1);
+                }
+
+                w0 = ww0;
+                w1 = ww1;
+            }
 
             return AddConnectorPanel(
                 false,
@@ -419,8 +442,8 @@ namespace IxneLia.Shells
                 segmentIndex,
                 web,
                 bestFlange,
-                webEdge.P0,
-                webEdge.P1,
+                w0,
+                w1,
                 targetEdge.P0,
                 targetEdge.P1,
                 opt,
