@@ -385,7 +385,8 @@ namespace FemBeam.TemporaryStructures.Templates
                 map.MemberRoleById[memberId] = role;
                 map.MemberProfileById[memberId] = section.ProfileName;
                 map.MemberXById[memberId] = x;
-                map.TopContactNodeIdByX[x] = startNodeId;
+                if (!map.TopContactNodeIdByX.ContainsKey(x))
+                    map.TopContactNodeIdByX[x] = startNodeId;
             }
         }
 
@@ -904,11 +905,12 @@ namespace FemBeam.TemporaryStructures.Templates
             double my,
             string loadCase)
         {
-            HashSet<int> lowerNodeIds = new HashSet<int>(model.Members.Where(m => IsMemberNamedPrefix(m.Name, memberNamePrefix))
-                .SelectMany(m => new[] { m.StartNodeId, m.EndNodeId }));
+            HashSet<double> lowerLevels = new HashSet<double>(model.Members.Where(m => IsMemberNamedPrefix(m.Name, memberNamePrefix))
+                .SelectMany(m => new[] { m.StartNodeId, m.EndNodeId })
+                .Select(id => model.Nodes.First(n => n.Id == id).Z));
 
             FrameNode node = model.Nodes
-                .Where(n => lowerNodeIds.Contains(n.Id))
+                .Where(n => lowerLevels.Contains(n.Z))
                 .OrderBy(n => Math.Abs(n.X - x))
                 .FirstOrDefault();
 
