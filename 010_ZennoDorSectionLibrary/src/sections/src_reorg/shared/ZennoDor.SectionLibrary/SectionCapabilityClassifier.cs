@@ -204,6 +204,9 @@ namespace ZennoDor.SectionLibrary
                     support.Notes.Add("Generic section: use for elastic analysis only unless a dedicated design method is implemented.");
                     break;
             }
+
+            if (!hasCompleteSteelProperties)
+                support.SteelCrossSection = DesignSupportLevel.None;
         }
 
         private static bool HasLtbProperties(SectionDefinition section)
