@@ -23,9 +23,10 @@ namespace IxneLia.FemDesign
 
             string src = raw.Trim();
 
-            int firstComma = src.IndexOf(',');
             int lastComma = src.LastIndexOf(',');
-            if (firstComma >= 0 && lastComma > firstComma && lastComma + 1 < src.Length)
+            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src[lastComma - 1]) && char.IsDigit(src[lastComma + 1]))
+                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            if (lastComma >= 0 && lastComma + 1 < src.Length)
                 src = src.Substring(lastComma + 1).Trim();
 
             string tok = NormalizeParametricSectionNameToken(src);
@@ -89,9 +90,10 @@ namespace IxneLia.FemDesign
 
             string src = raw.Trim();
 
-            int firstComma = src.IndexOf(',');
             int lastComma = src.LastIndexOf(',');
-            if (firstComma >= 0 && lastComma > firstComma && lastComma + 1 < src.Length)
+            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src[lastComma - 1]) && char.IsDigit(src[lastComma + 1]))
+                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            if (lastComma >= 0 && lastComma + 1 < src.Length)
                 src = src.Substring(lastComma + 1).Trim();
 
             string tok = NormalizeParametricSectionNameToken(src);
@@ -164,9 +166,10 @@ namespace IxneLia.FemDesign
 
             string src = raw.Trim();
 
-            int firstComma = src.IndexOf(',');
             int lastComma = src.LastIndexOf(',');
-            if (firstComma >= 0 && lastComma > firstComma && lastComma + 1 < src.Length)
+            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src[lastComma - 1]) && char.IsDigit(src[lastComma + 1]))
+                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            if (lastComma >= 0 && lastComma + 1 < src.Length)
                 src = src.Substring(lastComma + 1).Trim();
 
             string tok = src
