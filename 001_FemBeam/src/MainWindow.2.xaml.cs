@@ -1020,7 +1020,7 @@ namespace FemBeam
             {
                 try
                 {
-                    if (originalProfile.Profilnr <= 0)
+                    if (originalProfile.Profilnr == 0)
                         originalProfile.Profilnr = AllocateCustomProfileProfilnr_AnySeries();
 
                     CopySteelProfileInPlace(originalProfile, edited, keepProfilnr: true);
