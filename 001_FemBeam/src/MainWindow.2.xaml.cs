@@ -592,11 +592,13 @@ namespace FemBeam
                             double tq = qA; qA = qB; qB = tq;
                         }
 
+                        double xA0 = xA; double qA0 = qA; double dq = (xB - xA) > 1e-12 ? (qB - qA) / (xB - xA) : 0.0;
                         xA = Math.Max(0, xA); xB = Math.Min(spanLen, xB);
                         if (xB <= xA + 1e-9)
                         {
                             continue;
                         }
+                        qA = qA0 + dq * (xA - xA0); qB = qA0 + dq * (xB - xA0);
 
                         double xStart = Math.Max(0, SpanOffset(dl.Beam) + xA);
                         double xEnd = Math.Min(L, SpanOffset(dl.Beam) + xB);

@@ -513,9 +513,11 @@ namespace FemBeam
                 double qa = d.QStart * factor;
                 double qb = d.QEnd   * factor;
                 if (xb < xa) { (xa, xb) = (xb, xa); (qa, qb) = (qb, qa); }
+                double xa0 = xa; double qa0 = qa; double dq = (xb - xa) > 1e-12 ? (qb - qa) / (xb - xa) : 0.0;
                 xa = Math.Max(0.0, xa);
                 xb = Math.Min(beamLen, xb);
                 if (xb <= xa + 1e-9) continue;
+                qa = qa0 + dq * (xa - xa0); qb = qa0 + dq * (xb - xa0);
 
                 double xLocalA = SpanOffset(d.Beam) + xa;
                 double xLocalB = SpanOffset(d.Beam) + xb;

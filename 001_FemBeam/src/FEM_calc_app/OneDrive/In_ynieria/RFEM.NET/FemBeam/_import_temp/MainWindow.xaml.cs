@@ -569,9 +569,11 @@ namespace FemBeam
                         double tq = qs; qs = qe; qe = tq;
                     }
 
+                    double xs0 = xs; double qs0 = qs; double dq = (xe - xs) > 1e-12 ? (qe - qs) / (xe - xs) : 0.0;
                     xs = Math.Max(0.0, xs);
                     xe = Math.Min(spanLen, xe);
                     if (xe <= xs + 1e-9) continue;
+                    qs = qs0 + dq * (xs - xs0); qe = qs0 + dq * (xe - xs0);
 
                     double x1 = beamStartX(dl.Beam) + xs;
                     double x2 = beamStartX(dl.Beam) + xe;
