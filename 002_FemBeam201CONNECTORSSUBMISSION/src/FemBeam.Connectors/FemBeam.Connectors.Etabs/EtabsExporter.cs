@@ -129,11 +129,11 @@ namespace IxneLia.Etabs
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
 
-            // ETABS unit context for all numeric SDK calls.
-            SetPresentUnitsMmSafe(sap);
-
             try
             {
+                // ETABS unit context for all numeric SDK calls.
+                SetPresentUnitsMmSafe(sap);
+
                 var unitsSnap = GetPresentUnitsSafe(sap);
 
                 // 1) Custom Section Designer sections (batch)
@@ -316,6 +316,7 @@ namespace IxneLia.Etabs
                         else if (L.Type == ExportLoadType.LineForceVariable)
                         {
                             ResolveLineForceVariableToEtabs(L, out int dir, out double v0, out double v1);
+                            if (L.X1 < L.X0) { double tv = v0; v0 = v1; v1 = tv; }
 
                             // Val1 = A pont, Val2 = B pont erőértéke
                             int r = Try0(() => sap.FrameObj.SetLoadDistributed(
