@@ -109,6 +109,7 @@ namespace IxneLia.FemDesign
                 bool uniform = ld.Type == ExportLoadType.UniformForce;
                 FdVector3d q0 = new FdVector3d(ld.Qx0, ld.Qy0, ld.Qz0);
                 FdVector3d q1 = uniform ? q0 : new FdVector3d(ld.Qx1, ld.Qy1, ld.Qz1);
+                if (ld.X1 < ld.X0) { FdVector3d tq = q0; q0 = q1; q1 = tq; }
 
                 List<ShellPanel> covered = new List<ShellPanel>();
                 bool wholePanels = true;
