@@ -138,6 +138,10 @@ namespace FemBeam.Tests
             LoadCase.TryParsePatternAndSpan("LIVE2", out _, out int span);
             var lc = new LoadCase { Key = "LIVE2", SpanIndex = span, Type = LoadType.Live };
             Assert.Equal(("LIVE", 2, "LIVE2"), (lc.EffectivePatternKey, lc.EffectiveSpanIndex, lc.Key));
+
+            // The main window's added case gives the key alone.
+            var added = new LoadCase { Key = "Q2", Type = LoadType.Live };
+            Assert.Equal(("Q", 2, "Q2"), (added.EffectivePatternKey, added.EffectiveSpanIndex, added.Key));
         }
 
         [Fact]

@@ -117,6 +117,16 @@ namespace FemBeam.Tests
         }
 
         [Fact]
+        public void LtbInputsTellAChannelFromABox_AndReadADecimalCommaDepth()
+        {
+            var upn = new SteelProfile { Series = "UPN", Profile = "UPN200", Dim = "200x75" };
+            Assert.Equal(ShapeFamily.Channel, LtbInputBuilder.ForMajorBendingYy(upn, 4.0, 355.0, SectionClass.Class1).Shape);
+
+            var welded = new SteelProfile { Series = "OPPI", Profile = "OPPI 300,5x150", Dim = "300,5x150" };
+            Assert.Equal(150.25, LtbInputBuilder.ForMajorBendingYy(welded, 4.0, 355.0, SectionClass.Class1, loadPoint: LoadApplicationPoint.TopFlange).z_g_mm, 9);
+        }
+
+        [Fact]
         public void AdvancedDesignEngineChecksEverySpanOfAContinuousBeam()
         {
             // Two 5 m spans, q = 80 kN/m: support moment qL²/8 = 250 kNm, end shear 5qL/8 = 250 kN.

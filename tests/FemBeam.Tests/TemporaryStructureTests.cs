@@ -84,6 +84,15 @@ namespace FemBeam.Tests
             Assert.Equal(prop, run.Envelope.ContactForces.Single().AxialCompression_kN, 6);
             Assert.Equal("ULS", run.Envelope.MemberForces.Single(m => m.Role == "Temporary prop").CombinationName);
             Assert.Equal(q * L + 12.0, run.Envelope.BaseReactions.Sum(r => r.Rz_kN), 6);
+
+            // Copied to the lower beam, a point load inside one of its members is carried in stage 1 too.
+            FemBeamFrameModelDto pointLoaded = Beam();
+            pointLoaded.PointLoads.Add(new FemBeamPointLoadDto { X_m = 2.0, Fz_kN = -20, LoadCase = "G" });
+            TemporaryStructureInput copied = Input();
+            copied.LowerBeamLoadMode = TemporaryLowerBeamLoadMode.CopyUpperBeamLoads;
+            TemporaryCombinationResult copiedStage1 = new TemporaryStructureRunner()
+                .Run(pointLoaded, copied, new[] { Combination("ULS", 1.35) }).CombinationResults[0];
+            Assert.Equal(1.35 * (6.0 * 10.0 + 20.0), copiedStage1.BaseReactions.Sum(r => r.Rz_kN), 6);
         }
 
         [Fact]
