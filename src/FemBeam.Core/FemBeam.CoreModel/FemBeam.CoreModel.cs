@@ -75,7 +75,7 @@ namespace FemBeam.CoreModel
         public string PsiCategory { get; set; } = "Custom / fri";
 
         /// <summary>
-        /// Sets psi values from a named category preset (from either PsiPresets or PsiPresets2).
+        /// Sets psi values from a named category preset (from either PsiPresets or BuildingCategoryPsiPresets).
         /// Does not touch GammaUls* or GammaSls.
         /// </summary>
         public void ApplyPsiPreset(string category)
@@ -89,7 +89,7 @@ namespace FemBeam.CoreModel
                 return;
             }
 
-            if (PsiPresets2.TryGet(category, out var set2) && set2 != null)
+            if (BuildingCategoryPsiPresets.TryGet(category, out var set2) && set2 != null)
             {
                 PsiCategory = category;
                 Psi0 = set2.Psi0;
@@ -681,7 +681,7 @@ namespace FemBeam.CoreModel
     /// EN 1990:2002 + NA:2024 Danish building category psi presets (paper values).
     /// Stored as a dictionary → easy add/remove categories without changing logic.
     /// </summary>
-    public static class PsiPresets2
+    public static class BuildingCategoryPsiPresets
     {
         public static readonly IDictionary<string, PsiSet> BuildingCategories = new Dictionary<string, PsiSet>
         {

@@ -417,7 +417,7 @@ namespace FemBeam.CoreModel
         {
             if (pattern == null || string.IsNullOrWhiteSpace(psiCategory)) return false;
 
-            if (PsiPresets2.TryGet(psiCategory, out var ps2) && ps2 != null)
+            if (BuildingCategoryPsiPresets.TryGet(psiCategory, out var ps2) && ps2 != null)
             {
                 pattern.Psi0 = ps2.Psi0;
                 pattern.Psi1 = ps2.Psi1;
@@ -483,7 +483,7 @@ namespace FemBeam.CoreModel
         {
             if (lc == null || string.IsNullOrWhiteSpace(psiCategory)) return false;
 
-            if (PsiPresets2.TryGet(psiCategory, out var ps2) && ps2 != null)
+            if (BuildingCategoryPsiPresets.TryGet(psiCategory, out var ps2) && ps2 != null)
             {
                 lc.Psi0 = ps2.Psi0;
                 lc.Psi1 = ps2.Psi1;

@@ -83,8 +83,8 @@ namespace FemBeam.FloorLoads
                     return string.IsNullOrWhiteSpace(opt.Key) ? null : opt.Key;
             }
 
-            PsiPresets2.PsiSet preset;
-            if (PsiPresets2.TryGet(value, out preset) && preset != null)
+            BuildingCategoryPsiPresets.PsiSet preset;
+            if (BuildingCategoryPsiPresets.TryGet(value, out preset) && preset != null)
                 return value;
 
             return null;
