@@ -188,8 +188,8 @@ namespace FemBeam
             // MAX kan sende CrossSectionMaterialName i formen "2 C35, OPPI 300*300*15*10".
             // Da skal kun profil-delen etter siste komma parses videre.
             int lastComma = t.LastIndexOf(',');
-            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t[lastComma - 1]) && char.IsDigit(t[lastComma + 1]))
-                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t.Substring(lastComma + 1).TrimStart()[0]))
+                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma before a number is a decimal comma or ends the series name
             if (lastComma >= 0 && lastComma + 1 < t.Length)
                 t = t.Substring(lastComma + 1).Trim();
 
@@ -254,8 +254,8 @@ namespace FemBeam
             // MAX kan sende CrossSectionMaterialName i formen "2 C35, Opp_PLATE ...".
             // Da skal kun profil-delen etter siste komma parses videre.
             int lastComma = t.LastIndexOf(',');
-            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t[lastComma - 1]) && char.IsDigit(t[lastComma + 1]))
-                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t.Substring(lastComma + 1).TrimStart()[0]))
+                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma before a number is a decimal comma or ends the series name
             if (lastComma >= 0 && lastComma + 1 < t.Length)
                 t = t.Substring(lastComma + 1).Trim();
 
@@ -302,6 +302,8 @@ namespace FemBeam
             // MAX kan sende "2 C35, Opp_I 300*300*15*10".
             // Da skal bare delen etter siste komma tolkes som profilnavn.
             int comma = t.LastIndexOf(',');
+            while (comma > 0 && comma + 1 < t.Length && char.IsDigit(t.Substring(comma + 1).TrimStart()[0]))
+                comma = t.LastIndexOf(',', comma - 1); // a comma before a number is a decimal comma or ends the series name
             if (comma >= 0 && comma + 1 < t.Length)
                 t = t.Substring(comma + 1).Trim();
 
@@ -481,8 +483,8 @@ namespace FemBeam
             // MAX kan sende CrossSectionMaterialName i formen "2 C35, HSQ 700*320*25*40*65".
             // Da skal kun profil-delen etter siste komma parses videre.
             int lastComma = t.LastIndexOf(',');
-            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t[lastComma - 1]) && char.IsDigit(t[lastComma + 1]))
-                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            while (lastComma > 0 && lastComma + 1 < t.Length && char.IsDigit(t.Substring(lastComma + 1).TrimStart()[0]))
+                lastComma = t.LastIndexOf(',', lastComma - 1); // a comma before a number is a decimal comma or ends the series name
             if (lastComma >= 0 && lastComma + 1 < t.Length)
                 t = t.Substring(lastComma + 1).Trim();
 

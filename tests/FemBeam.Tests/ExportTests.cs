@@ -56,6 +56,12 @@ namespace FemBeam.Tests
             Assert.Equal(1.35, (double)uls.Elements("load_case").Single(c => (string)c.Attribute("name") == "G").Attribute("factor"));
             Assert.Equal("UltimateAccidental", (string)model.Descendants("load_combination").Single(c => (string)c.Attribute("name") == "ALS").Attribute("type"));
             Assert.Equal("true", (string)model.Element("analysis").Attribute("calc_comb"));
+
+            // A plate named with a prefix, its series, a comma and its dimensions is exported as that plate.
+            ExportModel plated = TwoSpanBeam();
+            plated.Bars[0].Section = new ExportSection { StandardName = "2 C35, Opp_PLATE, 400*15" };
+            XElement platedBar = ExportToFemDesign(FemDesignStructuralIdealization.Beam, plated).Descendants("bar").First();
+            Assert.Equal("Steel sections, PLATE, Opp_PLATE, 400*15", (string)platedBar.Attribute("section"));
         }
 
         [Fact]
@@ -154,7 +160,7 @@ namespace FemBeam.Tests
             Assert.Contains("ETABS 22 connector is not installed", et.Message);
         }
 
-        private XElement ExportToFemDesign(FemDesignStructuralIdealization idealization)
+        private XElement ExportToFemDesign(FemDesignStructuralIdealization idealization, ExportModel model = null)
         {
             string dir = Path.Combine(Connectors, "FemDesign", "25");
             Environment.SetEnvironmentVariable("FEMBEAM_FEMDESIGN_CONNECTOR_PATH", dir);
@@ -168,7 +174,7 @@ namespace FemBeam.Tests
                 BaseSectionsStruxmlPath = Path.Combine(dir, "loesections.struxml"),
                 Idealization = idealization,
             };
-            FemDesignExportResult result = adapter.Export(TwoSpanBeam(), options, null);
+            FemDesignExportResult result = adapter.Export(model ?? TwoSpanBeam(), options, null);
             Assert.True(result.Success, result.Message);
             return XDocument.Load(Path.Combine(options.OutputDir, "model.struxml")).Root;
         }

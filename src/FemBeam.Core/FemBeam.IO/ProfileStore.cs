@@ -37,9 +37,8 @@ namespace FemBeam.IO
             _fsw.Changed += (s, e) => _debounce.Change(debounceMs, Timeout.Infinite);
             _fsw.Created += (s, e) => _debounce.Change(debounceMs, Timeout.Infinite);
             _fsw.Renamed += (s, e) => _debounce.Change(debounceMs, Timeout.Infinite);
-            _fsw.EnableRaisingEvents = true;
-
             _debounce = new Timer(_ => TryReloadAsync(), null, Timeout.Infinite, Timeout.Infinite);
+            _fsw.EnableRaisingEvents = true;
 
             TryReloadAsync();
         }

@@ -51,6 +51,9 @@ namespace FemBeam.Reporting
 
             string u = s.ToUpperInvariant();
 
+            if (u.Contains("PERMAN") || u.Contains("DEAD") || u.Contains("SELF"))
+                return "G";
+
             if (u.StartsWith("G", StringComparison.Ordinal))
                 return "G";
 
@@ -59,9 +62,6 @@ namespace FemBeam.Reporting
 
             if (u.StartsWith("S", StringComparison.Ordinal))
                 return "S";
-
-            if (u.Contains("PERMAN") || u.Contains("DEAD") || u.Contains("SELF"))
-                return "G";
 
             if (u.Contains("SNOW"))
                 return "S";

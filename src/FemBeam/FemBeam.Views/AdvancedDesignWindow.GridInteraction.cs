@@ -279,10 +279,10 @@ private bool TryApplyAndPersistChanges(bool showErrors)
         catch { }
 
         // Persist settings by writing into MainWindow cache models.
-        // If grids haven't been computed yet (e.g., user never refreshed), compute once.
+        // If grids haven't been computed yet (e.g., user never refreshed), or an edit's refresh is still queued, compute once.
         SaveToCache();
 
-        if (_lastEngineResult == null)
+        if (_lastEngineResult == null || _ltbRefreshQueued)
             RefreshNow();
 
         if (_lastEngineResult == null)

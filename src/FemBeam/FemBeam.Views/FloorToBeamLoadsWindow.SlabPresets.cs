@@ -530,10 +530,10 @@ namespace FemBeam.Views
                     {
                         // SlabProp managed ONLY Gk self-weight.
                         // If no known LoadSet is selected, do NOT let SlabProp wipe out user-defined Qk/Sk.
-                        // Recompute only self-weight inside Gk and keep existing Qk/Sk.
+                        // Gk keeps the user's extra dead load on top of the self-weight and never drops below it; keep existing Qk/Sk.
                         var sw = prop != null ? Math.Max(0.0, prop.SelfWeight_kNpm2) : 0.0;
 
-                        slab.Gk_kNpm2 = sw;
+                        slab.Gk_kNpm2 = Math.Max(slab.Gk_kNpm2, sw);
                         slab.Qk_kNpm2 = keepQk;
                         slab.Sk_kNpm2 = keepSk;
                     }

@@ -24,8 +24,8 @@ namespace IxneLia.FemDesign
             string src = raw.Trim();
 
             int lastComma = src.LastIndexOf(',');
-            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src[lastComma - 1]) && char.IsDigit(src[lastComma + 1]))
-                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src.Substring(lastComma + 1).TrimStart()[0]))
+                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma before a number is a decimal comma or ends the series name
             if (lastComma >= 0 && lastComma + 1 < src.Length)
                 src = src.Substring(lastComma + 1).Trim();
 
@@ -91,8 +91,8 @@ namespace IxneLia.FemDesign
             string src = raw.Trim();
 
             int lastComma = src.LastIndexOf(',');
-            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src[lastComma - 1]) && char.IsDigit(src[lastComma + 1]))
-                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src.Substring(lastComma + 1).TrimStart()[0]))
+                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma before a number is a decimal comma or ends the series name
             if (lastComma >= 0 && lastComma + 1 < src.Length)
                 src = src.Substring(lastComma + 1).Trim();
 
@@ -140,6 +140,8 @@ namespace IxneLia.FemDesign
             string s = raw.Trim().ToUpperInvariant();
 
             int last = s.LastIndexOf(',');
+            while (last > 0 && last + 1 < s.Length && char.IsDigit(s.Substring(last + 1).TrimStart()[0]))
+                last = s.LastIndexOf(',', last - 1); // a comma before a number is a decimal comma or ends the series name
             if (last >= 0 && last + 1 < s.Length)
                 s = s.Substring(last + 1).Trim();
 
@@ -167,8 +169,8 @@ namespace IxneLia.FemDesign
             string src = raw.Trim();
 
             int lastComma = src.LastIndexOf(',');
-            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src[lastComma - 1]) && char.IsDigit(src[lastComma + 1]))
-                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma between digits is a decimal comma
+            while (lastComma > 0 && lastComma + 1 < src.Length && char.IsDigit(src.Substring(lastComma + 1).TrimStart()[0]))
+                lastComma = src.LastIndexOf(',', lastComma - 1); // a comma before a number is a decimal comma or ends the series name
             if (lastComma >= 0 && lastComma + 1 < src.Length)
                 src = src.Substring(lastComma + 1).Trim();
 
